@@ -1,0 +1,497 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Text.Json.Nodes;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+
+namespace SollaVo
+{
+    internal static partial class Screens
+    {
+        /// Number stepper — a TextBox between − and + buttons.
+        private static System.Windows.FrameworkElement Stepper(
+            System.Func<int> get, System.Action<int> set, int min, int max, System.Action changed)
+        {
+            // Three columns: fixed 64 for the minus button, the rest for the number box, fixed 64
+            // for the plus button.
+            var grid = new System.Windows.Controls.Grid {
+                MaxWidth = 380d, HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Width = 340d
+            };
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(64) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            grid.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(64) });
+
+            // Guards TextChanged while this method writes box.Text itself, so those writes are not
+            // parsed again, stored and reported through changed().
+            bool sync = false;
+            // The text is read from get() only once, here. A new value set from outside shows only
+            // if the stepper is rebuilt or the box loses focus.
+            var box = new System.Windows.Controls.TextBox {
+                Text = get().ToString(), FontSize = 26d * UiKit.TextScale, FontWeight = System.Windows.FontWeights.ExtraBold, FontFamily = UiKit.Font,
+                Foreground = UiKit.ToBrush(UiKit.TEXT), CaretBrush = UiKit.ToBrush(UiKit.BRAND), SelectionBrush = UiKit.ToBrush(UiKit.BRAND),
+                Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new System.Windows.Thickness(0),
+                HorizontalContentAlignment = System.Windows.HorizontalAlignment.Center, VerticalContentAlignment = System.Windows.VerticalAlignment.Center,
+                MaxLength = max.ToString().Length, ToolTip = "Type a number from " + min + " to " + max
+            };
+            var box_border = new System.Windows.Controls.Border
+            {
+                Background = UiKit.ToBrush(UiKit.SURF2), BorderBrush = UiKit.ToBrush(UiKit.LINE), BorderThickness = new System.Windows.Thickness(1),
+                CornerRadius = new System.Windows.CornerRadius(14), Margin = new System.Windows.Thickness(10, 0, 10, 0),
+                Height = 52, Child = box
+            };
+            box.PreviewTextInput += delegate(object s, System.Windows.Input.TextCompositionEventArgs e) {
+                // Rejects any typed text that is not all digits, so the box never receives signs,
+                // spaces or separators from the keyboard.
+                e.Handled = !e.Text.All(char.IsDigit);
+            };
+            // Typing filters do not cover paste, so pasted text that is not all digits is
+            // cancelled here.
+            System.Windows.DataObject.AddPastingHandler(box, delegate(object s, System.Windows.DataObjectPastingEventArgs e) {
+                var t = e.DataObject.GetData(typeof(string)) as string;
+                if (t != null && !t.All(char.IsDigit)) e.CancelCommand();
+            });
+            box.TextChanged += delegate {
+                if (sync) return;
+                // Non-digits are stripped again in case text reaches the box by some other route.
+                string raw = new string(box.Text.Where(char.IsDigit).ToArray());
+                int v;
+                // TryParse fails on an empty string and on digit runs too long for an int.
+                if (int.TryParse(raw, out v)) {
+                    // The stored value is clamped to min..max, but the box keeps the typed digits
+                    // until focus is lost. For example, typing 99 with max 64 stores 64 while the
+                    // box still shows 99.
+                    v = System.Math.Max(min, System.Math.Min(max, v));
+                    sync = true;
+                    set(v);
+                    if (box.Text != raw) box.Text = raw;
+                    sync = false;
+                    changed();
+                } else if (raw.Length == 0 && box.Text.Length > 0) {
+                    sync = true;
+                    box.Text = get().ToString();
+                    sync = false;
+                }
+            };
+            box.GotKeyboardFocus += delegate { box_border.BorderBrush = UiKit.ToBrush(UiKit.BRAND); };
+            box.PreviewMouseLeftButtonDown += delegate { box_border.BorderBrush = UiKit.ToBrush(UiKit.BRAND); };
+            // On leaving the box, the text is reset to the stored value, which shows any clamping
+            // and drops a half-typed entry.
+            box.LostKeyboardFocus += delegate {
+                sync = true;
+                box.Text = get().ToString();
+                sync = false;
+                box_border.BorderBrush = UiKit.ToBrush(UiKit.LINE);
+            };
+            box.KeyDown += delegate(object s, System.Windows.Input.KeyEventArgs e) {
+                if (e.Key == System.Windows.Input.Key.Up) { System.Windows.Input.Keyboard.Focus(box); e.Handled = true; }
+            };
+
+            // The buttons write box.Text outside the sync guard, so TextChanged also runs for
+            // these writes. Minus stays in column 0 by default.
+            var minus = UiKit.Ghost("−", null, delegate { int v = System.Math.Max(min, get() - 1); set(v); box.Text = v.ToString(); changed(); });
+            var plus = UiKit.Primary("+", null, delegate { int v = System.Math.Min(max, get() + 1); set(v); box.Text = v.ToString(); changed(); });
+            System.Windows.Controls.Grid.SetColumn(box_border, 1);
+            System.Windows.Controls.Grid.SetColumn(plus, 2);
+            grid.Children.Add(minus);
+            grid.Children.Add(box_border);
+            grid.Children.Add(plus);
+            return grid;
+        }
+
+        // ------------------------------------------------------------------ Calculator
+        private static System.Windows.FrameworkElement CalcView(MainWindow a)
+        {
+            // calcRate is read by resolution key ("2", "4", "5", "8"). These keys must match res,
+            // and the order of res must match the segment labels.
+            var rate = AppStore.GetObject("calcRate");
+            var res = new string[] { "2", "4", "5", "8" };
+            int[] tbs = { 1, 2, 4, 8 };
+            int cams = 4, ri = 0, ti = 0;
+            var big = UiKit.CreateText("0", 56, UiKit.BRAND, 800, false);
+            big.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            Action recalc = delegate {
+                // A missing rate for the chosen resolution counts as 0, and the result then shows
+                // 0 instead of dividing by zero.
+                double perDay = cams * (rate?[res[ri]]?.GetValue<double>() ?? 0);
+                // Days = disk TB × 1000 / (cameras × rate per camera per day), so the rate is
+                // taken in units where 1 TB is 1000. For example, 4 cameras at a rate of 20 on a 1
+                // TB disk give 1000 / 80 = 12.5 days.
+                double dd = perDay > 0 ? tbs[ti] * 1000.0 / perDay : 0;
+                // Whole results show without decimals ("25"), others with one decimal ("12.5").
+                string s = dd == System.Math.Floor(dd) ? ((long)dd).ToString() : dd.ToString("0.0");
+                big.Text = s;
+            };
+            // Left = controls · Right = result
+            var left = Stack(
+                Label("Cameras", 0),
+                Stepper(delegate { return cams; }, delegate(int x) { cams = x; }, 1, 64, delegate { recalc(); }),
+                Label("Resolution", 18), Segment(new string[] { "2MP", "4MP", "5MP", "8MP" }, 0, delegate(int i) { ri = i; recalc(); }),
+                Label("Hard disk", 18), Segment(new string[] { "1 TB", "2 TB", "4 TB", "8 TB" }, 0, delegate(int i) { ti = i; recalc(); })
+            );
+            var out_ = UiKit.Col();
+            out_.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            out_.Children.Add(big);
+            var foot = UiKit.CreateText("days of continuous recording (H.265, approx.)", 14, UiKit.TEXT, 700, true); foot.TextAlignment = System.Windows.TextAlignment.Center;
+            out_.Children.Add(foot);
+            var sub = UiKit.CreateText("Motion-only recording can last 2–3× longer. Estimate only.", 12.5, UiKit.MUTED, 500, true); sub.TextAlignment = System.Windows.TextAlignment.Center; sub.Margin = new System.Windows.Thickness(0, 6, 0, 0);
+            out_.Children.Add(sub);
+            var right = new System.Windows.Controls.Border
+            {
+                Background = UiKit.ToBrush(UiKit.BRAND_SOFT), CornerRadius = new System.Windows.CornerRadius(20), Padding = new System.Windows.Thickness(22, 26, 22, 26), Child = out_
+            };
+            // Runs once so the starting choices (4 cameras, first resolution, first disk) show a
+            // number before any input.
+            recalc();
+            return UiKit.Card(ToolLayout(left, right), 22, 22);
+        }
+        private static void Calc(MainWindow a)
+        {
+            var main = Body();
+            main.Children.Add(UiKit.Paragraph("See how many days of CCTV recording fit on your hard disk. Real days vary with motion, resolution and settings.", 15.5));
+            Add(main, CalcView(a), 16);
+            var cta = UiKit.Primary("Plan my CCTV and get a quote", "i-cam", delegate { Planner(a); });
+            cta.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Add(main, cta, 18);
+            a.Push("Storage calculator", main, true);
+        }
+
+        // ------------------------------------------------------------------ Live demo
+        private static void Live(MainWindow a)
+        {
+            var main = Body();
+            main.Children.Add(UiKit.Paragraph("This is how your cameras look in the mobile and PC app — live, with recording and night modes.", 15.5));
+            var cams = new List<EffectFactory.CameraTile>();
+            // Each liveCams entry is read positionally: index 0 and index 1 are passed to the
+            // tile.
+            foreach (JsonNode c in AppStore.GetArray("liveCams")) cams.Add(new EffectFactory.CameraTile(AppStore.ToDisplayString(c[0]), AppStore.ToDisplayString(c[1]), 16) { Height = 220 });
+            Add(main, UiKit.Grid(cams.Cast<System.Windows.FrameworkElement>().ToList(), 300, 12, 2), 16);
+            main.Children.Add(Label("Camera mode", 18));
+            // The selected segment index is passed straight to every tile as its mode.
+            var modes = Segment(new string[] { "Day", "Night IR", "ColorVu" }, 0, delegate(int m) { foreach (var c in cams) c.SetMode(m); });
+            modes.MaxWidth = 480; modes.HorizontalAlignment = System.Windows.HorizontalAlignment.Left; modes.Width = 480;
+            main.Children.Add(modes);
+            main.Children.Add(UiKit.Section("What you get", null, null));
+            var feats = new List<System.Windows.FrameworkElement>();
+            string[] ic = { "i-cam", "i-spark", "i-clock", "i-vol", "i-shield", "i-mob" };
+            int i = 0;
+            foreach (JsonNode r in AppStore.GetArray("liveFeatures"))
+            {
+                // Icons cycle through ic by position. i is already incremented when the colour is
+                // picked, so the first card is blue and the colours then alternate.
+                feats.Add(UiKit.Card(IconRow(ic[i++ % ic.Length], AppStore.ToDisplayString(r[0]), AppStore.ToDisplayString(r[1]), i % 2 == 1 ? UiKit.BLUE : UiKit.BRAND, null), 18, 22));
+            }
+            main.Children.Add(UiKit.Grid(feats, 320, 12, 3));
+            var cta = UiKit.WaBtn(AppStore.Translate("getQuote"), delegate { Wizard(a, "quote"); });
+            cta.HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+            Add(main, cta, 18);
+            a.Push("Live CCTV demo", main, true);
+        }
+
+        // ------------------------------------------------------------------ planner
+        // Where the request is SENT, and what it sounds like, in plain words.
+        private static System.Windows.FrameworkElement WhereNote(MainWindow a)
+        {
+            var card = new System.Windows.Controls.Border {
+                Background = UiKit.ToBrush(UiKit.SURF), BorderBrush = UiKit.ToBrush(UiKit.LINE), BorderThickness = new System.Windows.Thickness(1),
+                CornerRadius = new System.Windows.CornerRadius(18), Padding = new System.Windows.Thickness(18), Margin = new System.Windows.Thickness(0, 16, 0, 0)
+            };
+            var text = Stack(
+                UiKit.CreateText("Where does my request go?", 15, UiKit.TEXT, 800, true),
+                UiKit.WithMargin(UiKit.CreateText("WhatsApp opens with your details already typed, addressed to SollaVo (+91 90000 00000). Just press send. If WhatsApp is not installed on this PC, WhatsApp Web opens in your browser. We reply with the price, open 8 AM – 10 PM.", 13.5, UiKit.MUTED, 500, true), 0, 4, 0, 0),
+                UiKit.WithMargin(UiKit.CreateText("A copy is saved in My requests.", 13, UiKit.SuccessColor, 700, true), 0, 6, 0, 0)
+            );
+            var wrap = new DockPanel();
+            var badge = UiKit.Badge("i-wa", UiKit.WhatsAppColor, 42); badge.VerticalAlignment = VerticalAlignment.Top;
+            DockPanel.SetDock(badge, Dock.Left);
+            wrap.Children.Add(badge);
+            text.Margin = new System.Windows.Thickness(14, 0, 0, 0);
+            wrap.Children.Add(text);
+            card.Child = wrap;
+            return card;
+        }
+
+
+        public static void Planner(MainWindow a)
+        {
+            var main = Body();
+            main.Children.Add(UiKit.Paragraph(AppStore.Translate("plannerSub") + ". Pick your place, type how many cameras you need and send it to us. We reply on WhatsApp with the best price.", 15.5));
+
+            var planner = AppStore.GetObject("planner");
+            string[] places = AppStore.ToStringList(planner["places"]).ToArray();
+            // days must have at least one entry. DayIndex below becomes -1 if it is empty.
+            int[] days = planner["days"].AsArray().Select(x => AppStore.GetInt(x)).ToArray();
+            string[] QualityKeys = { "2", "4", "5", "8" };
+            string[] QualityLabels = { "2MP HD", "4MP", "5MP", "8MP 4K" };
+            string[] ExtraNames = { "Audio recording", "Colour night vision", "Wi-Fi cameras", "Alarm / siren", "TV / monitor", "Mobile live view" };
+            // These flags line up with ExtraNames by index and are changed in place when chips are
+            // clicked.
+            bool[] ExtraEnabled = { false, true, false, false, false, true };   // suitable extras are already on
+
+            // The second day option is the default when there is one; otherwise the first is used.
+            int place = 0, ncam = 4, DayIndex = Math.Min(1, days.Length - 1), QualityIndex = 0;
+            string plan = "", extras = "";
+            System.Windows.FrameworkElement stepper = null;
+            var res = UiKit.Col();
+
+            var PlanPreview = new PlanView { Height = 200 };
+            var sum = UiKit.CreateText("", 14, UiKit.TEXT, 800, false);
+            var name = new Field("Your name (optional)", false);
+            var area = new Field("Area / city (optional)", false);
+
+            // Rebuilds everything that depends on the choices: preview, summary text, plan string
+            // and result card.
+            Action RenderPlan = delegate {
+                string adds = "";
+                for (int i = 0; i < ExtraEnabled.Length; i++) if (ExtraEnabled[i]) adds += " • " + ExtraNames[i];
+                int days2 = days[DayIndex];
+                string prot = "Protection by " + AppStore.Translate(places[place]).ToLower();
+                PlanPreview.Data(place, ncam, days2, QualityIndex);
+                // plan always starts with "Mobile live view", and the enabled extras are appended.
+                // This string is what Send quotation passes to Bill.
+                plan = "Mobile live view" + adds;
+                // The summary line is also kept in extras for the copied quotation text.
+                sum.Text = (extras = prot + " • " + days2 + " days" + adds);
+
+                res.Children.Clear();
+                // tips is indexed by place, so it needs at least as many entries as places.
+                string tip = AppStore.Translate(planner["tips"].AsArray()[place].ToString());
+                res.Children.Add(UiKit.WithMargin(UiKit.CreateText(ncam + " x " + QualityLabels[QualityIndex] + " • " + days2 + " days", 18, UiKit.TEXT, 800), 0, 0, 0, 10));
+                res.Children.Add(UiKit.CreateText(tip, 14, UiKit.MUTED, 500));
+            };
+
+            // left column: the choices
+            var form = UiKit.Col();
+            form.Children.Add(Label(AppStore.Translate("place"), 0));
+            // Changing the place only stores the index; the summary and result refresh on the next
+            // change that calls RenderPlan.
+            form.Children.Add(Choice(places.Select(p => AppStore.Translate(p)).ToArray(), 0, delegate(int i) { place = i; }));
+
+            // cameras — free text; optional chips for common counts
+            form.Children.Add(Label(AppStore.Translate("cams") + "  (type 1 to 64)", 18));
+            var stHost = new System.Windows.Controls.ContentControl();
+            form.Children.Add(stHost);
+            // The stepper reads ncam only when built, so a quick-pick chip rebuilds it to show the
+            // new count.
+            Action buildStepper = delegate {
+                stepper = Stepper(
+                    delegate { return ncam; }, delegate(int x) { ncam = x; },
+                    1, 64, delegate { RenderPlan(); });
+                stHost.Content = stepper;
+            };
+            buildStepper();
+            int[] quick = { 2, 4, 6, 8, 12, 16, 24, 32 };
+            var wrap = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 10, 0, 0) };
+            foreach (int CameraCountValue in quick) {
+                var qb = UiKit.Chip(CameraCountValue + " cams", false);
+                qb.Margin = new System.Windows.Thickness(0, 0, 8, 8);
+                UiKit.MakeTappable(qb, delegate {
+                    ncam = CameraCountValue;
+                    buildStepper();
+                    RenderPlan();
+                }, false);
+                wrap.Children.Add(qb);
+            }
+            form.Children.Add(wrap);
+
+            form.Children.Add(Label("Camera quality", 10));
+            form.Children.Add(Segment(QualityLabels, 0, delegate(int i) { QualityIndex = i; RenderPlan(); }));
+
+            form.Children.Add(Label(AppStore.Translate("days"), 18));
+            form.Children.Add(Segment(days.Select(x => x + " days").ToArray(), DayIndex, delegate(int i) { DayIndex = i; RenderPlan(); }));
+
+            form.Children.Add(Label("Extras (click to add)", 18));
+            var exWrap = new System.Windows.Controls.WrapPanel();
+            for (int i = 0; i < ExtraNames.Length; i++)
+            {
+                // A copy of the loop index for each chip, so every click handler toggles its own
+                // extra.
+                int ExtraIndex = i;
+                System.Windows.Controls.Border ChipBorder = null;
+                ChipBorder = UiKit.Chip((ExtraEnabled[ExtraIndex] ? "" : "+ ") + ExtraNames[ExtraIndex], ExtraEnabled[ExtraIndex]);
+                ChipBorder.Margin = new System.Windows.Thickness(0, 0, 8, 8);
+                UiKit.MakeTappable(ChipBorder, delegate { ExtraEnabled[ExtraIndex] = !ExtraEnabled[ExtraIndex]; RenderPlan(); }, false);
+                exWrap.Children.Add(ChipBorder);
+            }
+            form.Children.Add(exWrap);
+
+            form.Children.Add(Label("Your details", 18));
+            form.Children.Add(name);
+            form.Children.Add(UiKit.WithMargin(area, 0, 10, 0, 0));
+            // First render, so the preview and summary reflect the defaults before any input.
+            RenderPlan();
+
+            // right column: preview, summary, actions and result
+            var left = UiKit.Col();
+            left.Children.Add(PlanPreview);
+            var box = new DockPanel { Margin = new System.Windows.Thickness(0, 16, 0, 0) };
+            var ic = UiKit.Ico("i-cam", 16, UiKit.BRAND); DockPanel.SetDock(ic, Dock.Left);
+            box.Children.Add(ic);
+            sum.Margin = new System.Windows.Thickness(8, 0, 0, 0);
+            box.Children.Add(sum);
+            left.Children.Add(box);
+
+            // Call on the left, WhatsApp on the right.
+            var row = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 10, 0, 0) };
+            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
+            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(10) });
+            row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
+            var both = UiKit.Ghost("Call", "i-phone", delegate { a.Call(); });
+            row.Children.Add(both);
+            var overlapPlanner = UiKit.WaBtn("Send quotation", delegate { a.Bill(plan); });
+            // Column 1 is a fixed 10-unit gap; the WhatsApp button fills the remaining width.
+            System.Windows.Controls.Grid.SetColumn(overlapPlanner, 2);
+            row.Children.Add(overlapPlanner);
+            left.Children.Add(row);
+            var resCard = new System.Windows.Controls.Border
+            {
+                Background = UiKit.ToBrush(UiKit.BRAND_SOFT), CornerRadius = new System.Windows.CornerRadius(20), Padding = new System.Windows.Thickness(22), Child = res
+            };
+            left.Children.Add(UiKit.WithMargin(resCard, 0, 16, 0, 0));
+            left.Children.Add(UiKit.WithMargin(UiKit.Ghost("Copy quotation text", "i-copy", delegate {
+                string body =
+                    "Hi SollaVo, please quote:\n" +
+                    "• Place: " + AppStore.Translate(places[place]).ToLower() + "\n" +
+                    "• Cameras: " + ncam + "\n" +
+                    "• Camera: " + QualityLabels[QualityIndex] + "\n" +
+                    "• Extras: " + extras + "\n" +
+                    "• Storage: " + days[DayIndex] + " days recording\n" +
+                    "• Name: " + (string.IsNullOrEmpty(name.Text) ? "-" : name.Text) +
+                    " · Area: " + (string.IsNullOrEmpty(area.Text) ? "-" : area.Text);
+                // The clipboard can be held by another process and SetText then throws. The
+                // failure is ignored, and the message below still shows.
+                try { System.Windows.Clipboard.SetText(body); } catch { }
+                System.Windows.MessageBox.Show("Quotation text copied.", "SollaVo", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
+            }), 0, 10, 0, 0));
+            left.Children.Add(WhereNote(a));
+
+            main.Children.Add(UiKit.WithMargin(ToolLayout(form, left), 0, 18, 0, 0));
+            a.Push(AppStore.Translate("planner"), main, true);
+        }
+
+        // ------------------------------------------------------------------ book visit
+        public static void BookVisit(MainWindow a)
+        {
+            var col = UiKit.Col();
+            var now = NowIST();
+            // Seven days starting today. Days after tomorrow use invariant culture, e.g. "Mon 3
+            // Feb", so the text does not change with the system locale.
+            string[] dates = Enumerable.Range(0, 7).Select(i => i == 0 ? "Today" : i == 1 ? "Tomorrow" : now.AddDays(i).ToString("ddd d MMM", System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+            string[] times = { "10 AM", "12 PM", "3 PM", "5 PM", "7 PM", "9 PM" };
+            string[] why = { "Shopping", "Repair", "CCTV", "Other" };
+            // The starting values match the pre-selected choices below: today, times[2] ("3 PM")
+            // and the first reason.
+            string sd = dates[0], st = times[2], sw = why[0];
+            col.Children.Add(Label(AppStore.Translate("visitDate"), 0));
+            col.Children.Add(Choice(dates, 0, delegate(int i) { sd = dates[i]; }));
+            col.Children.Add(Label(AppStore.Translate("visitTime"), 8));
+            col.Children.Add(Choice(times, 2, delegate(int i) { st = times[i]; }));
+            col.Children.Add(Label("Reason", 8));
+            col.Children.Add(Choice(why, 0, delegate(int i) { sw = why[i]; }));
+            col.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.Translate("bookSend"), delegate {
+                // The sheet closes first, then the request is saved to My requests, then WhatsApp
+                // opens with the same details.
+                a.CloseOverlay();
+                AppStore.AddRequest("Visit", "Day: " + sd + " · " + st + " · " + sw);
+                a.Wa("Hi SollaVo, I want to visit the shop.\n• Day: " + sd + "\n• Time: " + st + "\n• For: " + sw);
+            }), 0, 18, 0, 0));
+            a.Sheet(AppStore.Translate("book"), col);
+        }
+
+        // ------------------------------------------------------------------ Search
+        public static void Search(MainWindow Main)
+        {
+            var main = Body();
+            main.MaxWidth = 860;
+            var SearchBox = new Field("Search products, repairs, CCTV…", false);
+            main.Children.Add(SearchBox);
+            var res = UiKit.Col();
+            res.Margin = new System.Windows.Thickness(0, 14, 0, 0);
+            main.Children.Add(res);
+
+            void Search2()
+            {
+                res.Children.Clear();
+                // The query is trimmed. An empty query shows the prompt text and no results.
+                var s = (SearchBox.Text ?? "").Trim();
+                if (s.Length == 0) { res.Children.Add(UiKit.Paragraph(AppStore.Translate("what"), 15.5)); return; }
+                // screens
+                foreach (JsonNode sc in AppStore.GetArray("screens").Where(x => AppStore.Translate(AppStore.ToDisplayString(x["key"])).IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0))
+                    res.Children.Add(Hit(AppStore.ToDisplayString(sc["icon"]), AppStore.Translate(AppStore.ToDisplayString(sc["key"])), AppStore.Translate("g_screen"), delegate { Main.Nav(sc["target"].GetValue<string>(), AppStore.Translate(AppStore.ToDisplayString(sc["key"]))); }));
+                // FAQs
+                foreach (JsonNode f in AppStore.GetArray("faq"))
+                {
+                    string fq = AppStore.Translate(AppStore.ToDisplayString(f["q"]));
+                    string str = fq + " — " + AppStore.Translate(AppStore.ToDisplayString(f["a"]));
+                    // FAQs are matched on question and answer joined together, case-insensitive.
+                    int idx = str.IndexOf(s, StringComparison.OrdinalIgnoreCase);
+                    if (idx < 0) continue;
+                    // The snippet starts up to 30 characters before the match and is cut to 46
+                    // characters. For example, a match at 50 starts at 20, gets a leading "…", and
+                    // shows characters 20–65 of the joined text, followed by a trailing "…".
+                    int at = Math.Max(0, idx - 30);
+                    string line = (at > 0 ? "…" : "") + str.Substring(at);
+                    res.Children.Add(Hit("i-help", fq, line.Substring(0, Math.Min(46, line.Length)) + "…", delegate { Main.Push(AppStore.Translate("g_sFaq"), Screens.ScHelp(Main), true); }));
+                }
+                // requests
+                foreach (JsonNode r in AppStore.GetArray("requests").Where(x => (AppStore.ToDisplayString(x["title"]) + " " + AppStore.ToDisplayString(x["detail"])).IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0))
+                    res.Children.Add(Hit("i-file", AppStore.ToDisplayString(r["title"]), AppStore.Ago((long)r["at"]) + " · " + AppStore.ToDisplayString(r["detail"]), null));
+                // The "nothing" text shows only when screens, FAQs and requests all give no hit.
+                if (res.Children.Count == 0) res.Children.Add(UiKit.Paragraph(AppStore.Translate("nothing"), 15.5));
+            }
+            void OnQueryChanged(string text) { Search2(); }
+            void FocusBox(object sender, RoutedEventArgs e) { SearchBox.Focus2(); SearchBox.Clear2(); }
+
+            SearchBox.Changed += OnQueryChanged;
+            Search2();
+            Main.Push("Search", main, true);
+            // Focus and clearing wait for Loaded, because the field cannot take focus before it is
+            // in the visual tree.
+            SearchBox.Loaded += FocusBox;
+        }
+        /// <summary>
+        /// One result row: badge on the left, chevron on the right, title and subtitle filling the
+        /// middle. A null click is passed to TapCard unchanged.
+        /// </summary>
+        static System.Windows.FrameworkElement Hit(string icon, string t, string s, Action click)
+        {
+            var row = new DockPanel();
+            var bg = UiKit.Badge(icon, UiKit.BRAND, 38); DockPanel.SetDock(bg, Dock.Left);
+            row.Children.Add(bg);
+            var chev = Chevron(); DockPanel.SetDock(chev, Dock.Right);
+            row.Children.Add(chev);
+            var txt = UiKit.Col();
+            txt.Margin = new System.Windows.Thickness(14, 0, 8, 0); txt.VerticalAlignment = System.Windows.VerticalAlignment.Center;
+            txt.Children.Add(UiKit.CreateText(t, 15, UiKit.TEXT, 700, false));
+            txt.Children.Add(UiKit.CreateText(s, 12.5, UiKit.MUTED, 500, false));
+            row.Children.Add(txt);
+            var p = TapCard(row, click, 12);
+            p.Margin = new System.Windows.Thickness(0, 0, 0, 8);
+            return p;
+        }
+
+        // ------------------------------------------------------------------ warranty
+        static int WCat(string c) { int i = Array.IndexOf(WCATS, c); return i >= 0 ? i : WCATS.Length - 1; }
+        static DateTime WBought(JsonNode o)
+        {
+            long ms = 0;
+            // A missing or non-numeric bought value leaves 0, which is the Unix epoch date.
+            try { ms = o["bought"].GetValue<long>(); } catch { }
+            return DateTimeOffset.FromUnixTimeMilliseconds(ms).LocalDateTime.Date;
+        }
+        /// <summary>
+        /// A missing or zero month count means a 12-month warranty.
+        /// </summary>
+        static int WMonths(JsonNode o) { int m = AppStore.GetInt(o["months"]); return m > 0 ? m : 12; }
+        /// <summary>
+        /// For example, bought 10 Jan with 12 months ends 10 Jan of the next year.
+        /// </summary>
+        static DateTime WEnd(JsonNode o) { return WBought(o).AddMonths(WMonths(o)); }
+        /// <summary>
+        /// The result is negative once the end date has passed, and 0 on the last day.
+        /// </summary>
+        static int WLeft(JsonNode o) { return (int)Math.Floor((WEnd(o) - DateTime.Today).TotalDays); }
+        static string WFmt(DateTime d) { return d.ToString("d MMM yyyy", System.Globalization.CultureInfo.InvariantCulture); }
+    }
+}
