@@ -5,9 +5,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using Microsoft.Win32;
-using SollaVo.Helpers;
-using SollaVo.Models;
-using SollaVo.Services;
 
 namespace SollaVo
 {
@@ -22,7 +19,7 @@ namespace SollaVo
         //      {s:"Submenu",i:[ {l:"Item",v:"viewPage",a:"act",k:"Ctrl+/",p:"Legacy/path/tail"}, ...]},
         //      {l:"Item",v:"viewPage",a:"act",k:"Ctrl+/",p:"Legacy/path/tail"}, "-"
         //   ]}, ...]
-        private static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Widgets.Entry>>> Cats()
+        private static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Theme2.Entry>>> Cats()
         {
             // The tree is parsed once and kept in the static menuJson field. Every later call
             // reuses the same JsonObject, so anything that changes that object changes every menu
@@ -224,14 +221,14 @@ namespace SollaVo
             // Each pair is one category of the menu bar. Pairs are kept in the array order of
             // "menus", so the bar reads Master, Transaction, Report, G.S.T., View, Utility. That
             // is six pairs from the current tree.
-            var r = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Widgets.Entry>>>();
+            var r = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Theme2.Entry>>>();
             // Each category node is cast to JsonObject. A bare string such as "-" placed directly
             // in "menus" would fail that cast. Separators belong only inside an "i" array.
             foreach (System.Text.Json.Nodes.JsonObject cj in Each(GetArray(menuJson,"menus")))
             {
                 // Each category gets a new list, so entries never leak from one category into the
                 // next.
-                var items = new System.Collections.Generic.List<Widgets.Entry>();
+                var items = new System.Collections.Generic.List<Theme2.Entry>();
                 // AddMenu walks this category's "i" array with an empty starting prefix. The
                 // lambda passes each label and action to MakeEntry.
                 AddMenu(items, GetArray(cj,"i"), (l,b) => MakeEntry(l,b), "");
@@ -266,7 +263,7 @@ namespace SollaVo
                 }
                 // The key is the raw "c" text, including its punctuation, for example "G.S.T.". A
                 // category with no "c" gets "" as its key.
-                r.Add(new System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Widgets.Entry>>(catKey, items));
+                r.Add(new System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Theme2.Entry>>(catKey, items));
             }
             // The list is rebuilt on every call. Only the parsed JSON is cached, so a change in
             // rights or owner status shows up the next time Cats runs.

@@ -171,11 +171,6 @@ internal static partial class AdminPanel
 	{
 		a.pdf.Text(389f, a.offset, size, bold, k); a.pdf.TextR(555f, a.offset, size, bold, FormatRupees(v)); a.offset += size + 3f;
 	}
-	sealed class ApiError : Exception
-	{
-		public int Code;
-		public ApiError(string m, int c) : base(m) { Code = c; }
-	}
 
 	/// <summary>A dropdown whose value is a key, shown by name. [Val] is the key of the current pick.</summary>
 	sealed class ChoiceSelector

@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
-using Screens;
+using static SollaVo.Screens;
 
 namespace SollaVo;
 

@@ -8,6 +8,8 @@ using System.Text.Json.Nodes;
 using System.Windows;
 using System.Windows.Controls;
 
+namespace SollaVo;
+
 /// <summary>Bills screen, the new-bill builder and the printable bill.</summary>
 internal static partial class AdminPanel
 {
@@ -24,7 +26,7 @@ internal static partial class AdminPanel
         // label and for its colour.
         var label = cancelled ? "Cancelled" : einv ? "e-Invoice" : paid;
         var col = cancelled ? UiKit.RED :
-            einv ? global::Theme2.BLUE :
+            einv ? Theme2.BLUE :
             (paid == "Credit" || paid == "Partial") ? UiKit.ParseColor("#EA580C") : UiKit.SuccessColor;
         var party = GetString(GetObject(x, "buyer")!, "name", "");
         var id = GetString(x, "id", "");
@@ -84,10 +86,10 @@ internal static partial class AdminPanel
         var cancelled = GetString(inv, "status", "") == "cancelled";
 
         var head = UiKit.Col();
-        head.Children.Add(global::Theme2.Heading(GetString(inv, "no", ""), 22));
+        head.Children.Add(Theme2.Heading(GetString(inv, "no", ""), 22));
         head.Children.Add(UiKit.CreateText((GetString(inv, "kind", "") == "tax" ? "Tax invoice" : "Bill")
             + " · " + Nice(GetString(inv, "day", "")) + (cancelled ? " · CANCELLED" : ""), 13.5,
-            cancelled ? UiKit.RED : global::Theme2.MUTED, 600, true));
+            cancelled ? UiKit.RED : Theme2.MUTED, 600, true));
         AddKeyValue(head, "Customer", GetString(who, "name", "").Length == 0 ? "Cash customer" : GetString(who, "name", ""));
         if (GetString(who, "phone", "").Length > 0) AddKeyValue(head, "Phone", GetString(who, "phone", ""));
         if (GetString(who, "email", "").Length > 0) AddKeyValue(head, "Email", GetString(who, "email", ""));
@@ -95,7 +97,7 @@ internal static partial class AdminPanel
         b.Children.Add(Card(head));
 
         var items = UiKit.Col();
-        items.Children.Add(UiKit.CreateText("Items", 16, global::Theme2.INK, 800, true));
+        items.Children.Add(UiKit.CreateText("Items", 16, Theme2.INK, 800, true));
         foreach (var r in Each(GetArray(inv, "items")))
             AddKeyValue(items, GetString(r, "title", "") + "  ×" + Qty(GetDouble(r, "qty")), Money(GetLong(r, "amount")));
         b.Children.Add(Card(items));
@@ -126,7 +128,7 @@ internal static partial class AdminPanel
                 AddKeyValue(g, "IRN", GetString(ein, "irn", ""));
                 AddKeyValue(g, "Ack No.", GetString(ein, "ack", ""));
                 g.Children.Add(UiKit.CreateText("This bill has an e-Invoice number. Only Admin users can edit it now.",
-                    12.5, global::Theme2.BLUE, 600, true));
+                    12.5, Theme2.BLUE, 600, true));
             }
             if (ewb != null)
             {
@@ -134,23 +136,23 @@ internal static partial class AdminPanel
                 AddKeyValue(g, "Vehicle", GetString(ewb, "vehicle", ""));
             }
             var wrap = Card(g);
-            wrap.Background = UiKit.ToBrush(UiKit.WithAlpha(global::Theme2.BLUE, 0.1));
+            wrap.Background = UiKit.ToBrush(UiKit.WithAlpha(Theme2.BLUE, 0.1));
             b.Children.Add(wrap);
         }
 
         var btns = new List<FrameworkElement>
         {
-            global::Theme2.Primary("View / print bill", "i-file", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", ""))),
+            Theme2.Primary("View / print bill", "i-file", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", ""))),
             UiKit.WaBtn("Send on WhatsApp with PDF", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", ""))),
-            global::Theme2.Ghost("Send by email / Save PDF", "i-send", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", "")))
+            Theme2.Ghost("Send by email / Save PDF", "i-send", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", "")))
         };
         // Caches the settings that came with this bill, so that WithShop can answer without
         // another request.
         shopSet = set;
         if (GetString(inv, "kind", "") == "tax" && Can("bills", 'e') && !cancelled)
-            btns.Add(global::Theme2.Ghost("e-Invoice & e-Way bill details", "i-shield", () => GovEdit(inv, b)));
+            btns.Add(Theme2.Ghost("e-Invoice & e-Way bill details", "i-shield", () => GovEdit(inv, b)));
         if (Can("bills", 'e') && !cancelled)
-            btns.Add(global::Theme2.Ghost("Cancel this bill", "i-x", () => Confirm(
+            btns.Add(Theme2.Ghost("Cancel this bill", "i-x", () => Confirm(
                 "Cancel " + GetString(inv, "no", "") + "?", "The bill stays in the list as cancelled and stock goes back.",
                 "Cancel bill", () => Run("admin/invoice-cancel", BuildObject(new object[] { "id", GetString(inv, "id", "") }), r =>
                 {
@@ -170,7 +172,7 @@ internal static partial class AdminPanel
         var e = GetObject(t, "einv") ?? new JsonObject();
         var w = GetObject(t, "ewb") ?? new JsonObject();
         var body = UiKit.Col();
-        body.Children.Add(global::Theme2.Paragraph("Copy these from the GST e-invoice and e-way bill portals. After an e-Invoice number is saved, only Admin users can edit the bill.", 14));
+        body.Children.Add(Theme2.Paragraph("Copy these from the GST e-invoice and e-way bill portals. After an e-Invoice number is saved, only Admin users can edit the bill.", 14));
         var irn = Text(body, "IRN (64 characters)", GetString(e, "irn", ""), false);
         var ack = Text(body, "Ack No.", GetString(e, "ack", ""), false);
         var ackDate = Text(body, "Ack date (e.g. 2026-11-23 14:30)", GetString(e, "ackDate", ""), false);
@@ -185,7 +187,7 @@ internal static partial class AdminPanel
         var dist = Text(body, "Distance (km)", GetString(w, "distance", ""), false);
         var qr = GetString(e, "qr", "");
         var st = Status(body);
-        body.Children.Add(UiKit.WithMargin(global::Theme2.Primary("Save details", null, () =>
+        body.Children.Add(UiKit.WithMargin(Theme2.Primary("Save details", null, () =>
         {
             // Blank fields are still sent as empty strings inside einv and ewb.
             Run("admin/invoice-gov", BuildObject(new object[]
@@ -253,12 +255,12 @@ internal static partial class AdminPanel
         ed.rows = UiKit.Col();
         p.Children.Add(ed.rows);
         ed.lines = new List<Line>();
-        ed.total = UiKit.CreateText("", 17, global::Theme2.INK, 800, true);
+        ed.total = UiKit.CreateText("", 17, Theme2.INK, 800, true);
         ed.GstCheckBox.Click += ed.OnGstToggled;
         ed.inc.Click += ed.OnInclusiveToggled;
         ed.AddLineRow();
 
-        p.Children.Add(UiKit.WithMargin(global::Theme2.Ghost("Add item", "i-new", ed.AddLine), 0, 4, 0, 0));
+        p.Children.Add(UiKit.WithMargin(Theme2.Ghost("Add item", "i-new", ed.AddLine), 0, 4, 0, 0));
         p.Children.Add(UiKit.WithMargin(ed.total, 0, 12, 0, 0));
         ed.pay = Choice(p, "Payment", new[] { "Cash", "UPI", "Card", "Bank transfer", "Cheque",
             "Credit", "Partial", "Advance" },
@@ -278,7 +280,7 @@ internal static partial class AdminPanel
         ed.StatusText = Status(p);
         // Fills in the total line once before any edits are made, so it is not left blank.
         ed.RefreshTotal();
-        p.Children.Add(UiKit.WithMargin(global::Theme2.Primary("Save bill", "i-check", ed.SaveBill), 0, 8, 0, 0));
+        p.Children.Add(UiKit.WithMargin(Theme2.Primary("Save bill", "i-check", ed.SaveBill), 0, 8, 0, 0));
     }
 
     /// <summary>Reads a typed number; 0 when it isn't one.</summary>

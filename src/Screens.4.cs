@@ -34,7 +34,7 @@ internal static partial class Screens {
             stars.Children.Add(st);
         }
         col.Children.Add(stars);
-        col.Children.Add(UiKit.CreateText(AppStore.Translate("rated"), 13.5, UiKit.MUTED, 600, lead: true));
+        col.Children.Add(UiKit.CreateText(AppStore.Translate("rated"), 13.5, UiKit.MUTED, 600, wrap: true));
         row.Children.Add(col);
         s.Children.Add(row);
         // The review and Instagram links come from shop strings, so each Open call gets whatever
@@ -50,7 +50,7 @@ internal static partial class Screens {
         for (int i = 0; i < 5; i++) stars.Children.Add(UiKit.Ico("i-star", 15, Gold));
         // Each review is read by position: index 1 is the quoted text and index 0 is the name. A
         // null entry in the reviews array would throw here.
-        return UiKit.Card(Stack(stars, UiKit.WithMargin(UiKit.CreateText("“" + AppStore.ToDisplayString(it![1]) + "”", 14, UiKit.TEXT, 500, lead: true), 0, 10, 0, 10), UiKit.CreateText(AppStore.ToDisplayString(it[0]), 13, UiKit.MUTED, 800, lead: true)), 18, 22);
+        return UiKit.Card(Stack(stars, UiKit.WithMargin(UiKit.CreateText("“" + AppStore.ToDisplayString(it![1]) + "”", 14, UiKit.TEXT, 500, wrap: true), 0, 10, 0, 10), UiKit.CreateText(AppStore.ToDisplayString(it[0]), 13, UiKit.MUTED, 800, wrap: true)), 18, 22);
     })), 280, 14, 3);
 
     // ── FAQ ───────────────────────────────────────
@@ -71,8 +71,8 @@ internal static partial class Screens {
         chev.RenderTransform = rt; chev.RenderTransformOrigin = new Point(.5, .5);
         DockPanel.SetDock(chev, Dock.Right);
         row.Children.Add(chev);
-        row.Children.Add(UiKit.CreateText(q, 15, UiKit.TEXT, 700, lead: true));
-        var tb = UiKit.CreateText(ans, 14, UiKit.MUTED, 500, lead: true);
+        row.Children.Add(UiKit.CreateText(q, 15, UiKit.TEXT, 700, wrap: true));
+        var tb = UiKit.CreateText(ans, 14, UiKit.MUTED, 500, wrap: true);
         tb.Margin = new Thickness(18, 0, 18, 16);
         // ── measured accordion ──
         // The answer has no fixed height; we measure it at the current width and
@@ -122,8 +122,8 @@ internal static partial class Screens {
         DockPanel.SetDock(orb, Dock.Right);
         p.Children.Add(orb);
         var pt = UiKit.Col(); pt.VerticalAlignment = VerticalAlignment.Center;
-        pt.Children.Add(UiKit.CreateText(AppStore.Translate("planner"), 24, Colors.White, 800, lead: true));
-        pt.Children.Add(UiKit.CreateText(AppStore.Translate("plannerSub"), 15, Color.FromArgb(0xEE, 0xFF, 0xFF, 0xFF), 500, lead: true));
+        pt.Children.Add(UiKit.CreateText(AppStore.Translate("planner"), 24, Colors.White, 800, wrap: true));
+        pt.Children.Add(UiKit.CreateText(AppStore.Translate("plannerSub"), 15, Color.FromArgb(0xEE, 0xFF, 0xFF, 0xFF), 500, wrap: true));
         pt.Children.Add(new Border { Background = Brushes.White, CornerRadius = new CornerRadius(12), Padding = new Thickness(18, 10, 18, 10), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0,14,0,0), Child = UiKit.CreateText(AppStore.Translate("planIt") + "  →", 14, UiKit.ParseColor("#1d5fd1"), 800) });
         p.Children.Add(pt);
         s.Children.Add(UiKit.MakeTappable(new Border {
@@ -146,7 +146,7 @@ internal static partial class Screens {
             head.Children.Add(UiKit.Ico(AppStore.ToDisplayString(sv["icon"]), 17, UiKit.BRAND));
             head.Children.Add(UiKit.WithMargin(UiKit.CreateText(AppStore.ToDisplayString(sv["title"]), 16, UiKit.TEXT, 800), 8, 0, 0, 0));
             col.Children.Add(head);
-            col.Children.Add(UiKit.WithMargin(UiKit.CreateText(AppStore.ToDisplayString(sv["sub"]), 13, UiKit.MUTED, 500, lead: true), 0, 4, 0, 0));
+            col.Children.Add(UiKit.WithMargin(UiKit.CreateText(AppStore.ToDisplayString(sv["sub"]), 13, UiKit.MUTED, 500, wrap: true), 0, 4, 0, 0));
             row.Children.Add(col);
             // The lambda captures this service's node, so tapping the card opens the detail page
             // for that entry.
@@ -221,7 +221,7 @@ internal static partial class Screens {
                 Child = UiKit.Center(UiKit.CreateText("✓", 12, UiKit.SuccessColor, 800)), VerticalAlignment = VerticalAlignment.Top };
             DockPanel.SetDock(badge, Dock.Left);
             line.Children.Add(badge);
-            line.Children.Add(UiKit.WithMargin(UiKit.CreateText(AppStore.ToDisplayString(item), 15, UiKit.TEXT, 500, lead: true), 12, 1, 0, 0));
+            line.Children.Add(UiKit.WithMargin(UiKit.CreateText(AppStore.ToDisplayString(item), 15, UiKit.TEXT, 500, wrap: true), 12, 1, 0, 0));
             list.Children.Add(line);
             // i++ advances the stagger index and the margin check together.
             UiKit.Enter(line, i++);
@@ -242,8 +242,8 @@ internal static partial class Screens {
         // subtitle readable over any photo.
         hero.Children.Add(new Border { CornerRadius = new CornerRadius(22), Background = new LinearGradientBrush(Color.FromArgb(0x11, 0, 0, 0), Color.FromArgb(0xCC, 0, 0, 0), 90) });
         var col = UiKit.Col(); col.VerticalAlignment = VerticalAlignment.Bottom; col.Margin = new Thickness(26, 0, 26, 22);
-        col.Children.Add(UiKit.CreateText(AppStore.ToDisplayString(g["title"]), 30, Colors.White, 800, lead: true));
-        col.Children.Add(UiKit.CreateText(AppStore.ToDisplayString(g["sub"]), 15, Color.FromArgb(0xDD, 0xFF, 0xFF, 0xFF), 500, lead: true));
+        col.Children.Add(UiKit.CreateText(AppStore.ToDisplayString(g["title"]), 30, Colors.White, 800, wrap: true));
+        col.Children.Add(UiKit.CreateText(AppStore.ToDisplayString(g["sub"]), 15, Color.FromArgb(0xDD, 0xFF, 0xFF, 0xFF), 500, wrap: true));
         hero.Children.Add(col);
         p.Children.Add(hero);
         p.Children.Add(UiKit.WithMargin(UiKit.Paragraph(AppStore.ToDisplayString(g["lead"]), 16), 0, 18, 0, 0));

@@ -20,7 +20,6 @@ using System.Windows.Media.Media3D;
 using System.Windows.Shapes;
 using LibVLCSharp.Shared;
 using Microsoft.Win32;
-using WF = System.Windows.Forms;
 
 namespace SollaVo;
 

@@ -158,7 +158,7 @@ internal static class UiKit
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis, LineHeight = size * 1.42, LineStackingStrategy = LineStackingStrategy.BlockLineHeight };
         return t;
     }
-    public static TextBlock Heading(string s, double size) => CreateText(s, size, TEXT, 800);
+    public static TextBlock Heading(string s, double size = 22) => CreateText(s, size, TEXT, 800);
     public static TextBlock Paragraph(string s, double size = 14.5) => CreateText(s, size, MUTED, 500);
 
 
@@ -220,7 +220,7 @@ internal static class UiKit
     // ---- layout primitives ----
     public static StackPanel Col(double gap = 0) => new() { Orientation = Orientation.Vertical };
     public static StackPanel Row() => new() { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-    public static T WithMargin<T>(T e, double l, double t, double r, double b) where T : FrameworkElement { e.Margin = new Thickness(l, t, r, b); return e; }
+    public static T WithMargin<T>(T e, double l = 0, double t = 0, double r = 0, double b = 0) where T : FrameworkElement { e.Margin = new Thickness(l, t, r, b); return e; }
 
     public static Border Card(UIElement child = null, double pad = 18, double radius = 22)
     {
@@ -292,7 +292,7 @@ internal static class UiKit
         return e;
     }
 
-    public static FrameworkElement Ico(string name, double size, System.Windows.Media.Color color)
+    public static FrameworkElement Ico(string name, double size, System.Windows.Media.Color color, System.Windows.Media.Color? fillColor = null)
     {
         // app/js/shell.js names icons without a prefix ('wa') while icons.json
         // keys them with one ('i-wa'). Accept both spellings.
@@ -311,7 +311,7 @@ internal static class UiKit
             // Each element needs boolean 'fill' and 'stroke' keys; a missing key throws here,
             // since only Parse is guarded.
             bool fill = n["fill"].GetValue<bool>(), stroke = n["stroke"].GetValue<bool>();
-            if (fill) p.Fill = brush;
+            if (fill) p.Fill = fillColor == null ? brush : ToBrush(Tone(fillColor.Value));
             if (stroke)
             {
                 p.Stroke = brush; p.StrokeThickness = AppStore.Num(n["sw"]);
@@ -347,7 +347,7 @@ internal static class UiKit
         return .2126 * f(r) + .7152 * f(g) + .0722 * f(b);
     }
 
-    public static Border Badge(string icon, System.Windows.Media.Color c, double box)
+    public static Border Badge(string icon, System.Windows.Media.Color c, double box = 40)
     {
         // The badge tint and its icon both use the uplifted colour, so they stay matched in dark
         // mode.
