@@ -3,6 +3,7 @@ namespace SollaVo;
 // SKELETON: the AI chat helper replaces this file.
 public class ChatPanel : System.Windows.Controls.Grid
 {
+    public ChatPanel(MainWindow w) { }
     public static bool FileAccess;
     public static void Prune() { }
     public void Ask(string q) { }

@@ -180,7 +180,8 @@ static class Splash
         // Taps and keys are ignored for the first 1.2 s so the entry animation is seen.
         bool IsReadyToDismiss() => (DateTime.UtcNow - StartTime).TotalMilliseconds > 1200;
         Overlay.MouseLeftButtonUp += (s, e) => { if (IsReadyToDismiss()) BeginDismiss(); };
-        Overlay.KeyDown += (s, e) => { if (IsReadyToDismiss()) BeginDismiss(); };
+        // The overlay never has focus, so keys are taken from the window.
+        owner.PreviewKeyDown += (s, e) => { if (IsReadyToDismiss()) BeginDismiss(); };
         // Failsafe so the app can never get stuck behind the splash
         var timer = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(3100) };
         // At 3.1 s, plus the 250 ms delay and 520 ms fade, the overlay is removed and done is
