@@ -32,7 +32,7 @@ public static class NumberParser
         string low = s.ToLowerInvariant();
         if (low.StartsWith("elrebex:"))
         {
-            foreach (var part in s.Substring(9).Split(';'))
+            foreach (var part in s.Substring(8).Split(';'))
             {
                 int i = part.IndexOf('=');
                 if (i <= 0) continue;

@@ -344,8 +344,8 @@ public static class CamAuto
         {
             // No RTSP port answered: ONVIF may still report working stream addresses.
             if (TryOnvif(d, res, found, p)) return res;
-            res.code = wrong ? 1 : 3;
-            res.msg = wrong
+            res.code = wrong || res.code == 1 ? 1 : 3;
+            res.msg = res.code == 1
                 ? "The username or password is wrong."
                 : "Found the recorder at " + host + " (" + (d.brand == "auto" ? "unknown brand" : CamDev.BrandName(d.brand))
                   + "), but its video (RTSP) port is closed. Turn on RTSP in the recorder's network settings.";
@@ -390,7 +390,7 @@ public static class CamAuto
         if (TryOnvif(d, res, found, p)) return res;
 
         // Any 401 seen while probing counts as a wrong login rather than a missing address.
-        res.code = (authChallenge || wrong) ? 1 : 3;
+        res.code = (authChallenge || wrong || res.code == 1) ? 1 : 3;
         res.msg = res.code == 1
             ? "The username or password is wrong."
             : "The recorder answered, but no video address worked. Open Advanced and choose the brand, or ask us on WhatsApp.";
@@ -485,8 +485,8 @@ public static class CamAuto
             // the count is 3.
             for (int c = 2; c <= 32 && gap < 2; c++)
             {
-                if (RtspProbe.Probe(d.Live(c, false), 4000) == 200) { max = c; gap = 0; } else gap++;
                 if (d.brand == "custom" && !d.custom.Contains("{ch")) break; // can't count a one-camera URL
+                if (RtspProbe.Probe(d.Live(c, false), 4000) == 200) { max = c; gap = 0; } else gap++;
             }
             d.channels = max;
         }
