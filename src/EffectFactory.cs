@@ -214,6 +214,36 @@ internal static class EffectFactory
    public static void Blink(FrameworkElement e) =>
       UiKit.Live(e, () => e.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(1, .45, new Duration(TimeSpan.FromMilliseconds(800))) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever }), () => e.BeginAnimation(UIElement.OpacityProperty, null));
 
+   /// <summary>A result line: an icon badge beside its text, as Screens.IconRow lays it out.</summary>
+   public static FrameworkElement Row(string text, string icon, Color c)
+   {
+      var row = new DockPanel { Margin = new Thickness(0, 14, 0, 0) };
+      var badge = UiKit.Badge(icon, c, 36); DockPanel.SetDock(badge, Dock.Left); row.Children.Add(badge);
+      var t = UiKit.CreateText(text, 14.5, UiKit.TEXT, 700, true); t.Margin = new Thickness(12, 0, 0, 0); t.VerticalAlignment = VerticalAlignment.Center;
+      row.Children.Add(t);
+      return row;
+   }
+
+   /// <summary>A tinted note block, as the guides' "note" block.</summary>
+   public static FrameworkElement Note(string text) =>
+      new Border { Background = UiKit.ToBrush(UiKit.WithAlpha(UiKit.BLUE, 0.1)), CornerRadius = new CornerRadius(16), Padding = new Thickness(18), Margin = new Thickness(0, 16, 0, 0), Child = UiKit.CreateText(text, 13.5, UiKit.TEXT, 500, true) };
+
+   /// <summary>Staggered rise-in of a panel's children, as UiKit.Enter: the first after start ms, each next one step ms later.
+   /// A transform already on a child (e.g. a running scale) is kept alongside the rise.</summary>
+   public static void EntranceChildren(Panel p, int step, int start)
+   {
+      int i = 0;
+      foreach (UIElement e in p.Children)
+      {
+         var tr = new TranslateTransform(0, 18);
+         e.RenderTransform = e.RenderTransform is { IsFrozen: false } t ? new TransformGroup { Children = { t, tr } } : tr;
+         var delay = TimeSpan.FromMilliseconds(start + step * i++);
+         e.Opacity = 0;
+         e.BeginAnimation(UIElement.OpacityProperty, new DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(420)) { BeginTime = delay, EasingFunction = Out });
+         tr.BeginAnimation(TranslateTransform.YProperty, new DoubleAnimation(18, 0, TimeSpan.FromMilliseconds(460)) { BeginTime = delay, EasingFunction = Out });
+      }
+   }
+
    /// <summary>Auto-cycling photo carousel (crossfade + Ken-Burns zoom, dot pager, prev/next).</summary>
    public class Hero : Grid
    {

@@ -83,6 +83,39 @@ internal static class Hours
     private static readonly TimeSpan IstOff = TimeSpan.FromMinutes(330);
     public static string Line(JsonObject c) => Label(c) + " · opens " + When(c);
 
+    /// <summary>The signed in shop's business hours — 8 to 22 when the shop sets none.</summary>
+    public static int OpenH => AppStore.GetInt(AppStore.Shop["open"]) != 0 ? AppStore.GetInt(AppStore.Shop["open"]) : 8;
+
+    /// <summary>
+    /// A stored 0 reads as unset, so a shop can never close at midnight this way; it gets 22
+    /// instead.
+    /// </summary>
+    public static int CloseH => AppStore.GetInt(AppStore.Shop["close"]) != 0 ? AppStore.GetInt(AppStore.Shop["close"]) : 22;
+
+    /// <summary>Time until the shop next opens or closes, judged in IST as Screens.IsOpen does: a
+    /// closure lasts to its "until", then today's close, today's opening or tomorrow's.</summary>
+    public static TimeSpan UntilChange()
+    {
+        var now = DateTime.UtcNow;
+        if (Now() is { } c && Utc(S(c, "until")) is { } u) return u - now;
+        var ist = now + IstOff;
+        return (ist.Hour < OpenH ? ist.Date.AddHours(OpenH) : ist.Hour < CloseH ? ist.Date.AddHours(CloseH) : ist.Date.AddDays(1).AddHours(OpenH)) - ist;
+    }
+
+    /// <summary>The next closure still to come and the time until it starts: the festival countdown.</summary>
+    public static (JsonObject c, TimeSpan left)? Next()
+    {
+        (JsonObject c, TimeSpan left)? next = null;
+        try
+        {
+            var now = DateTime.UtcNow;
+            foreach (var x in All())
+                if (x is JsonObject c && Utc(S(c, "from")) is { } f && Utc(S(c, "until")) is { } u && u > f && f > now && (next == null || f - now < next.Value.left)) next = (c, f - now);
+        }
+        catch { }
+        return next;
+    }
+
     /// <summary>The store-front banner: "we're closed till X" on a holiday, OR "we're open again" the morning it lifts. Null otherwise.</summary>
     public static FrameworkElement? Card(MainWindow w)
     {

@@ -213,60 +213,44 @@ namespace SollaVo
         }
 
 
+        /// <summary>The Planner's choices and output; Screens.12.cs holds its render and chips.</summary>
+        private sealed partial class CameraPlanState
+        {
+            public string[] places = null!;
+            // days must have at least one entry. DayIndex below becomes -1 if it is empty.
+            public int[] days = null!;
+            public readonly string[] QualityKeys = { "2", "4", "5", "8" };
+            public readonly string[] QualityLabels = { "2MP HD", "4MP", "5MP", "8MP 4K" };
+            public readonly string[] ExtraNames = { "Audio recording", "Colour night vision", "Wi-Fi cameras", "Alarm / siren", "TV / monitor", "Mobile live view" };
+            // These flags line up with ExtraNames by index and are changed in place when chips are
+            // clicked.
+            public readonly bool[] ExtraEnabled = { false, true, false, false, false, true };   // suitable extras are already on
+            public int place, ncam = 4, DayIndex, QualityIndex;
+            public string plan = "", extras = "";
+            public readonly StackPanel res = UiKit.Col();
+            public readonly PlanView PlanPreview = new PlanView { Height = 200 };
+            public readonly TextBlock sum = UiKit.CreateText("", 14, UiKit.TEXT, 800, false);
+            // Rebuilds the camera stepper so it shows the current count.
+            public Action clc = null!;
+        }
+
         public static void Planner(MainWindow a)
         {
             var main = Body();
             main.Children.Add(UiKit.Paragraph(AppStore.Translate("plannerSub") + ". Pick your place, type how many cameras you need and send it to us. We reply on WhatsApp with the best price.", 15.5));
 
             var planner = AppStore.GetObject("planner");
-            string[] places = AppStore.ToStringList(planner["places"]).ToArray();
-            // days must have at least one entry. DayIndex below becomes -1 if it is empty.
-            int[] days = planner["days"].AsArray().Select(x => AppStore.GetInt(x)).ToArray();
-            string[] QualityKeys = { "2", "4", "5", "8" };
-            string[] QualityLabels = { "2MP HD", "4MP", "5MP", "8MP 4K" };
-            string[] ExtraNames = { "Audio recording", "Colour night vision", "Wi-Fi cameras", "Alarm / siren", "TV / monitor", "Mobile live view" };
-            // These flags line up with ExtraNames by index and are changed in place when chips are
-            // clicked.
-            bool[] ExtraEnabled = { false, true, false, false, false, true };   // suitable extras are already on
-
+            var st = new CameraPlanState { places = AppStore.ToStringList(planner["places"]).ToArray(), days = planner["days"].AsArray().Select(x => AppStore.GetInt(x)).ToArray() };
             // The second day option is the default when there is one; otherwise the first is used.
-            int place = 0, ncam = 4, DayIndex = Math.Min(1, days.Length - 1), QualityIndex = 0;
-            string plan = "", extras = "";
+            st.DayIndex = Math.Min(1, st.days.Length - 1);
             System.Windows.FrameworkElement stepper = null;
-            var res = UiKit.Col();
-
-            var PlanPreview = new PlanView { Height = 200 };
-            var sum = UiKit.CreateText("", 14, UiKit.TEXT, 800, false);
             var name = new Field("Your name (optional)", false);
             var area = new Field("Area / city (optional)", false);
-
-            // Rebuilds everything that depends on the choices: preview, summary text, plan string
-            // and result card.
-            Action RenderPlan = delegate {
-                string adds = "";
-                for (int i = 0; i < ExtraEnabled.Length; i++) if (ExtraEnabled[i]) adds += " • " + ExtraNames[i];
-                int days2 = days[DayIndex];
-                string prot = "Protection by " + AppStore.Translate(places[place]).ToLower();
-                PlanPreview.Data(place, ncam, days2, QualityIndex);
-                // plan always starts with "Mobile live view", and the enabled extras are appended.
-                // This string is what Send quotation passes to Bill.
-                plan = "Mobile live view" + adds;
-                // The summary line is also kept in extras for the copied quotation text.
-                sum.Text = (extras = prot + " • " + days2 + " days" + adds);
-
-                res.Children.Clear();
-                // tips is indexed by place, so it needs at least as many entries as places.
-                string tip = AppStore.Translate(planner["tips"].AsArray()[place].ToString());
-                res.Children.Add(UiKit.WithMargin(UiKit.CreateText(ncam + " x " + QualityLabels[QualityIndex] + " • " + days2 + " days", 18, UiKit.TEXT, 800), 0, 0, 0, 10));
-                res.Children.Add(UiKit.CreateText(tip, 14, UiKit.MUTED, 500));
-            };
 
             // left column: the choices
             var form = UiKit.Col();
             form.Children.Add(Label(AppStore.Translate("place"), 0));
-            // Changing the place only stores the index; the summary and result refresh on the next
-            // change that calls RenderPlan.
-            form.Children.Add(Choice(places.Select(p => AppStore.Translate(p)).ToArray(), 0, delegate(int i) { place = i; }));
+            form.Children.Add(Choice(st.places.Select(p => AppStore.Translate(p)).ToArray(), 0, delegate(int i) { st.place = i; st.RenderPlan(); }));
 
             // cameras — free text; optional chips for common counts
             form.Children.Add(Label(AppStore.Translate("cams") + "  (type 1 to 64)", 18));
@@ -274,45 +258,39 @@ namespace SollaVo
             form.Children.Add(stHost);
             // The stepper reads ncam only when built, so a quick-pick chip rebuilds it to show the
             // new count.
-            Action buildStepper = delegate {
+            st.clc = delegate {
                 stepper = Stepper(
-                    delegate { return ncam; }, delegate(int x) { ncam = x; },
-                    1, 64, delegate { RenderPlan(); });
+                    delegate { return st.ncam; }, delegate(int x) { st.ncam = x; },
+                    1, 64, st.RenderPlan);
                 stHost.Content = stepper;
             };
-            buildStepper();
+            st.clc();
             int[] quick = { 2, 4, 6, 8, 12, 16, 24, 32 };
             var wrap = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 10, 0, 0) };
             foreach (int CameraCountValue in quick) {
                 var qb = UiKit.Chip(CameraCountValue + " cams", false);
                 qb.Margin = new System.Windows.Thickness(0, 0, 8, 8);
-                UiKit.MakeTappable(qb, delegate {
-                    ncam = CameraCountValue;
-                    buildStepper();
-                    RenderPlan();
-                }, false);
+                UiKit.MakeTappable(qb, new CamCountChip { CameraCountValue = CameraCountValue, Plan = st }.Apply, false);
                 wrap.Children.Add(qb);
             }
             form.Children.Add(wrap);
 
             form.Children.Add(Label("Camera quality", 10));
-            form.Children.Add(Segment(QualityLabels, 0, delegate(int i) { QualityIndex = i; RenderPlan(); }));
+            form.Children.Add(Segment(st.QualityLabels, 0, delegate(int i) { st.QualityIndex = i; st.RenderPlan(); }));
 
             form.Children.Add(Label(AppStore.Translate("days"), 18));
-            form.Children.Add(Segment(days.Select(x => x + " days").ToArray(), DayIndex, delegate(int i) { DayIndex = i; RenderPlan(); }));
+            form.Children.Add(Segment(st.days.Select(x => x + " days").ToArray(), st.DayIndex, delegate(int i) { st.DayIndex = i; st.RenderPlan(); }));
 
             form.Children.Add(Label("Extras (click to add)", 18));
             var exWrap = new System.Windows.Controls.WrapPanel();
-            for (int i = 0; i < ExtraNames.Length; i++)
+            for (int i = 0; i < st.ExtraNames.Length; i++)
             {
-                // A copy of the loop index for each chip, so every click handler toggles its own
-                // extra.
-                int ExtraIndex = i;
-                System.Windows.Controls.Border ChipBorder = null;
-                ChipBorder = UiKit.Chip((ExtraEnabled[ExtraIndex] ? "" : "+ ") + ExtraNames[ExtraIndex], ExtraEnabled[ExtraIndex]);
-                ChipBorder.Margin = new System.Windows.Thickness(0, 0, 8, 8);
-                UiKit.MakeTappable(ChipBorder, delegate { ExtraEnabled[ExtraIndex] = !ExtraEnabled[ExtraIndex]; RenderPlan(); }, false);
-                exWrap.Children.Add(ChipBorder);
+                // One chip object per extra, so every click handler toggles its own extra.
+                var chip = new ExtraChip { ExtraIndex = i, Plan = st, ChipBorder = UiKit.Chip("", false) };
+                chip.RefreshChip();
+                chip.ChipBorder.Margin = new System.Windows.Thickness(0, 0, 8, 8);
+                UiKit.MakeTappable(chip.ChipBorder, chip.Toggle, false);
+                exWrap.Children.Add(chip.ChipBorder);
             }
             form.Children.Add(exWrap);
 
@@ -320,16 +298,16 @@ namespace SollaVo
             form.Children.Add(name);
             form.Children.Add(UiKit.WithMargin(area, 0, 10, 0, 0));
             // First render, so the preview and summary reflect the defaults before any input.
-            RenderPlan();
+            st.RenderPlan();
 
             // right column: preview, summary, actions and result
             var left = UiKit.Col();
-            left.Children.Add(PlanPreview);
+            left.Children.Add(st.PlanPreview);
             var box = new DockPanel { Margin = new System.Windows.Thickness(0, 16, 0, 0) };
             var ic = UiKit.Ico("i-cam", 16, UiKit.BRAND); DockPanel.SetDock(ic, Dock.Left);
             box.Children.Add(ic);
-            sum.Margin = new System.Windows.Thickness(8, 0, 0, 0);
-            box.Children.Add(sum);
+            st.sum.Margin = new System.Windows.Thickness(8, 0, 0, 0);
+            box.Children.Add(st.sum);
             left.Children.Add(box);
 
             // Call on the left, WhatsApp on the right.
@@ -339,24 +317,24 @@ namespace SollaVo
             row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
             var both = UiKit.Ghost("Call", "i-phone", delegate { a.Call(); });
             row.Children.Add(both);
-            var overlapPlanner = UiKit.WaBtn("Send quotation", delegate { a.Bill(plan); });
+            var overlapPlanner = UiKit.WaBtn("Send quotation", delegate { a.Bill(st.plan); });
             // Column 1 is a fixed 10-unit gap; the WhatsApp button fills the remaining width.
             System.Windows.Controls.Grid.SetColumn(overlapPlanner, 2);
             row.Children.Add(overlapPlanner);
             left.Children.Add(row);
             var resCard = new System.Windows.Controls.Border
             {
-                Background = UiKit.ToBrush(UiKit.BRAND_SOFT), CornerRadius = new System.Windows.CornerRadius(20), Padding = new System.Windows.Thickness(22), Child = res
+                Background = UiKit.ToBrush(UiKit.BRAND_SOFT), CornerRadius = new System.Windows.CornerRadius(20), Padding = new System.Windows.Thickness(22), Child = st.res
             };
             left.Children.Add(UiKit.WithMargin(resCard, 0, 16, 0, 0));
             left.Children.Add(UiKit.WithMargin(UiKit.Ghost("Copy quotation text", "i-copy", delegate {
                 string body =
                     "Hi SollaVo, please quote:\n" +
-                    "• Place: " + AppStore.Translate(places[place]).ToLower() + "\n" +
-                    "• Cameras: " + ncam + "\n" +
-                    "• Camera: " + QualityLabels[QualityIndex] + "\n" +
-                    "• Extras: " + extras + "\n" +
-                    "• Storage: " + days[DayIndex] + " days recording\n" +
+                    "• Place: " + AppStore.Translate(st.places[st.place]).ToLower() + "\n" +
+                    "• Cameras: " + st.ncam + "\n" +
+                    "• Camera: " + st.QualityLabels[st.QualityIndex] + "\n" +
+                    "• Extras: " + st.extras + "\n" +
+                    "• Storage: " + st.days[st.DayIndex] + " days recording\n" +
                     "• Name: " + (string.IsNullOrEmpty(name.Text) ? "-" : name.Text) +
                     " · Area: " + (string.IsNullOrEmpty(area.Text) ? "-" : area.Text);
                 // The clipboard can be held by another process and SetText then throws. The
@@ -410,45 +388,14 @@ namespace SollaVo
             res.Margin = new System.Windows.Thickness(0, 14, 0, 0);
             main.Children.Add(res);
 
-            void Search2()
-            {
-                res.Children.Clear();
-                // The query is trimmed. An empty query shows the prompt text and no results.
-                var s = (SearchBox.Text ?? "").Trim();
-                if (s.Length == 0) { res.Children.Add(UiKit.Paragraph(AppStore.Translate("what"), 15.5)); return; }
-                // screens
-                foreach (JsonNode sc in AppStore.GetArray("screens").Where(x => AppStore.Translate(AppStore.ToDisplayString(x["key"])).IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0))
-                    res.Children.Add(Hit(AppStore.ToDisplayString(sc["icon"]), AppStore.Translate(AppStore.ToDisplayString(sc["key"])), AppStore.Translate("g_screen"), delegate { Main.Nav(sc["target"].GetValue<string>(), AppStore.Translate(AppStore.ToDisplayString(sc["key"]))); }));
-                // FAQs
-                foreach (JsonNode f in AppStore.GetArray("faq"))
-                {
-                    string fq = AppStore.Translate(AppStore.ToDisplayString(f["q"]));
-                    string str = fq + " — " + AppStore.Translate(AppStore.ToDisplayString(f["a"]));
-                    // FAQs are matched on question and answer joined together, case-insensitive.
-                    int idx = str.IndexOf(s, StringComparison.OrdinalIgnoreCase);
-                    if (idx < 0) continue;
-                    // The snippet starts up to 30 characters before the match and is cut to 46
-                    // characters. For example, a match at 50 starts at 20, gets a leading "…", and
-                    // shows characters 20–65 of the joined text, followed by a trailing "…".
-                    int at = Math.Max(0, idx - 30);
-                    string line = (at > 0 ? "…" : "") + str.Substring(at);
-                    res.Children.Add(Hit("i-help", fq, line.Substring(0, Math.Min(46, line.Length)) + "…", delegate { Main.Push(AppStore.Translate("g_sFaq"), Screens.ScHelp(Main), true); }));
-                }
-                // requests
-                foreach (JsonNode r in AppStore.GetArray("requests").Where(x => (AppStore.ToDisplayString(x["title"]) + " " + AppStore.ToDisplayString(x["detail"])).IndexOf(s, StringComparison.OrdinalIgnoreCase) >= 0))
-                    res.Children.Add(Hit("i-file", AppStore.ToDisplayString(r["title"]), AppStore.Ago((long)r["at"]) + " · " + AppStore.ToDisplayString(r["detail"]), null));
-                // The "nothing" text shows only when screens, FAQs and requests all give no hit.
-                if (res.Children.Count == 0) res.Children.Add(UiKit.Paragraph(AppStore.Translate("nothing"), 15.5));
-            }
-            void OnQueryChanged(string text) { Search2(); }
-            void FocusBox(object sender, RoutedEventArgs e) { SearchBox.Focus2(); SearchBox.Clear2(); }
+            var sr = new SearchResults { SearchBox = SearchBox, res = res, Main = Main };
 
-            SearchBox.Changed += OnQueryChanged;
-            Search2();
+            SearchBox.Changed += sr.OnQueryChanged;
+            sr.Search2();
             Main.Push("Search", main, true);
-            // Focus and clearing wait for Loaded, because the field cannot take focus before it is
-            // in the visual tree.
-            SearchBox.Loaded += FocusBox;
+            // Focus waits for Loaded, because the field cannot take focus before it is in the
+            // visual tree.
+            SearchBox.Loaded += sr.FocusBox;
         }
         /// <summary>
         /// One result row: badge on the left, chevron on the right, title and subtitle filling the

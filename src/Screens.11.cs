@@ -191,7 +191,7 @@ internal static partial class Screens
             // Quick fade so it never looks like a page reload.
             var fade = new DoubleAnimation(1, 0, new Duration(TimeSpan.FromMilliseconds(220)));
             fade.Completed += (x, y) => WFill(a, page);
-            card.BeginAnimation(OpacityProperty, fade);
+            card.BeginAnimation(UIElement.OpacityProperty, fade);
             e.Handled = true;
         };
 
@@ -282,7 +282,7 @@ internal static partial class Screens
     private static void WEdit(MainWindow a, StackPanel page, JsonNode old)
     {
         var col = UiKit.Col(0);
-        string cat = old == null ? "Mobile" : AppStore.ToDisplayString(old["cat"]);
+        string cat = old == null ? "mobile" : AppStore.ToDisplayString(old["cat"]);
         int months = old == null ? 12 : WMonths(old);
 
         col.Children.Add(Label("What did you buy?", 0));

@@ -305,10 +305,10 @@ namespace SollaVo
             // blank for a moment after load.
             ticker.Tick += (_, __) => {
                 double s = Hours.UntilChange().TotalSeconds;
-                bool open = Hours.IsOpenNow();
-                // The label times are fixed text and do not come from Hours, so they must be kept
-                // in step with the real schedule by hand.
-                lbl.Text = open ? "Closes at 7:00 PM" : "Back online at 8:00 AM";
+                bool open = IsOpen();
+                // The label times are the shop's own open and close hours.
+                lbl.Text = open ? "Closes at " + DateTime.Today.AddHours(CloseH).ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture)
+                                : "Back online at " + DateTime.Today.AddHours(OpenH).ToString("h:mm tt", System.Globalization.CultureInfo.InvariantCulture);
                 // Negative remaining time is clamped to zero so the display never shows a negative
                 // countdown.
                 var ts = TimeSpan.FromSeconds(Math.Max(0, s));

@@ -202,6 +202,35 @@ static partial class Screens
         w.Push("Inside our shop", v.Frame, false);
     }
 
+    /// <summary>The gallery viewer's state: the photo and caption shown, arrows and Left/Right keys
+    /// that wrap around the ends, as the Hero's arrows do.</summary>
+    private sealed class ViewerState
+    {
+        public JsonArray Items = null!; public Grid Frame = null!; public System.Windows.Controls.Image img = null!; public TextBlock cap = null!; public int idx;
+
+        public FrameworkElement NavButton(bool next)
+        {
+            var b = new Border { Width = 48, Height = 48, CornerRadius = new CornerRadius(24), Background = new SolidColorBrush(Color.FromArgb(102, 0, 0, 0)), HorizontalAlignment = next ? HorizontalAlignment.Right : HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(18), Child = UiKit.Center(UiKit.Ico("i-right", 20, Colors.White)) };
+            if (!next) b.Child.RenderTransform = new ScaleTransform(-1, 1, 10, 10);
+            return UiKit.MakeTappable(b, () => Go(idx + (next ? 1 : -1)), false);
+        }
+
+        public void OnKeyDown(object s, System.Windows.Input.KeyEventArgs e)
+        {
+            if (e.Key is System.Windows.Input.Key.Left or System.Windows.Input.Key.Right) { Go(idx + (e.Key == System.Windows.Input.Key.Right ? 1 : -1)); e.Handled = true; }
+        }
+
+        public void OnLoaded(object s, RoutedEventArgs e) => Frame.Focus();
+
+        void Go(int i) { idx = (i % Items.Count + Items.Count) % Items.Count; Show(); }
+
+        public void Show()
+        {
+            img.Source = UiKit.LoadBitmap(AppStore.ToDisplayString(Items[idx]![0]));
+            cap.Text = AppStore.ToDisplayString(Items[idx]![1]);
+        }
+    }
+
     public static FrameworkElement Steps(JsonArray s)
     {
         var col = UiKit.Col();

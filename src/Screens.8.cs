@@ -330,20 +330,18 @@ namespace SollaVo
                 swatches, UiKit.CreateText(selName, 13.0, UiKit.MUTED, 600, true)), 18, 22), 0, 14, 0, 0));
 
             // custom colour
-            double hue = Theme.Hue;
+            int hue = Theme.Hue;
             var sample = new Border { Width = 44, Height = 44, CornerRadius = new CornerRadius(12) };
             var cust = UiKit.CreateText("", 13.5, UiKit.MUTED, 700);
             cust.VerticalAlignment = VerticalAlignment.Center;
             Action refresh = () =>
             {
                 sample.Background = UiKit.ToBrush(UiKit.FromHue(hue));
-                // Converts the 0–1 hue to degrees. For example, 0.5 gives "Hue 180°".
-                cust.Text = "Hue " + (int)(hue * 360) + "°";
+                cust.Text = "Hue " + hue + "°";
             };
             refresh();
-            // The slider value runs in thousandths. For example, 250 gives a hue of 0.25, which is
-            // 90°.
-            var slider = HueSlider(hue, v => { hue = v / 1000.0; refresh(); });
+            // The slider, Theme.Hue and the accent colour all run in degrees, 0–359.
+            var slider = HueSlider(hue, v => { hue = v; refresh(); });
             var use = UiKit.Primary("Use this colour", "i-check", () => { Theme.Hue = hue; Theme.Accent = "custom"; Theme.Save(); Theme.Apply(a); ReTheme(a); });
             var row = new DockPanel { Margin = new Thickness(0, 12, 0, 0) };
             DockPanel.SetDock(sample, Dock.Left);
@@ -360,7 +358,7 @@ namespace SollaVo
 
             // Restores the default preset, auto mode, default accent and no tint. The stored
             // custom hue is left as it is.
-            var reset = UiKit.Ghost("Reset to Shree Classic", "i-redo", () => { Theme.Preset = Theme.DefName; Theme.Mode = "auto"; Theme.Accent = Theme.DefAccent; Theme.Tint = 0; Theme.Save(); Theme.Apply(a); ReTheme(a); });
+            var reset = UiKit.Ghost("Reset to " + Theme.DefName, "i-redo", () => { Theme.Preset = Theme.DefName; Theme.Mode = "auto"; Theme.Accent = Theme.DefAccent; Theme.Tint = 0; Theme.Save(); Theme.Apply(a); ReTheme(a); });
             reset.HorizontalAlignment = HorizontalAlignment.Left;
             col.Children.Add(UiKit.WithMargin(reset, 0, 16, 0, 0));
             col.Children.Add(UiKit.WithMargin(UiKit.CreateText("Your theme is saved only on this PC.", 12.5, UiKit.FAINT, 500, true), 0, 10, 0, 0));

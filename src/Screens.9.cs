@@ -274,6 +274,9 @@ internal static partial class Screens
         a.Push(AppStore.ToDisplayString(w["title"]), b, true);
     }
 
+    /// <summary>The text of the answer panel's lines, one per line.</summary>
+    static string HtmlText(StackPanel p) => string.Join("\n", p.Children.OfType<TextBlock>().Select(t => t.Text));
+
     // ---- My requests ----
     static void MyReq(MainWindow a)
     {
@@ -318,9 +321,7 @@ internal static partial class Screens
             var box = new Border { Background = Brushes.White, CornerRadius = new CornerRadius(12), BorderBrush = UiKit.ToBrush(UiKit.LINE), BorderThickness = new Thickness(1),
                                    HorizontalAlignment = HorizontalAlignment.Center, Padding = new Thickness(8), Margin = new Thickness(0, 14, 0, 0),
                                    RenderTransform = new ScaleTransform(0.88, 0.88), RenderTransformOrigin = new Point(0.5, 0.5) };
-            // The image has no Source here. The "phone:" tag carries the image name for whatever
-            // loads it.
-            box.Child = new Image { Width = 180, Height = 380, Stretch = System.Windows.Media.Stretch.Uniform, Tag = "phone:" + AppStore.ToDisplayString(info["img"]) };
+            box.Child = new Image { Width = 180, Height = 380, Stretch = System.Windows.Media.Stretch.Uniform, Source = UiKit.LoadBitmap(UiKit.ImgName(AppStore.ToDisplayString(info["img"]))) };
             box.Loaded += (_, _) =>
             {
                 ((ScaleTransform)box.RenderTransform).BeginAnimation(ScaleTransform.ScaleXProperty, new DoubleAnimation(0.88, 1, new Duration(TimeSpan.FromMilliseconds(650))) { EasingFunction = new CubicEase { EasingMode = EasingMode.EaseOut } });
@@ -336,7 +337,7 @@ internal static partial class Screens
                                EffectFactory.Row(AppStore.ToDisplayString(info["charger"]), "i-plug", UiKit.BRAND),
                                EffectFactory.Row(AppStore.ToDisplayString(info["cable"]), "i-point", UiKit.BRAND),
                                EffectFactory.Note(AppStore.ToDisplayString(info["note"])),
-                               UiKit.WithMargin(UiKit.Primary("Chat us on WhatsApp", Img16("i-wa", Colors.White), () => Conactions.ChatText(a, "")), 0, 16, 0, 0));
+                               UiKit.WithMargin(UiKit.Primary("Chat us on WhatsApp", "i-wa", () => Conactions.ChatText(a, "")), 0, 16, 0, 0));
             res.Children.Add(Stack(blocks));
         }
         var pickers = Stack(Label("Your phone", 16), Choice(names.ToArray(), 0, show));

@@ -31,18 +31,13 @@ internal static partial class Screens
     /// arrays must keep the same order.
     /// </summary>
     private static readonly int[] WMONTH_N = [1, 2, 3, 4, 5, 6, 7, 8, 9, 10, 11, 12];
-    private static readonly string[] DATE_FMT = ["dd-MM-yyyy", "yyyy-MM-dd", "MM/dd/yyyy", "M/d/yyyy"];
+    private static readonly string[] DATE_FMT = ["d MMM yyyy", "dd-MM-yyyy", "yyyy-MM-dd", "MM/dd/yyyy", "M/d/yyyy"];
 
     private static Border wHome;
 
-    /// <summary>The signed in shop's business hours — 8 to 22 when the shop sets none.</summary>
-    private static int OpenH => AppStore.GetInt(AppStore.Shop["open"]) != 0 ? AppStore.GetInt(AppStore.Shop["open"]) : 8;
-
-    /// <summary>
-    /// A stored 0 reads as unset, so a shop can never close at midnight this way; it gets 22
-    /// instead.
-    /// </summary>
-    private static int CloseH => AppStore.GetInt(AppStore.Shop["close"]) != 0 ? AppStore.GetInt(AppStore.Shop["close"]) : 22;
+    /// <summary>The shop's hours, kept with the closures in Hours.</summary>
+    private static int OpenH => Hours.OpenH;
+    private static int CloseH => Hours.CloseH;
 
     /// <summary>A fresh page body — every tab builds into its own.</summary>
     public static StackPanel Body() => new();

@@ -347,6 +347,9 @@ internal static class UiKit
         return .2126 * f(r) + .7152 * f(g) + .0722 * f(b);
     }
 
+    /// <summary>The custom accent for a hue in degrees, adjusted so text on it stays readable.</summary>
+    public static System.Windows.Media.Color FromHue(int hue) => Theme.AccentColor("custom", hue, Dark);
+
     public static Border Badge(string icon, System.Windows.Media.Color c, double box = 40)
     {
         // The badge tint and its icon both use the uplifted colour, so they stay matched in dark
