@@ -78,6 +78,9 @@ internal static partial class AdminPanel
         Push(pdf.Title + " · preview", sp, Link("Print", () => PrintDoc(pdf, false)), null, true);
     }
 
+    // The preview of a document made with the shop's bill settings, in place of its sheet.
+    static void Doc(Func<JsonObject, Pdf> make) => WithShop(s => { win.CloseOverlay(); ViewDoc(make(s)); });
+
     // The sheet with view / print / save actions for a document, plus Delete when one is given.
     static void DocSheet(string what, Func<JsonObject, Pdf> make, System.Action del)
     {
@@ -85,9 +88,9 @@ internal static partial class AdminPanel
         col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Primary("View " + what, "i-file", () => Doc(make)), b: 8));
         // Each action rebuilds the PDF from the current settings, so the view, the print and the
         // saved file all match what is set at the time of the click.
-        col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("Print", "i-file", () => PrintDoc(make(win.Settings), false)), b: 8));
-        col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("Choose printer…", "i-file", () => PrintDoc(make(win.Settings), true)), b: 8));
-        col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("Save PDF", "i-send", () => SaveOpen(make(win.Settings))), b: 8));
+        col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("Print", "i-file", () => WithShop(s => PrintDoc(make(s), false))), b: 8));
+        col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("Choose printer…", "i-file", () => WithShop(s => PrintDoc(make(s), true))), b: 8));
+        col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("Save PDF", "i-send", () => WithShop(s => SaveOpen(make(s)))), b: 8));
         if (del != null)
             col.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("Delete", "i-trash", del), b: 8));
         // Capitalises only the first letter for the sheet title. This assumes what is never empty.

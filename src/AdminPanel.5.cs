@@ -130,6 +130,31 @@ internal static partial class AdminPanel
         }), 0, 8, 0, 0));
     }
 
+    /// <summary>The product list: the products the bill screen gets, each opening its editor.</summary>
+    sealed class ProductListScreen
+    {
+        public ListPage Page;
+
+        internal void AddItem() => ItemEdit(null, Page.Load);
+
+        internal void LoadItems()
+        {
+            Wait(Page.Box);
+            Run("admin/bill-setup", null, j =>
+            {
+                Page.Box.Children.Clear();
+                var ps = GetArray(j, "products");
+                if (ps.Count == 0) { Note(Page.Box, "No products yet."); return; }
+                foreach (var x in Each(ps))
+                {
+                    var xx = x;
+                    Page.Box.Children.Add(Item(GetString(x, "title"), "Stock " + GetLong(x, "stock"), Money(GetLong(x, "price")),
+                        GetBool(x, "published") ? "On website" : null, Theme2.BLUE, Can("items", 'e') ? () => ItemEdit(xx, Page.Load) : null));
+                }
+            });
+        }
+    }
+
     /// <summary>Receipts and payments.</summary>
     static void Vouchers()
     {

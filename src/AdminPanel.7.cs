@@ -15,8 +15,6 @@ namespace SollaVo;
 
 internal static partial class AdminPanel
 {
-	static MainWindow MainWindow2;
-
 	/// <summary>Repair job cards, filtered by status</summary>
 	static void RRepairs()
 	{
@@ -161,7 +159,7 @@ internal static partial class AdminPanel
 	static readonly Color ORANGE = UiKit.ParseColor("#EA580C");
 
 	/// <summary>A popup row that closes the overlay before running its action.</summary>
-	internal static Theme2.Entry MakeEntry(string l, Action a) { return new Theme2.Entry(l, () => { MainWindow2.CloseOverlay(); a(); }); }
+	internal static Theme2.Entry MakeEntry(string l, Action a) { return new Theme2.Entry(l, () => { win.CloseOverlay(); a(); }); }
 
 	/// <summary>
 	/// The offset moves down by the font size plus 3 points, so a default row at 9.5 advances 12.5.
@@ -171,6 +169,9 @@ internal static partial class AdminPanel
 	{
 		a.pdf.Text(389f, a.offset, size, bold, k); a.pdf.TextR(555f, a.offset, size, bold, FormatRupees(v)); a.offset += size + 3f;
 	}
+
+	/// <summary>Where the next line of a bill PDF goes: the page and the baseline below the last one.</summary>
+	struct PdfCursor { public Pdf pdf; public float offset; }
 
 	/// <summary>A dropdown whose value is a key, shown by name. [Val] is the key of the current pick.</summary>
 	sealed class ChoiceSelector
@@ -217,7 +218,7 @@ internal static partial class AdminPanel
 		public string Days = "30";
 		StackPanel bar = UiKit.Col();
 		public Action Load;
-		public ListPage(string title, FrameworkElement action, bool period)
+		public ListPage(string title, FrameworkElement action = null, bool period = false)
 		{
 			// The body is pushed onto the shell at once. Load must be assigned before the first
 			// chip click, because Bar calls it without a null check.

@@ -17,6 +17,17 @@ static partial class AdminPanel
 
     private sealed partial class VoucherListPanel
     {
+        public ListPage Page;
+        public string Kind;
+        public Action<string>? SearchHandler;
+        public Action<JsonObject>? ShowVoucherHandler;
+
+        internal void LoadVouchers()
+        {
+            Wait(Page.Box);
+            Run("admin/vouchers?kind=" + Kind + "&days=" + Page.Days, null, RenderVouchers, null);
+        }
+
         internal void RenderVouchers(JsonObject j)
         {
             Page.Box.Children.Clear();
@@ -61,7 +72,8 @@ static partial class AdminPanel
         internal void ShowDocument()
         {
             var doc = new VoucherDocument { item = this, isReceipt = GetString(data2, "kind", "") == "receipt" };
-            string title = (doc.isReceipt ? "receipt " : "payment ") + GetString(data2, "no", "");
+            string kind = GetString(data2, "kind", "");
+            string title = (kind == "credit" || kind == "debit" ? kind + " note " : doc.isReceipt ? "receipt " : "payment ") + GetString(data2, "no", "");
             Func<JsonObject, Pdf> build = doc.BuildPdf;
             // Delete shows only with the "d" right on vouchers; the confirm step is cached on the
             // row so reopening the sheet reuses it.
@@ -80,9 +92,9 @@ static partial class AdminPanel
             JsonObject body = BuildObject(new object[] { "id", GetString(data2, "id", "") });
             // The success handler is cached on the list panel and shared by every row, so it
             // reloads the panel rather than touching one row.
-            Run("admin/voucher-delete", body, owner.ShowVoucherHandler ??= r =>
+            Run("admin/voucher-delete", body, owner.ShowVoucherHandler ??= (JsonObject r) =>
             {
-                MainWindow2.Toast("Deleted");
+                win.Toast("Deleted");
                 owner.Page.Load();
             }, null);
         }
@@ -96,8 +108,11 @@ static partial class AdminPanel
         internal Pdf BuildPdf(JsonObject st)
         {
             JsonObject d = item.data2;
-            return BuildDocumentPdf(st, isReceipt ? "RECEIPT VOUCHER" : "PAYMENT VOUCHER", GetString(d, "no", ""), GetString(d, "day", ""),
-                isReceipt ? "Received from" : "Paid to", GetString(d, "party", ""), "",
+            // Credit and debit notes are sent to the party, so they are headed "To".
+            string kind = GetString(d, "kind", "");
+            bool isNote = kind == "credit" || kind == "debit";
+            return BuildDocumentPdf(st, isNote ? kind.ToUpperInvariant() + " NOTE" : isReceipt ? "RECEIPT VOUCHER" : "PAYMENT VOUCHER", GetString(d, "no", ""), GetString(d, "day", ""),
+                isReceipt ? "Received from" : isNote ? "To" : "Paid to", GetString(d, "party", ""), "",
                 new[]
                 {
                     new[] { "Mode", GetString(d, "mode", "") },
@@ -212,9 +227,9 @@ static partial class AdminPanel
             JsonObject body = BuildObject(new object[] { "id", GetString(data3, "id", "") });
             // As with vouchers, the handler lives on the list panel and is shared, reloading the
             // whole page after a delete.
-            Run("admin/ledger-delete", body, owner.onDeleted ??= r =>
+            Run("admin/ledger-delete", body, owner.onDeleted ??= (JsonObject r) =>
             {
-                MainWindow2.Toast("Deleted");
+                win.Toast("Deleted");
                 owner.page2.Load();
             }, null);
         }
@@ -298,9 +313,9 @@ static partial class AdminPanel
         internal void DeleteEntry()
         {
             JsonObject body = BuildObject(new object[] { "id", GetString(data4, "id", "") });
-            Run("admin/cash-delete", body, owner.onDeleted ??= r =>
+            Run("admin/cash-delete", body, owner.onDeleted ??= (JsonObject r) =>
             {
-                MainWindow2.Toast("Deleted");
+                win.Toast("Deleted");
                 owner.page3.Load();
             }, null);
         }
@@ -432,7 +447,7 @@ static partial class AdminPanel
 
         internal void OnSaved(JsonObject r)
         {
-            MainWindow2.Toast(originalUser == null ? "User added" : "Saved");
+            win.Toast(originalUser == null ? "User added" : "Saved");
             // Closing the form comes before the caller's refresh so the list redraws with the
             // saved user.
             Back();
@@ -455,13 +470,13 @@ static partial class AdminPanel
                 }
                 Run("admin/users", BuildObject(new object[] { "action", "reset", "id", GetString(user, "id", ""), "password", np.Text }), r =>
                 {
-                    MainWindow2.CloseOverlay();
+                    win.CloseOverlay();
                     // A reset ends that user's session on the server, so the message tells them to
                     // sign in again.
-                    MainWindow2.Toast("Password changed. The user must sign in again.");
+                    win.Toast("Password changed. The user must sign in again.");
                 }, status);
             }), 0, 12, 0, 0));
-            MainWindow2.Sheet("New password for " + GetString(user, "name", ""), body);
+            win.Sheet("New password for " + GetString(user, "name", ""), body);
         }
 
         internal void SignOutUser()
@@ -472,7 +487,7 @@ static partial class AdminPanel
 
         internal void OnSignedOut(JsonObject r)
         {
-            MainWindow2.Toast(GetString(user, "name", "") + " is signed out");
+            win.Toast(GetString(user, "name", "") + " is signed out");
         }
 
         internal void UnlockUser()
@@ -483,7 +498,7 @@ static partial class AdminPanel
 
         internal void OnUnlocked(JsonObject r)
         {
-            MainWindow2.Toast("Unlocked");
+            win.Toast("Unlocked");
             Back();
             back?.Invoke();
         }
@@ -502,7 +517,7 @@ static partial class AdminPanel
 
         internal void OnUserDeleted(JsonObject r)
         {
-            MainWindow2.Toast("Deleted");
+            win.Toast("Deleted");
             Back();
             back?.Invoke();
         }
@@ -526,7 +541,7 @@ static partial class AdminPanel
         {
             // The toast reports the new state, which is the inverse of isEnabled as it was when
             // the form opened.
-            MainWindow2.Toast(isEnabled ? "Switched off" : "Switched on");
+            win.Toast(isEnabled ? "Switched off" : "Switched on");
             Back();
             owner.back?.Invoke();
         }
@@ -549,7 +564,7 @@ static partial class AdminPanel
             {
                 rows.Children.Add(Item(d.Item2, d.Item3, null, null, SollaVo.Theme2.BLUE, () =>
                 {
-                    MainWindow2.CloseOverlay();
+                    win.CloseOverlay();
                     // The overlay closes before the ledger opens, so the ledger is not drawn under
                     // the picker.
                     RLedger(d.Item1, d.Item2);
@@ -586,7 +601,7 @@ static partial class AdminPanel
             statusText.Text = "Signing in…";
             try
             {
-                JsonObject body = BuildObject(new object[] { "username", username, "password", password });
+                JsonObject body = Device.Stamp(BuildObject(new object[] { "username", username, "password", password }));
                 JsonObject result;
                 try
                 {
@@ -622,13 +637,16 @@ static partial class AdminPanel
                 // new session.
                 AuthToken = token;
                 AppStore.Set("admUser", username);
+                // A user who must change the password does so before any screen loads, and the
+                // sign-in page stays open under it.
+                if (GetBool(GetObject(result, "me"), "mustChange")) { statusText.Text = ""; Forced(false); return; }
                 currentUser = await Call("admin/me", null);
                 await LoadLayout();
                 // The login page is closed and dropped from the open list only once the session is
                 // ready; a failure above leaves it showing with the error.
                 if (page != null)
                 {
-                    MainWindow2.ClosePage(page);
+                    win.ClosePage(page);
                     open.Remove(page);
                 }
                 Home();

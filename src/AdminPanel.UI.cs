@@ -64,7 +64,7 @@ internal static partial class AdminPanel
 
     /// <summary>List card: title and subtitle on the left, value and pill on the right; tappable when a click is given.</summary>
     private static Border Item(string title, string? sub, string? right, string? pill,
-        System.Windows.Media.Color pc, Action? click)
+        System.Windows.Media.Color pc, Action? click = null)
     {
         var dp = new DockPanel { LastChildFill = true };
         var meta = U.Col();
@@ -156,7 +156,7 @@ internal static partial class AdminPanel
     }
 
     /// <summary>Labelled text box.</summary>
-    private static Screens.Field Text(Panel p, string label, string? val, bool multi = false)
+    private static Screens.Field Text(Panel p, string label, string? val = "", bool multi = false)
     {
         Label(p, label);
         var f = new Screens.Field(label, multi) { Text = val ?? "" };
@@ -302,29 +302,9 @@ internal static partial class AdminPanel
         var msg2 = U.CreateText("", 13.5, U.RED, 600, true);
         msg2.TextAlignment = TextAlignment.Center;
         box.Children.Add(U.WithMargin(msg2, 0, 8, 0, 0));
-        async void Go()
-        {
-            // An empty password is rejected locally, so no login call is made.
-            if (pw.Password.Length == 0)
-            {
-                msg2.Text = "Enter your password.";
-                return;
-            }
-            try
-            {
-                // Unlocking re-runs the full login for the signed-in username. Any error other
-                // than ApiError is not caught here and escapes the async void method.
-                await Call("admin/login", BuildObject(
-                    "username", GetString(currentUser, "username", ""), "password", pw.Password,
-                    "platform", "desktop", "machine", Environment.MachineName));
-                // Runs only after the login call returns without throwing. A failed attempt leaves
-                // the layer up and shows the server's message.
-                UnlockView();
-            }
-            catch (ApiError ex) { msg2.Text = ex.Message; }
-        }
-        pw.KeyDown += (_, e) => { if (e.Key == System.Windows.Input.Key.Enter) { Go(); } };
-        box.Children.Add(U.WithMargin(Wb.Primary("Unlock", "i-lock", Go), 0, 12, 0, 0));
+        var form = new LockForm { passwordBox = pw, statusText = msg2 };
+        pw.KeyDown += form.OnKeyDown;
+        box.Children.Add(U.WithMargin(Wb.Primary("Unlock", "i-lock", form.Unlock), 0, 12, 0, 0));
         var out0 = U.MakeTappable(U.CreateText("Sign out instead", 14, Wb.MUTED, 700), SignOut);
         out0.HorizontalAlignment = HorizontalAlignment.Center;
         box.Children.Add(U.WithMargin(out0, 0, 16, 0, 0));

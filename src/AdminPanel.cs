@@ -239,6 +239,11 @@ namespace SollaVo
             // With no stored token sign-in is shown first; a stale token instead fails admin/me
             // with 401, which Call handles by showing sign-in.
             if (AuthToken.Length == 0) { Login(); return; }
+            await Boot();
+        }
+        // The signed-in start: who is signed in, their dashboard, then the welcome.
+        static async Task Boot()
+        {
             try
             {
                 currentUser = (JsonObject)await Call("admin/me");
@@ -278,30 +283,47 @@ namespace SollaVo
             var passwordBox = Pass(card, "Password");
             var statusText = UiKit.CreateText("", 13.5, UiKit.RED, 600);
             card.Children.Add(UiKit.WithMargin(statusText, 0, 8, 0, 0));
-            FrameworkElement page = null;
-            Action SignIn = async () =>
-            {
-                string u = usernameField.Value().Trim(), p = passwordBox.Password;
-                if (u.Length == 0 || p.Length == 0) { statusText.Foreground = UiKit.ToBrush(UiKit.RED); statusText.Text = "Your username and password"; return; }
-                AppStore.Set("admUser", u);
-                // Fills the device details before the login body is stamped with them.
-                await Device.Fill(currentUser);
-                Run("admin/login", Device.Stamp(BuildObject("username", u, "password", p)), j =>
-                {
-                    AuthToken = GetString(j, "token", ""); currentUser = GetObject(j, "me");
-                    // A user who must change the password goes to Forced before any screen loads,
-                    // and the sign-in page stays open.
-                    if (GetBool(currentUser, "mustChange")) { Forced(false); return; }
-                    if (page != null) win.ClosePage(page);
-                    _ = Boot();
-                }, statusText);
-            };
+            var form = new LoginForm { usernameField = usernameField, passwordBox = passwordBox, statusText = statusText };
             // Enter in the password box signs in just as the button does.
-            passwordBox.KeyDown += (e, k) => { if (k.Key == Key.Enter) SignIn(); };
-            card.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Primary("Sign in", "i-lock", SignIn), 0, 14, 0, 0));
+            passwordBox.KeyDown += form.OnKeyDown;
+            card.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Primary("Sign in", "i-lock", form.SignIn), 0, 14, 0, 0));
 
-            page = Push("Admin Panel sign-in", body, null, null, true);
+            form.page = Push("Admin Panel sign-in", body, null, null, true);
             usernameField.Box.Focus();
+        }
+
+        // The device details sent with a sign-in, as the lock screen sent them.
+        static class Device
+        {
+            public static JsonObject Stamp(JsonObject body) { body["platform"] = "desktop"; body["machine"] = Environment.MachineName; return body; }
+        }
+
+        // A password the owner set (or reset) is changed before any screen loads, built like
+        // MyPassword; the sheet cannot be closed unless cancel is allowed.
+        static void Forced(bool cancel)
+        {
+            var box = UiKit.Col();
+            box.Children.Add(SollaVo.Theme2.Paragraph("Please choose a new password of your own before you continue.", 14));
+            PasswordBox cur = Pass(box, "Current password");
+            PasswordBox nx = Pass(box, "New password (8 to 15 characters)");
+            nx.MaxLength = PW_MAX;
+            var st = Status(box);
+            box.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Primary("Change password", null, () =>
+            {
+                if (!PwOk(nx.Password, st)) return;
+                Run("admin/password", BuildObject("current", cur.Password, "next", nx.Password), r =>
+                {
+                    win.UnlockOverlay(); win.CloseOverlay();
+                    // The sign-in page goes, and the panel starts as after any sign-in.
+                    CloseAdmin();
+                    _ = Boot();
+                }, st);
+            }), 0, 12, 0, 0));
+            var out0 = UiKit.MakeTappable(UiKit.CreateText("Sign out instead", 14, SollaVo.Theme2.MUTED, 700), () => { win.UnlockOverlay(); win.CloseOverlay(); SignOut(); });
+            out0.HorizontalAlignment = HorizontalAlignment.Center;
+            box.Children.Add(UiKit.WithMargin(out0, 0, 16, 0, 0));
+            win.Sheet("Change your password", box);
+            if (!cancel) win.LockOverlay();
         }
 
         // 8 to 15 characters, no spaces
@@ -510,7 +532,7 @@ namespace SollaVo
             if (l == "Assign a new task") return () => Run("admin/tasks?scope=mine&status=open", null,
                 j => TaskEdit(null, j, null));
             if (l == "Serial number register") return RSerials;
-            if (a.StartsWith("T:sales_")) return () => Section("bills");
+            if (a.StartsWith("T:sales_") && a != "T:sales_return") return () => Section("bills");
             if (a.StartsWith("T:purchase_gst") || a.StartsWith("T:purchase_plain")) return () => Section("stock");
             if (a.StartsWith("T:expense_")) return () => Section("expenses");
             if (a == "T:receipt" || a == "T:payment" || a == "T:vouchers_all") return () => Section("vouchers");

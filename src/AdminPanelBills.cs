@@ -143,8 +143,8 @@ internal static partial class AdminPanel
         var btns = new List<FrameworkElement>
         {
             Theme2.Primary("View / print bill", "i-file", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", ""))),
-            UiKit.WaBtn("Send on WhatsApp with PDF", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", ""))),
-            Theme2.Ghost("Send by email / Save PDF", "i-send", () => WebDoc("Bill " + GetString(inv, "no", ""), "bill", GetString(inv, "id", "")))
+            UiKit.WaBtn("Send on WhatsApp with PDF", () => SharePdf(inv, set, true)),
+            Theme2.Ghost("Send by email / Save PDF", "i-send", () => SharePdf(inv, set, false))
         };
         // Caches the settings that came with this bill, so that WithShop can answer without
         // another request.
@@ -283,6 +283,117 @@ internal static partial class AdminPanel
         p.Children.Add(UiKit.WithMargin(Theme2.Primary("Save bill", "i-check", ed.SaveBill), 0, 8, 0, 0));
     }
 
+    /// <summary>The new-bill form: its boxes, its item lines and the running total.</summary>
+    sealed class BillEditor
+    {
+        public JsonObject set;
+        public JsonArray prods;
+        public List<JsonObject> parties;
+        public DatePicker day;
+        public CheckBox GstCheckBox, inc, booked, deduct;
+        public ChoiceSelector party, pay, recvMode;
+        public Screens.Field name, phone, email, gstin, recv, note;
+        public StackPanel rows, part;
+        public List<Line> lines;
+        public TextBlock total, StatusText;
+
+        /// <summary>A picked party fills the customer boxes; the cash customer empties them.</summary>
+        internal void FillPartyFields(string id)
+        {
+            var x = parties.FirstOrDefault(p => GetString(p, "id", "") == id) ?? new JsonObject();
+            name.Text = GetString(x, "name", ""); phone.Text = GetString(x, "phone", "");
+            email.Text = GetString(x, "email", ""); gstin.Text = GetString(x, "gstin", "");
+        }
+
+        /// <summary>The GST % of each line shows only on a GST bill.</summary>
+        internal void OnGstToggled(object sender, RoutedEventArgs e)
+        {
+            foreach (var l in lines) ((FrameworkElement)l.TaxRate.Box.Parent).Visibility = IsOn(GstCheckBox) ? Visibility.Visible : Visibility.Collapsed;
+            RefreshTotal();
+        }
+
+        internal void OnInclusiveToggled(object sender, RoutedEventArgs e) => RefreshTotal();
+
+        /// <summary>One item line; picking a product fills its name, HSN and rate.</summary>
+        internal void AddLineRow()
+        {
+            var l = new Line();
+            var box = UiKit.Col();
+            var ps = Each(prods).ToList();
+            if (ps.Count > 0)
+            {
+                var pick = Choice(box, "Product", new[] { "" }.Concat(ps.Select(x => GetString(x, "id", ""))).ToArray(),
+                    new[] { "Other item (type it below)" }.Concat(ps.Select(x => GetString(x, "title", ""))).ToArray(), "");
+                pick.Changed += id =>
+                {
+                    l.Listing = id;
+                    var x = ps.FirstOrDefault(p => GetString(p, "id", "") == id);
+                    if (x == null) return;
+                    l.Title.Text = GetString(x, "title", ""); l.HsnCode.Text = GetString(x, "hsn", "");
+                    l.Rate.Text = (GetLong(x, "price") / 100.0).ToString("0.00", CultureInfo.InvariantCulture);
+                };
+            }
+            l.Title = Text(box, "Item", "");
+            var grid = new System.Windows.Controls.Primitives.UniformGrid { Columns = 4 };
+            StackPanel Cell() { var c = UiKit.Col(); c.Margin = new Thickness(0, 0, 8, 0); grid.Children.Add(c); return c; }
+            l.Qty = Text(Cell(), "Qty", "1");
+            l.Rate = Text(Cell(), "Rate (₹)", "");
+            l.HsnCode = Text(Cell(), "HSN", "");
+            l.TaxRate = Choice(Cell(), "GST %", GstValues, GstValues, "18");
+            ((FrameworkElement)l.TaxRate.Box.Parent).Visibility = IsOn(GstCheckBox) ? Visibility.Visible : Visibility.Collapsed;
+            box.Children.Add(grid);
+            l.Qty.Changed += _ => RefreshTotal();
+            l.Rate.Changed += _ => RefreshTotal();
+            l.TaxRate.Changed += _ => RefreshTotal();
+            l.View = Card(box);
+            lines.Add(l);
+            rows.Children.Add(l.View);
+        }
+
+        internal void AddLine() { AddLineRow(); lines[^1].Title.Box.Focus(); }
+
+        /// <summary>The amount received now is asked for part payments and advances.</summary>
+        internal void UpdatePaymentVisibility(string v)
+        {
+            part.Visibility = v == "Partial" || v == "Advance" ? Visibility.Visible : Visibility.Collapsed;
+            booked.Visibility = v == "Advance" ? Visibility.Visible : Visibility.Collapsed;
+        }
+
+        internal void RefreshTotal()
+        {
+            double sum = 0, tax = 0;
+            foreach (var l in lines)
+            {
+                double a = Num(l.Qty.Text) * Num(l.Rate.Text), r = IsOn(GstCheckBox) ? Num(l.TaxRate.Val) : 0;
+                // Rates with GST hold the tax inside them; rates without it get the tax on top.
+                double t = IsOn(inc) ? a - a / (1 + r / 100) : a * r / 100;
+                sum += IsOn(inc) ? a : a + t;
+                tax += t;
+            }
+            total.Text = "Total " + Money((long)Math.Round(sum * 100)) + (IsOn(GstCheckBox) ? " · GST " + Money((long)Math.Round(tax * 100)) : "");
+        }
+
+        /// <summary>Saves the bill, then shows it as saved.</summary>
+        internal void SaveBill()
+        {
+            bool gst = IsOn(GstCheckBox);
+            var items = new JsonArray();
+            // Lines without an item name are left out. Rates go in paise and GST % in hundredths,
+            // as a saved bill's items come back.
+            foreach (var l in lines.Where(l => l.Title.Text.Trim().Length > 0))
+                items.Add(BuildObject("listing", l.Listing ?? "", "title", l.Title.Text.Trim(), "hsn", l.HsnCode.Text.Trim(), "qty", Num(l.Qty.Text),
+                    "rate", (long)Math.Round(Num(l.Rate.Text) * 100), "gst", gst ? (long)Math.Round(Num(l.TaxRate.Val) * 100) : 0L));
+            if (items.Count == 0) { StatusText.Text = "Add at least one item."; return; }
+            bool now = part.Visibility == Visibility.Visible;
+            var o = BuildObject("day", FormatYmd(day), "kind", gst ? "tax" : "plain", "inclusive", IsOn(inc), "partyId", party.Val,
+                "buyer", BuildObject("name", name.Text.Trim(), "phone", phone.Text.Trim(), "email", email.Text.Trim(), "gstin", gstin.Text.Trim().ToUpperInvariant()),
+                "items", items, "payment", pay.Val, "recv", now ? (long)Math.Round(Num(recv.Text) * 100) : 0L, "recvMode", recvMode.Val,
+                "booked", pay.Val == "Advance" && IsOn(booked), "deduct", IsOn(deduct), "note", note.Text.Trim());
+            Busy(StatusText);
+            Run("admin/invoice", o, r => { win.Toast("Bill saved"); Back(); BillView(GetString(r, "id")); }, StatusText);
+        }
+    }
+
     /// <summary>Reads a typed number; 0 when it isn't one.</summary>
     private static double Num(string s)
     {
@@ -294,7 +405,7 @@ internal static partial class AdminPanel
     /// <summary>Where a bill's PDF goes, in the documents folder.</summary>
     private static string BillPath(JsonObject inv)
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Sample Traders Bills");
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SollaVo Bills");
         Directory.CreateDirectory(dir);
         // Any character other than letters, digits, underscore, dot or hyphen becomes "-", so a
         // bill number like "A/12" saves as "A-12.pdf". Bills whose numbers clean to the same name
@@ -462,7 +573,7 @@ internal static partial class AdminPanel
 
     private static string DocPath(string name)
     {
-        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "Sample Traders Bills");
+        var dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.MyDocuments), "SollaVo Bills");
         Directory.CreateDirectory(dir);
         return Path.Combine(dir,
             System.Text.RegularExpressions.Regex.Replace(name, "[^A-Za-z0-9_.\\-]", "-") + ".pdf");
