@@ -198,7 +198,13 @@ internal static class ChatSync
         if (wipe && c != null) _ = Task.Run(async () => { try { await Call(c, "delete"); } catch { } });
     }
 
-    public static void Dirty() { }
+    // After a chat edit: one SyncNow 3 s later (edits in between push it back). A merge's own write does not count.
+    public static void Dirty()
+    {
+        if (applying) return;
+        timer ??= new System.Threading.Timer(_ => _ = SyncNow());
+        timer.Change(3000, System.Threading.Timeout.Infinite);
+    }
 
     public static async Task SyncNow()
     {
