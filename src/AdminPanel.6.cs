@@ -154,7 +154,27 @@ internal static partial class AdminPanel
             // With no ledgers, a toast is shown instead of an empty sheet.
             if (list.Count == 0) { win.Toast("No ledgers yet. Add a bill or entry first."); return; }
             var stack = UiKit.Col(0);
-            var pick = new LedgerPicker { rows = UiKit.Col(0), list = list };
+            var rows = UiKit.Col(0);
+            void Fill(string q)
+            {
+                rows.Children.Clear();
+                q = q.Trim().ToLowerInvariant();
+                int n = 0;
+                foreach (var (key, name, group) in list)
+                {
+                    // The name is compared case-insensitively. The key is compared against the
+                    // lower-cased query as it stands, so keys that contain capitals only match by
+                    // name.
+                    if (q.Length > 0 && name.ToLowerInvariant().IndexOf(q) < 0 && key.IndexOf(q) < 0) continue;
+                    // At most 40 matches are shown. n counts matches, not rows, so "Nothing
+                    // matches" appears only when nothing matched at all.
+                    if (++n > 40) break;
+                    rows.Children.Add(Item(name, Nice(group), null, null, Theme2.BLUE, () => RLedger(key, name)));
+                }
+                if (n == 0) Note(rows, "Nothing matches.");
+            }
+            // The picker that runs is LedgerPicker's, which also closes the sheet before the ledger opens.
+            var pick = new LedgerPicker { rows = rows, list = list };
             Search(stack, "Search ledger or party", pick.Filter);
             stack.Children.Add(pick.rows);
             pick.Filter("");

@@ -601,6 +601,7 @@ static partial class AdminPanel
             statusText.Text = "Signing in…";
             try
             {
+                await Device.Fill(currentUser);
                 JsonObject body = Device.Stamp(BuildObject(new object[] { "username", username, "password", password }));
                 JsonObject result;
                 try

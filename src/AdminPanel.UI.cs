@@ -302,6 +302,28 @@ internal static partial class AdminPanel
         var msg2 = U.CreateText("", 13.5, U.RED, 600, true);
         msg2.TextAlignment = TextAlignment.Center;
         box.Children.Add(U.WithMargin(msg2, 0, 8, 0, 0));
+        async void Go()
+        {
+            // An empty password is rejected locally, so no login call is made.
+            if (pw.Password.Length == 0)
+            {
+                msg2.Text = "Enter your password.";
+                return;
+            }
+            try
+            {
+                // Unlocking re-runs the full login for the signed-in username. Any error other
+                // than ApiError is not caught here and escapes the async void method.
+                await Call("admin/login", BuildObject(
+                    "username", GetString(currentUser, "username", ""), "password", pw.Password,
+                    "platform", "desktop", "machine", Environment.MachineName));
+                // Runs only after the login call returns without throwing. A failed attempt leaves
+                // the layer up and shows the server's message.
+                UnlockView();
+            }
+            catch (ApiError ex) { msg2.Text = ex.Message; }
+        }
+        // The unlock that runs is LockForm's (admin/unlock, then Touch), so the panel does not lock again at once.
         var form = new LockForm { passwordBox = pw, statusText = msg2 };
         pw.KeyDown += form.OnKeyDown;
         box.Children.Add(U.WithMargin(Wb.Primary("Unlock", "i-lock", form.Unlock), 0, 12, 0, 0));

@@ -283,19 +283,40 @@ namespace SollaVo
             var passwordBox = Pass(card, "Password");
             var statusText = UiKit.CreateText("", 13.5, UiKit.RED, 600);
             card.Children.Add(UiKit.WithMargin(statusText, 0, 8, 0, 0));
+            FrameworkElement page = null;
+            Action SignIn = async () =>
+            {
+                string u = usernameField.Text.Trim(), p = passwordBox.Password;
+                if (u.Length == 0 || p.Length == 0) { statusText.Foreground = UiKit.ToBrush(UiKit.RED); statusText.Text = "Your username and password"; return; }
+                AppStore.Set("admUser", u);
+                // Fills the device details before the login body is stamped with them.
+                await Device.Fill(currentUser);
+                Run("admin/login", Device.Stamp(BuildObject("username", u, "password", p)), j =>
+                {
+                    AuthToken = GetString(j, "token", ""); currentUser = GetObject(j, "me");
+                    // A user who must change the password goes to Forced before any screen loads,
+                    // and the sign-in page stays open.
+                    if (GetBool(currentUser, "mustChange")) { Forced(false); return; }
+                    if (page != null) win.ClosePage(page);
+                    _ = Boot();
+                }, statusText);
+            };
+            // The sign-in that runs is LoginForm's, which has all of the above and more.
             var form = new LoginForm { usernameField = usernameField, passwordBox = passwordBox, statusText = statusText };
             // Enter in the password box signs in just as the button does.
             passwordBox.KeyDown += form.OnKeyDown;
             card.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Primary("Sign in", "i-lock", form.SignIn), 0, 14, 0, 0));
 
-            form.page = Push("Admin Panel sign-in", body, null, null, true);
+            form.page = page = Push("Admin Panel sign-in", body, null, null, true);
             usernameField.Box.Focus();
         }
 
         // The device details sent with a sign-in, as the lock screen sent them.
         static class Device
         {
-            public static JsonObject Stamp(JsonObject body) { body["platform"] = "desktop"; body["machine"] = Environment.MachineName; return body; }
+            static readonly JsonObject info = new();
+            public static Task Fill(JsonObject user) { info["platform"] = "desktop"; info["machine"] = Environment.MachineName; return Task.CompletedTask; }
+            public static JsonObject Stamp(JsonObject body) { foreach (var kv in info) body[kv.Key] = kv.Value?.DeepClone(); return body; }
         }
 
         // A password the owner set (or reset) is changed before any screen loads, built like

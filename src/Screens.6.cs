@@ -282,7 +282,7 @@ internal static partial class Screens
             "No account, ads, trackers or analytics: your saved data stays on this PC. Only what you choose to send (WhatsApp, calls, Ixreto AI messages) leaves the PC",
             "Chats, requests and settings are encrypted on this PC with Windows data protection (only your Windows account can read them)",
             "All connections use HTTPS",
-            "Updates download only from shop.example and must match their SHA-256 checksum before they run",
+            "Updates download only from store.example and must match their SHA-256 checksum before they run",
             "Links are filtered: only web, phone, mail and WhatsApp links open",
             "Files are read only when you pick them; programs and fake files (wrong type) are refused",
             "Optional PIN lock for Ixreto AI (the PIN is stored only as a salted hash)",
