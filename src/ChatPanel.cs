@@ -49,7 +49,7 @@ public class ChatPanel : Grid
         ColumnDefinitions.Add(new ColumnDefinition());
 
         var left = new DockPanel { Margin = new Thickness(14, 14, 8, 14) };
-        var add = UiKit.Primary("New chat", "i-new", () => { cur = null; Show(); box.Box.Focus(); });
+        var add = UiKit.Primary("New chat", "i-new", () => { cur = null; FillSide(); Show(); box.Box.Focus(); });
         DockPanel.SetDock(add, Dock.Top); left.Children.Add(add);
         var sync = UiKit.MakeTappable(new Border { Padding = new Thickness(10, 12, 10, 4), Child = Line("i-shield", syncLabel) }, () => Screens.SyncDialog(w), lift: false);
         DockPanel.SetDock(sync, Dock.Bottom); left.Children.Add(sync);

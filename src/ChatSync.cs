@@ -182,7 +182,8 @@ internal static class ChatSync
             if (st == 200 && r["blob"] != null) Open(c, AppStore.ToDisplayString(r["blob"])); // proves the passphrase
             if (!Save(c)) return "Windows could not store the sync key securely (DPAPI error). Sync stays off.";
             mem = c; LastError = "";
-            await Sync(c, false).ConfigureAwait(false);
+            // Sync is on from here: a failed first run is kept as LastError, as SyncNow does.
+            try { await Sync(c, false).ConfigureAwait(false); } catch (Exception e) { LastError = e.Message; }
             return null;
         }
         catch (Exception e) { return e.Message; }
