@@ -54,7 +54,7 @@ public partial class MainWindow : Window
         {
             UiKit.SetPaused(WindowState == WindowState.Minimized);
             if (WindowState == WindowState.Minimized) minimizedAt = DateTime.Now;
-            else if (DateTime.Now - minimizedAt > TimeSpan.FromMinutes(1)) Relock();
+            else if (minimizedAt != default) { if (DateTime.Now - minimizedAt > TimeSpan.FromMinutes(1)) Relock(); minimizedAt = default; }
             if (maxBtn != null) maxBtn.Child = Caption(WindowState == WindowState.Maximized ? "\uE923" : "\uE922");
         };
         Deactivated += (_, _) => deactivatedAt = DateTime.Now;
@@ -63,7 +63,7 @@ public partial class MainWindow : Window
     }
 
     // After a minute minimised or two in the background the AI chat asks for its PIN again.
-    void Relock() { if (!AiUnlocked || !Lock.HasPin) return; AiUnlocked = false; if (tab == 2 && IsLoaded) ShowTab(2); }
+    void Relock() { if (!AiUnlocked || !Lock.HasPin) return; AiUnlocked = false; if (tab == 2 && IsLoaded) { ShowTab(0); ShowTab(2); } }
 
     void AfterSplash()
     {
