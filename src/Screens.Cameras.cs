@@ -116,7 +116,7 @@ internal static partial class Screens
         {
             var p = NumberParser.Parse(code.Text);
             msg.Text = p.note;
-            if (!p.hasHost && !p.hasSerial) { msg.Foreground = UiKit.ToBrush(UiKit.RED); return; }
+            if (!p.Device.Ready() && !p.hasSerial) { msg.Foreground = UiKit.ToBrush(UiKit.RED); return; }
             Check(p.Device);
         }), 0, 10, 0, 0));
         col.Children.Add(msg);

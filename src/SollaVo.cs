@@ -150,8 +150,9 @@ public sealed class CamDev
         if (remote.Length == 0) return d;
         d.host = remote;
         if (RemoteRtspPort > 0) d.rtsp = RemoteRtspPort;
-        d.onvif = onvif.Select(p => p.Select(u => Regex.Replace(u ?? "", @"^(rtsp://(?:[^@/]*@)?)[^/:]+(?::\d+)?",
-            m => m.Groups[1].Value + d.HostPort(d.rtsp, 554))).ToArray()).ToList();
+        string Swap(string u) => Regex.Replace(u ?? "", @"^(rtsp://(?:[^@/]*@)?)[^/:]+(?::\d+)?", m => m.Groups[1].Value + d.HostPort(d.rtsp, 554));
+        d.onvif = onvif.Select(p => p.Select(Swap).ToArray()).ToList();
+        d.custom = Swap(custom);
         return d;
     }
 

@@ -163,8 +163,9 @@ public class CamTests
     public void AwaySwapsHostAndPortInsideOnvifUrls()
     {
         var d = new CamDev { host = "192.168.1.20", brand = "onvif", remote = "cams.example.net", RemoteRtspPort = 10554,
-            onvif = { new[] { "rtsp://u:p@192.168.1.20:554/a", "rtsp://192.168.1.20/b" } } };
+            custom = "rtsp://192.168.1.20:8554/live", onvif = { new[] { "rtsp://u:p@192.168.1.20:554/a", "rtsp://192.168.1.20/b" } } };
         var a = d.Away();
+        Assert.Equal("rtsp://cams.example.net:10554/live", a.custom);
         Assert.Equal(("cams.example.net", 10554), (a.host, a.rtsp));
         Assert.Equal(new[] { "rtsp://u:p@cams.example.net:10554/a", "rtsp://cams.example.net:10554/b" }, a.onvif[0]);
         Assert.Equal("rtsp://192.168.1.20/b", d.onvif[0][1]);
