@@ -189,7 +189,7 @@ internal static partial class Screens
             // The star is redrawn right after the toggle so it shows the new state.
             star.MouseLeftButtonUp += (_, e) =>
             {
-                AppStore.ToggleFav(id, AppStore.ToDisplayString(r[0])!, AppStore.ToDisplayString(c["icon"])!);
+                AppStore.ToggleFav(id, AppStore.ToDisplayString(r[0])!, AppStore.ToDisplayString(r[1])!);
                 fav();
                 // Marking the click handled keeps it from bubbling to parent elements.
                 e.Handled = true;
@@ -229,7 +229,7 @@ internal static partial class Screens
             var del = new Border { Width = 34, Height = 34, Background = System.Windows.Media.Brushes.Transparent, Cursor = Cursors.Hand, Child = UiKit.Center(UiKit.Ico("i-trash", 20, UiKit.FAINT)) };
             del.MouseLeftButtonUp += (_, e) =>
             {
-                // An empty title and icon are passed here. The card is removed from the page only
+                // An empty title and subtitle are passed here. The card is removed from the page only
                 // after the 220 ms fade finishes.
                 AppStore.ToggleFav(id, "", "");
                 var fade = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(220));
