@@ -39,9 +39,9 @@ namespace SollaVo
                 btns.Margin = new Thickness(0, 18, 0, 0);
                 btns.Children.Add(UiKit.Primary("Sync now", null, () => { a.CloseOverlay(); a.Toast("Syncing…"); ChatSync.SyncNow(); }));
                 btns.Children.Add(UiKit.WithMargin(UiKit.Ghost("Turn off (keep chats on this PC)", null, () =>
-                { ChatSync.Disable(false); a.CloseOverlay(); a.Toast("Sync is off"); }), 0, 8, 0, 0));
+                { ChatSync.Disable(false); a.ai?.FillSide(); a.CloseOverlay(); a.Toast("Sync is off"); }), 0, 8, 0, 0));
                 btns.Children.Add(UiKit.WithMargin(UiKit.Ghost("Turn off and delete the cloud copy", null, () =>
-                { ChatSync.Disable(true); a.CloseOverlay(); a.Toast("Sync is off and the cloud copy is deleted"); }), 0, 8, 0, 0));
+                { ChatSync.Disable(true); a.ai?.FillSide(); a.CloseOverlay(); a.Toast("Sync is off and the cloud copy is deleted"); }), 0, 8, 0, 0));
                 btns.Children.Add(UiKit.WithMargin(UiKit.Ghost("Close", null, a.CloseOverlay), 0, 8, 0, 0));
                 col.Children.Add(btns);
             }
