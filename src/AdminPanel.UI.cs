@@ -258,7 +258,9 @@ internal static partial class AdminPanel
         ticker.Tick += (_, _) =>
         {
             // The timer removes itself when no pages are open or nobody is signed in. The next
-            // Tick call then creates a fresh one.
+            // Tick call then creates a fresh one. Pages the window closed by itself (a tab picked
+            // in the title bar) no longer count.
+            open.RemoveAll(p => p.Parent == null);
             if (open.Count == 0 || currentUser == null)
             {
                 ticker.Stop();

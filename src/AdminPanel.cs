@@ -235,6 +235,8 @@ namespace SollaVo
         {
             win = Store.Win;
             if (win == null) return;
+            // Pages the window closed by itself (a tab picked in the title bar) leave the list.
+            open.RemoveAll(p => p.Parent == null);
             SollaVo.Theme2.Init();
             // With no stored token sign-in is shown first; a stale token instead fails admin/me
             // with 401, which Call handles by showing sign-in.
@@ -504,10 +506,10 @@ namespace SollaVo
         static void ToggleTheme()
         {
             AppStore.Set("theme", UiKit.Dark ? "light" : "dark");
-            // Rebuild makes new screens from Home; the old ones are dropped from the list so zoom
-            // and close never touch them.
+            // Rebuild makes new screens from Home (or sign-in, before anyone is signed in); the old
+            // ones are dropped from the list so zoom and close never touch them.
             open.Clear();                 // the old screens never heard of the change
-            win.Rebuild(() => { SollaVo.Theme2.Init(); SollaVo.Theme2.Styles(true); Home(); win.Toast(UiKit.Dark ? "Dark mode" : "Light mode"); });
+            win.Rebuild(() => { SollaVo.Theme2.Init(); SollaVo.Theme2.Styles(true); if (currentUser == null) Login(); else Home(); win.Toast(UiKit.Dark ? "Dark mode" : "Light mode"); });
         }
         static string KickerOf(string t)
         {

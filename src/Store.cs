@@ -11,8 +11,8 @@ static class Store
 {
     public static MainWindow Win = null!;
 
-    /// <summary>A page of the shop's website inside the admin panel, signed in with the panel's bearer token.</summary>
-    public static FrameworkElement AdminWeb(string url, string token) => View(url, token, null);
+    /// <summary>A page of the shop's website inside the admin panel, signed in with the panel's bearer token; links off the site open in their app.</summary>
+    public static FrameworkElement AdminWeb(string url, string token) => View(url, token, Win.Open);
 
     /// <summary>The shop's online store on the Shop tab; links off the site open in the browser.</summary>
     public static UIElement Block(MainWindow w) => new Border { Height = 620, Margin = new Thickness(0, 0, 0, 18), Child = View("https://sollavoahm.com/shop", "", w.Open) };

@@ -593,7 +593,8 @@ internal static class Theme2
             (action.Parent as Panel)?.Children.Remove(action);   // a text action is re-skinned as a blue pill
             // A TextBlock action must carry its click Action in Tag; it is replaced by a blue pill
             // with the same text.
-            if (action is TextBlock ft) { var txt = ft.Text; var go = (Action)ft.Tag; action = SmallBlue(txt, go); }
+            // The pill keeps following the link's Visibility, which its screen may still change.
+            if (action is TextBlock ft) { var txt = ft.Text; var go = (Action)ft.Tag; action = SmallBlue(txt, go); action.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding("Visibility") { Source = ft }); }
             toolBox.Children.Add(UiKit.WithMargin(action, 0, 0, tools != null ? 14 : 0, 0));
         }
         if (tools != null) toolBox.Children.Add(tools);
