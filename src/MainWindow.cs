@@ -264,7 +264,7 @@ public partial class MainWindow : Window
     {
         var col = UiKit.Col();
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
-        var x = UiKit.MakeTappable(UiKit.Center(UiKit.Ico("i-x", 20, UiKit.MUTED)), CloseOverlay, false);
+        var x = UiKit.MakeTappable(UiKit.Center(UiKit.Ico("i-x", 20, UiKit.MUTED)), () => { if (!overlayLocked) CloseOverlay(); }, false);
         DockPanel.SetDock(x, Dock.Right); head.Children.Add(x);
         head.Children.Add(UiKit.Heading(title, 20));
         col.Children.Add(head);
