@@ -18,7 +18,7 @@ public static class NumberParser
 
     public sealed class Result
     {
-        public bool hasHost, hasSerial, hasPass;
+        public bool hasHost, hasSerial, hasPass, hasUser;
         /// <summary>What the parse understood.</summary>
         public string note = "";
         public CamDev Device = new CamDev();
@@ -44,7 +44,7 @@ public static class NumberParser
                     case "r": d.rtsp = Num(v, 554); break;
                     case "w": d.http = Num(v, 80); break;
                     case "b": d.brand = v; break;
-                    case "u": d.user = v; break;
+                    case "u": d.user = v; r.hasUser = true; break;
                     case "p": d.pass = v; break;
                     case "c": d.channels = Math.Max(1, Math.Min(64, Num(v, 4))); break;
                     case "n": d.name = v; break;
@@ -73,7 +73,7 @@ public static class NumberParser
                 string cred = auth.Substring(0, at);
                 auth = auth.Substring(at + 1);
                 int c = cred.IndexOf(':');
-                d.user = Dec(c < 0 ? cred : cred.Substring(0, c));
+                d.user = Dec(c < 0 ? cred : cred.Substring(0, c)); r.hasUser = true;
                 d.pass = c < 0 ? "" : Dec(cred.Substring(c + 1));
             }
             HostPort(d, auth, true);
@@ -102,7 +102,7 @@ public static class NumberParser
             { HostPort(d, Regex.Replace(Regex.Replace(v, "(?i)^https?://", ""), "/.*$", ""), false); r.hasHost = d.host.Length > 0; }
             else if (Full(k, "rtsp_?port")) d.rtsp = Num(v, 554);
             else if (Full(k, "port|http_?port|web_?port")) d.http = Num(v, 80);
-            else if (Full(k, "user|username|usr")) d.user = v;
+            else if (Full(k, "user|username|usr")) { d.user = v; r.hasUser = true; }
             else if (k == "name" && d.user == "admin" && !v.Contains('.')) { if (d.name.Length == 0) d.name = v; }
             else if (Full(k, "pass|password|pwd|psw")) { d.pass = v; r.hasPass = true; }
             else if (Full(k, "sn|serial|devid|deviceid|cloudid|uid")) { d.serial = v.ToUpperInvariant(); r.hasSerial = true; }

@@ -87,6 +87,8 @@ internal static partial class Screens
                     int c = RtspProbe.Probe(d.Live(1, false), 6000);
                     if (c == 200 || d.host.Trim().Length == 0)
                         r = new CamAuto.Result { dev = d, code = c == 200 ? 0 : c == 401 ? 1 : 3, msg = c == 200 ? "Video works" : c == 401 ? "The username or password is wrong." : "No video at this address. Check it, and that RTSP is on in the recorder." };
+                    // Video that opened still has its login checked and its cameras counted, as on the automatic path.
+                    if (c == 200) CamAuto.Finish(d, r, null, P);
                 }
                 r ??= CamAuto.Run(d.host, d.user, d.pass, P);
                 a.Dispatcher.InvokeAsync(() =>
@@ -107,14 +109,18 @@ internal static partial class Screens
 
         col.Children.Add(UiKit.WithMargin(UiKit.Primary("Find my video", "i-search", () =>
         {
-            var h = host.Text.Trim();
-            Check(new CamDev { host = brand == "custom" ? "" : h, custom = brand == "custom" ? h : "", channels = brand == "custom" ? 1 : 4, user = user.Text.Trim(), pass = pass.Password, brand = brand });
+            // A custom brand with a bare address, not an rtsp:// one, is checked as that recorder's address.
+            var h = host.Text.Trim(); var b = brand == "custom" && !h.StartsWith("rtsp://") ? "auto" : brand;
+            Check(new CamDev { host = b == "custom" ? "" : h, custom = b == "custom" ? h : "", channels = b == "custom" ? 1 : 4, user = user.Text.Trim(), pass = pass.Password, brand = b });
         }), 0, 16, 0, 0));
         col.Children.Add(Label("Or paste the text of its QR code, label or a setup code", 22));
         var code = new Field("e.g. ELREBEX:h=…, rtsp://…, SN: …", true); col.Children.Add(code);
         col.Children.Add(UiKit.WithMargin(UiKit.Ghost("Read and check", "i-text", () =>
         {
             var p = NumberParser.Parse(code.Text);
+            // What the text leaves out of the login comes from the Username and Password boxes.
+            if (!p.hasUser) p.Device.user = user.Text.Trim();
+            if (!p.hasPass) p.Device.pass = pass.Password;
             msg.Text = p.note;
             if (!p.Device.Ready() && !p.hasSerial) { msg.Foreground = UiKit.ToBrush(UiKit.RED); return; }
             Check(p.Device);

@@ -472,7 +472,7 @@ public static class CamAuto
     }
 
     // Checks the login, counts the cameras when the web login didn't report them, and names the device.
-    static void Finish(CamDev d, Result res, CamFind.Info info, Action<string> p, bool wrong = false)
+    internal static void Finish(CamDev d, Result res, CamFind.Info info, Action<string> p, bool wrong = false)
     {
         p?.Invoke("Checking the username and password…");
         var why = Verify(d, info != null && info.login, wrong);

@@ -126,6 +126,23 @@ public class CamTests
         var r = NumberParser.Parse(NumberParser.Make(d, true));
         Assert.Equal(d.ToJson().ToJsonString(), r.Device.ToJson().ToJsonString());
         Assert.True(r.hasHost && r.hasPass && r.hasSerial);
+        // Shared without the password, the code carries the user but leaves the password to the box.
+        var s = NumberParser.Parse(NumberParser.Make(d, false));
+        Assert.True(s.hasUser && !s.hasPass);
+        Assert.False(NumberParser.Parse("SN: 6E0ABCDEF1234").hasUser);
+    }
+
+    // A picked brand whose video opened is counted and has its login checked, as on the automatic path.
+    [Fact]
+    public void PickedBrandIsCountedAndItsLoginChecked()
+    {
+        using var nvr = new Fake("127.0.7.8", 8554, Fake.Rtsp(p => Regex.IsMatch(p, "^/Streaming/Channels/[1-8]01$")));
+        using var open = new Fake("127.0.7.9", 8554, q => q.Ans(200, q.Method == "OPTIONS" ? "" : "v=0\r\n"));
+        CamAuto.Result Finish(string ip) { var r = new CamAuto.Result { dev = new CamDev { host = ip, rtsp = 8554, brand = "hik", pass = "good" } }; CamAuto.Finish(r.dev, r, null!, null!); return r; }
+        var ok = Finish("127.0.7.8");
+        Assert.True(ok.Ok, ok.msg);
+        Assert.Equal((8, "Hikvision recorder"), (ok.dev.channels, ok.dev.name));
+        Assert.Equal(1, Finish("127.0.7.9").code);
     }
 
     [Fact]
