@@ -51,7 +51,7 @@ public class ChatPanel : Grid
         var left = new DockPanel { Margin = new Thickness(14, 14, 8, 14) };
         var add = UiKit.Primary("New chat", "i-new", () => { cur = null; FillSide(); Show(); box.Box.Focus(); });
         DockPanel.SetDock(add, Dock.Top); left.Children.Add(add);
-        var sync = UiKit.MakeTappable(new Border { Padding = new Thickness(10, 12, 10, 4), Child = Line("i-shield", syncLabel) }, () => Screens.SyncDialog(w), lift: false);
+        var sync = UiKit.MakeTappable(new Border { Padding = new Thickness(10, 12, 10, 4), Background = Brushes.Transparent, Child = Line("i-shield", syncLabel) }, () => Screens.SyncDialog(w), lift: false);
         DockPanel.SetDock(sync, Dock.Bottom); left.Children.Add(sync);
         left.Children.Add(new ScrollViewer { Content = side, Margin = new Thickness(0, 12, 0, 0), VerticalScrollBarVisibility = ScrollBarVisibility.Auto });
         Children.Add(left);
@@ -60,7 +60,7 @@ public class ChatPanel : Grid
         var bar = UiKit.Col(); DockPanel.SetDock(bar, Dock.Bottom);
         bar.Children.Add(tray);
         var input = new DockPanel();
-        attach = UiKit.MakeTappable(new Border { Padding = new Thickness(10), Child = UiKit.Ico("i-clip", 22, UiKit.MUTED), ToolTip = "Attach photos or documents" }, Attach);
+        attach = UiKit.MakeTappable(new Border { Padding = new Thickness(10), Background = Brushes.Transparent, Child = UiKit.Ico("i-clip", 22, UiKit.MUTED), ToolTip = "Attach photos or documents" }, Attach);
         DockPanel.SetDock(attach, Dock.Left); input.Children.Add(attach);
         var send = UiKit.Primary("Send", "i-send", Send); send.Margin = new Thickness(8, 0, 0, 0);
         DockPanel.SetDock(send, Dock.Right); input.Children.Add(send);
@@ -91,7 +91,8 @@ public class ChatPanel : Grid
     {
         cur = null; Show();
         box.Text = q;
-        Send();
+        // Behind the AI PIN the question waits in the box; once the PIN is entered it is shown there to send.
+        if (!Lock.HasPin || w.AiUnlocked) Send();
     }
 
     public void AccessChanged()
@@ -121,8 +122,8 @@ public class ChatPanel : Grid
             var id = AppStore.ToDisplayString(c["id"]);
             bool pin = AppStore.GetBool(c["pin"]), open = cur != null && AppStore.ToDisplayString(cur["id"]) == id;
             var row = new DockPanel();
-            var del = UiKit.MakeTappable(new Border { Padding = new Thickness(6), Child = UiKit.Ico("i-trash", 16, UiKit.FAINT), ToolTip = "Delete" }, () => Delete(id), lift: false);
-            var pn = UiKit.MakeTappable(new Border { Padding = new Thickness(6), Child = UiKit.Ico("i-pin", 16, pin ? UiKit.BRAND : UiKit.FAINT), ToolTip = pin ? "Unpin" : "Pin" }, () => Pin(id), lift: false);
+            var del = UiKit.MakeTappable(new Border { Padding = new Thickness(6), Background = Brushes.Transparent, Child = UiKit.Ico("i-trash", 16, UiKit.FAINT), ToolTip = "Delete" }, () => Delete(id), lift: false);
+            var pn = UiKit.MakeTappable(new Border { Padding = new Thickness(6), Background = Brushes.Transparent, Child = UiKit.Ico("i-pin", 16, pin ? UiKit.BRAND : UiKit.FAINT), ToolTip = pin ? "Unpin" : "Pin" }, () => Pin(id), lift: false);
             DockPanel.SetDock(del, Dock.Right); DockPanel.SetDock(pn, Dock.Right);
             row.Children.Add(del); row.Children.Add(pn);
             var t = UiKit.Col();

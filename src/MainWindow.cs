@@ -19,6 +19,8 @@ namespace SollaVo;
 public partial class MainWindow : Window
 {
     static readonly HttpClient http = new() { Timeout = TimeSpan.FromSeconds(20) };
+    // The installer download may take far longer than the small JSON files.
+    static readonly HttpClient download = new() { Timeout = TimeSpan.FromMinutes(30) };
     static readonly string[] TabKeys = { "home", "services", "ai", "shop", "cameras", "details", "settings", "contact" };
 
     Grid root = null!, tabHost = null!, pageHost = null!, layerHost = null!, overlayHost = null!;
@@ -159,7 +161,6 @@ public partial class MainWindow : Window
     {
         if (index == 2 && Lock.HasPin && !AiUnlocked)
         {
-            _ = ai;   // callers ask the panel straight after ShowTab(2)
             Lock.Prompt(this, () => { AiUnlocked = true; ShowTab(2); }, () => { if (tab == 2) ShowTab(0); });
             return;
         }
@@ -264,7 +265,7 @@ public partial class MainWindow : Window
     {
         var col = UiKit.Col();
         var head = new DockPanel { Margin = new Thickness(0, 0, 0, 14) };
-        var x = UiKit.MakeTappable(UiKit.Center(UiKit.Ico("i-x", 20, UiKit.MUTED)), () => { if (!overlayLocked) CloseOverlay(); }, false);
+        var x = UiKit.MakeTappable(new Border { Background = Brushes.Transparent, Child = UiKit.Center(UiKit.Ico("i-x", 20, UiKit.MUTED)) }, () => { if (!overlayLocked) CloseOverlay(); }, false);
         DockPanel.SetDock(x, Dock.Right); head.Children.Add(x);
         head.Children.Add(UiKit.Heading(title, 20));
         col.Children.Add(head);
@@ -394,7 +395,7 @@ public partial class MainWindow : Window
         try
         {
             say("Downloading SollaVo " + ver + "…", false);
-            var bytes = await http.GetByteArrayAsync(url);
+            var bytes = await download.GetByteArrayAsync(url);
             if (!Convert.ToHexString(SHA256.HashData(bytes)).Equals(AppStore.ToDisplayString(v["sha256"]), StringComparison.OrdinalIgnoreCase))
             { say("The download did not match its checksum, so it was not run.", false); return; }
             var file = Path.Combine(Path.GetTempPath(), "SollaVo-Update-" + ver + ".exe");

@@ -137,7 +137,7 @@ internal static partial class Screens
             // Copies the new chip's look into the existing Border so its tap handler stays
             // attached. Child is detached from nc first, because a WPF element can have only one
             // parent.
-            b.Background = nc.Background; b.BorderBrush = nc.BorderBrush; b.BorderThickness = nc.BorderThickness; b.Child = nc.Child; nc.Child = null;
+            b.Background = nc.Background; b.BorderBrush = nc.BorderBrush; b.BorderThickness = nc.BorderThickness; var child = nc.Child; nc.Child = null; b.Child = child;
         }
     }
 

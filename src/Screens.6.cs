@@ -209,8 +209,7 @@ internal static partial class Screens
                 AppStore.Set("fileAccess", v);
                 // This records that a choice has been made, whichever way the switch was set.
                 AppStore.Set("fileAccessAsked", true);
-                // Tells an open chat panel to update its attach and save controls. It is skipped
-                // when no panel exists.
+                // Tells the chat panel to update its attach and save controls.
                 a.ai?.AccessChanged();
                 a.Toast(v ? "File access is on" : "File access is off. Ixreto AI can't open or save files now.");
             }));
@@ -258,8 +257,6 @@ internal static partial class Screens
                 // Prune runs straight away so the new limit takes effect now rather than at the
                 // next start. FillSide then redraws the chat list without the removed chats.
                 ChatPanel.Prune();
-                // a.ai can be null here, so both refreshes use ?. and are skipped when there is no
-                // chat panel.
                 a.ai?.FillSide();
                 a.Toast(keepVals[i] == 0 ? "Chats are kept" : "Chats older than " + keepVals[i] + " days are deleted");
             }), 0, 14, 0, 0)), 18, 22), 0, 14, 0, 0));

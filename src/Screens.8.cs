@@ -113,8 +113,7 @@ namespace SollaVo
                         pass.Clear();
                         a.CloseOverlay();
                         a.Toast("Encrypted sync is on");
-                        // Refreshes the chat side list only when a chat view exists, because the
-                        // sync may have brought in chats.
+                        // Refreshes the chat side list, because the sync may have brought in chats.
                         a.ai?.FillSide();
                     }
                     else

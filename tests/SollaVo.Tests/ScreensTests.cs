@@ -21,9 +21,10 @@ public class ScreensTests
     {
         Hours.Set(new JsonArray());
         var ist = DateTime.UtcNow.AddMinutes(330);
-        if (ist.Hour < 2) return; // closing at or before now needs an hour >= 1 (0 reads as unset)
-        AppStore.Shop = new JsonObject { ["open"] = 1, ["close"] = ist.Hour };
-        var expect = ist.Date.AddDays(1).AddHours(1) - ist;
+        // In the hour 0 no closing hour can precede now (0 reads as unset): today's opening is waited for.
+        bool early = ist.Hour == 0;
+        AppStore.Shop = new JsonObject { ["open"] = 1, ["close"] = early ? 2 : ist.Hour };
+        var expect = ist.Date.AddDays(early ? 0 : 1).AddHours(1) - ist;
         Assert.InRange((Hours.UntilChange() - expect).TotalSeconds, -5, 0.5);
     }
 
