@@ -546,10 +546,9 @@ internal static partial class AdminPanel
         if (Can("dash", 'v'))
         {
             Wait(host);
-            // On an API error the message is shown, but DrawDash still runs with null stats and
-            // replaces that message.
+            // On an API error the message is shown in place of the widgets.
             try { st = await Call("admin/stats?days=" + days); }
-            catch (ApiError ex) { host.Children.Clear(); Note(host, ex.Message); }
+            catch (ApiError ex) { host.Children.Clear(); Note(host, ex.Message); return; }
         }
         DrawDash(host, st);
     }

@@ -76,8 +76,9 @@ static class AppStore
                     if (n == null) continue; var id = SafeId(ToDisplayString(n["id"])); if (id.Length == 0) continue;
                     var c = JsonNode.Parse(n.ToJsonString())!.AsObject(); var f = Path.Combine(ChatDir, id + ".dat"); var msgs = new JsonArray();
                     // The hash is taken from the stored text, so an unchanged chat is not
-                    // rewritten on the next save.
-                    if (File.Exists(f)) { var raw = Sec.Unprotect(File.ReadAllText(f)); if (raw != null) { msgs = JsonNode.Parse(raw)!.AsArray(); chatHash[id] = Hash(raw); } }
+                    // rewritten on the next save. A file that can't be read or parsed loads as no
+                    // messages with the hash of none, so it is kept unless the chat changes.
+                    if (File.Exists(f)) { try { var raw = Sec.Unprotect(File.ReadAllText(f)); msgs = JsonNode.Parse(raw)!.AsArray(); chatHash[id] = Hash(raw); } catch { chatHash[id] = Hash("[]"); } }
                     c["msgs"] = msgs; arr.Add(c);
                 }
         }
@@ -177,9 +178,10 @@ static class AppStore
             {
                 int depth = 1, j = i + 1;
                 // Braces are matched by depth, so {a?{b}:c} is taken whole. If the template ends
-                // first, j stops at its length and the body loses its last character.
+                // first, j stops at its length and the body loses its last character (a closing
+                // '{' gives an empty body).
                 while (j < tpl.Length && depth > 0) { if (tpl[j] == '{') depth++; else if (tpl[j] == '}') depth--; j++; }
-                var body = tpl.Substring(i + 1, j - i - 2);
+                var body = tpl.Substring(i + 1, Math.Max(0, j - i - 2));
                 int qm = body.IndexOf('?'), pipe = body.IndexOf('|');
                 // Only a word-character key before '?' makes a conditional, so {x|y?} or {?a} fall
                 // through to the fallback or plain-key cases.
@@ -187,12 +189,12 @@ static class AppStore
                 {
                     var key = body[..qm]; var opts = body[(qm + 1)..];
                     // Split NESTED selectors at the branch's ':' (e.g. {r?Return Window:dt?:clock}) - the inner branch's ':' has '}' before it
-                    int d = 0, split = -1;
+                    int d = 0, split = -1, last = -1;
                     // A ':' counts as the branch split only at depth 0 and right after a '}', so a
                     // nested selector's own ':' stays inside the yes branch; with no such ':', the
-                    // last ':' in the options is used.
-                    for (int k = 0; k < opts.Length; k++) { var ch = opts[k]; if (ch == '{') d++; else if (ch == '}') d--; else if (ch == ':' && d == 0 && k > 0 && opts[k - 1] == '}') { split = k; break; } }
-                    if (split < 0) split = opts.LastIndexOf(':');
+                    // last ':' at depth 0 is used, so one in a nested no branch stays inside it.
+                    for (int k = 0; k < opts.Length; k++) { var ch = opts[k]; if (ch == '{') d++; else if (ch == '}') d--; else if (ch == ':' && d == 0) { if (k > 0 && opts[k - 1] == '}') { split = k; break; } last = k; } }
+                    if (split < 0) split = last;
                     var yes = split >= 0 ? opts[..split] : opts;
                     var no = split >= 0 ? opts[(split + 1)..] : "";
                     sb.Append(Fill(act(key).Length > 0 ? yes : no, v));

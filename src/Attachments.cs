@@ -378,13 +378,14 @@ namespace SollaVo {
     }
 
     static byte[] A85(byte[] src) {
-      var o = new List<byte>(); uint acc = 0; int n = 0;
+      var o = new List<byte>(); uint acc = 0; int n = 0; bool opened = false;
       foreach (var c in src) {
         char ch = (char)c;
-        if (ch == '~') break;
+        // The '~' of a "<~" prefix is skipped; any other '~' ends the data.
+        if (ch == '~') { if (opened) { opened = false; continue; } break; }
         if (char.IsWhiteSpace(ch)) continue;
         // Skips the opening '<' of a "<~" prefix, only before any data has been decoded.
-        if (ch == '<' && n == 0 && o.Count == 0) continue;
+        if (ch == '<' && n == 0 && o.Count == 0) { opened = true; continue; }
         // 'z' stands for four zero bytes and counts only at a group boundary.
         if (ch == 'z' && n == 0) { o.AddRange(new byte[] {0, 0, 0, 0}); continue; }
         if (ch < '!' || ch > 'u') continue;

@@ -246,7 +246,7 @@ internal static class ChatSync
         if (AppStore.GetBool(w["pinned"])) c["pin"] = true;
         if (AppStore.ToDisplayString(w["agent"]).Length > 0) c["agent"] = AppStore.ToDisplayString(w["agent"]);
         var ms = new JsonArray();
-        if (w["msgs"] is JsonArray arr) foreach (var m in arr) if (m != null) ms.Add(new JsonObject { ["r"] = AppStore.ToDisplayString(m["role"]) == "user" ? "u" : "a", ["c"] = AppStore.ToDisplayString(m["text"]) });
+        if (w["msgs"] is JsonArray arr) foreach (var m in arr) if (m != null) ms.Add(new JsonObject { ["r"] = AppStore.ToDisplayString(m["role"]) == "user" ? "u" : "a", ["c"] = AppStore.ToDisplayString(m["text"]), ["ts"] = m["ts"]?.DeepClone() });
         c["msgs"] = ms; c["synced"] = true; // nothing local needs pushing after a merge
         return c;
     }
@@ -338,6 +338,7 @@ internal static class ChatSync
         // local absence against.
         c.Known = new HashSet<string>(outW.Keys);
         LastSync = now;
-        Save(c);
+        // Sync turned off (or on again with a new code) while this run was waiting is not undone.
+        Application(() => { if (mem == c) Save(c); });
     }
 }

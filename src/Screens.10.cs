@@ -337,9 +337,10 @@ namespace SollaVo
                     "• Storage: " + st.days[st.DayIndex] + " days recording\n" +
                     "• Name: " + (string.IsNullOrEmpty(name.Text) ? "-" : name.Text) +
                     " · Area: " + (string.IsNullOrEmpty(area.Text) ? "-" : area.Text);
-                // The clipboard can be held by another process and SetText then throws. The
-                // failure is ignored, and the message below still shows.
-                try { System.Windows.Clipboard.SetText(body); } catch { }
+                // The clipboard can be held by another process and SetText then throws; the user is
+                // told it was not copied.
+                try { System.Windows.Clipboard.SetText(body); }
+                catch { System.Windows.MessageBox.Show("Could not copy the quotation text.", "SollaVo", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); return; }
                 System.Windows.MessageBox.Show("Quotation text copied.", "SollaVo", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             }), 0, 10, 0, 0));
             left.Children.Add(WhereNote(a));

@@ -230,7 +230,8 @@ internal static partial class Screens
             del.MouseLeftButtonUp += (_, e) =>
             {
                 // An empty title and subtitle are passed here. The card is removed from the page only
-                // after the 220 ms fade finishes.
+                // after the 220 ms fade finishes, so a click on a card already removed does nothing.
+                if (!AppStore.IsFav(id)) return;
                 AppStore.ToggleFav(id, "", "");
                 var fade = new System.Windows.Media.Animation.DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(220));
                 fade.Completed += (_, _) => p.Children.Remove(card);

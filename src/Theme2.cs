@@ -286,13 +286,16 @@ internal static class Theme2
             System.IO.Directory.CreateDirectory(dir);
             var f = System.IO.Path.Combine(dir, "sg-700.ttf");
             // The font file is copied only when absent, so an existing file in the fonts folder is
-            // never overwritten.
+            // never overwritten. It is written under a temporary name and moved in whole.
             if (!System.IO.File.Exists(f))
+            {
                 using (var src = Application.GetResourceStream(new Uri("pack://application:,,,/assets/fonts/sg-700.ttf")).Stream)
-                using (var dst = System.IO.File.Create(f)) src.CopyTo(dst);
+                using (var dst = System.IO.File.Create(f + ".tmp")) src.CopyTo(dst);
+                System.IO.File.Move(f + ".tmp", f, true);
+            }
             // A FontFamily base URI must end with a separator for the "./#family" reference to
             // resolve inside that folder.
-            var fam = new FontFamily(new Uri(dir.TrimEnd('\\') + "\\"), "./#Space Grotesk Light, Segoe UI");
+            var fam = new FontFamily(new Uri(dir.TrimEnd('\\') + "\\"), "./#Space Grotesk, Segoe UI");
             // If no typeface resolves, or any step above throws, the app falls back to UiKit.Font.
             if (fam.GetTypefaces().Count > 0) return fam;
         }
@@ -310,7 +313,7 @@ internal static class Theme2
     public static Border Card(UIElement child = null, double pad = 18, double radius = 16)
     {
         var b = new Border { Background = UiKit.ToBrush(CARD), BorderBrush = UiKit.ToBrush(LINE), BorderThickness = new Thickness(1),
-            CornerRadius = new CornerRadius(16), Padding = new Thickness(pad), Child = child };
+            CornerRadius = new CornerRadius(radius), Padding = new Thickness(pad), Child = child };
         // The drop shadow is only applied in the light theme.
         if (!Dark) b.Effect = new DropShadowEffect { BlurRadius = 14, ShadowDepth = 2, Opacity = 0.05, Color = Colors.Black, Direction = 270 };
         return b;

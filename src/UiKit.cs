@@ -99,10 +99,10 @@ internal static class UiKit
                 if (System.IO.File.Exists(target)) continue;   // extracted on a prior run
                 var res = System.Windows.Application.GetResourceStream(new Uri(
                     "pack://application:,,,/assets/fonts/pjs-" + w + ".ttf"));
-                // File.Create truncates, so a file left half-written by an earlier failed copy
-                // would be skipped on the next run by the Exists check above.
-                using var fs = System.IO.File.Create(target);
-                res.Stream.CopyTo(fs);
+                // Written under a temporary name and moved in whole, so a copy that fails partway
+                // leaves no file for the Exists check above to reuse.
+                using (var fs = System.IO.File.Create(target + ".tmp")) res.Stream.CopyTo(fs);
+                System.IO.File.Move(target + ".tmp", target, true);
             }
             var f = new System.Windows.Media.FontFamily(
                 new Uri(dir.TrimEnd('\\') + "\\"), "./#Plus Jakarta Sans, Segoe UI");

@@ -17,16 +17,17 @@ namespace SollaVo;
 /// </summary>
 public sealed class VTile : Border
 {
-    static LibVLC? vlc;
+    static volatile LibVLC? vlc;
     static readonly object initLock = new();
-    public static string? InitError;
+    public static volatile string? InitError;
     static Task? warm;
 
     public static LibVLC? Vlc => Init();
 
     /// <summary>True once loading the player has finished, whether or not it succeeded
-    /// (so callers can tell "still loading" apart from "this PC cannot play video").</summary>
-    public static bool VlcReady { get { lock (initLock) return vlc != null || InitError != null; } }
+    /// (so callers can tell "still loading" apart from "this PC cannot play video").
+    /// Read without the lock, which Init holds while the library loads.</summary>
+    public static bool VlcReady => vlc != null || InitError != null;
 
     public string? Url { get; private set; }
 
@@ -308,13 +309,13 @@ public sealed class VTile : Border
             s.Player.SetVideoCallbacks(s.LockCb, s.UnlockCb, s.disp);
             s.Player.EncounteredError += (o, e) => Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (cur == s) SetStatus("Could not connect to this camera.\nCheck the address, password and that RTSP is on.");
+                if (cur == s) { SetStatus("Could not connect to this camera.\nCheck the address, password and that RTSP is on."); watch?.Stop(); }
             }));
             // A recorder that has no camera, or no recording, closes the stream at once - end the
             // wait then instead of running out the clock.
             s.Player.EndReached += (o, e) => Dispatcher.BeginInvoke(new Action(() =>
             {
-                if (cur == s && !s.gotFrame) SetStatus("The recorder closed the video.\nThere may be no camera on this channel, or no recording at this time.");
+                if (cur == s && !s.gotFrame) { SetStatus("The recorder closed the video.\nThere may be no camera on this channel, or no recording at this time."); watch?.Stop(); }
             }));
 
             cur = s;
@@ -427,6 +428,8 @@ public sealed class VTile : Border
 
     public void Stop()
     {
+        // A start deferred until the player has loaded is dropped too.
+        playGen++;
         watch?.Stop();
         // `cur` is cleared first, so queued Paint calls and error handlers for this session see
         // they are stale.

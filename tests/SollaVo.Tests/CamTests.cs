@@ -95,6 +95,10 @@ public class CamTests
         var r = CamAuto.Run("127.0.7.6", "admin", "bad", null!);
         Assert.Equal(1, r.code);
         foreach (var x in f) x.Dispose();
+        // With no RTSP port open at all.
+        f = OnvifCam("127.0.7.10"); f[1].Dispose();
+        Assert.Equal(1, CamAuto.Run("127.0.7.10", "admin", "bad", null!).code);
+        f[0].Dispose();
     }
 
     [Fact]

@@ -72,4 +72,24 @@ public class ChatTests : IDisposable
         var e = Assert.Throws<Exception>(() => ChatSync.Open(ChatSync.Derive(code, "wrong horse battery"), blob));
         Assert.Equal("Wrong sync passphrase for this sync code", e.Message);
     }
+
+    [Fact]
+    public void ChatsAfterAnUnreadableChatFileStillLoad()
+    {
+        if (!AppStore.Dir.StartsWith(Path.GetTempPath())) return; // a real data folder (Windows) is left alone
+        var d = Directory.CreateDirectory(Path.Combine(AppStore.Dir, "chats")).FullName;
+        File.WriteAllText(Path.Combine(d, "index.dat"), """[{"id":"a","title":"Broken"},{"id":"b","title":"NVR"}]""");
+        File.WriteAllText(Path.Combine(d, "a.dat"), "[{\"r\":\"u\",");
+        File.WriteAllText(Path.Combine(d, "b.dat"), """[{"r":"u","c":"Camera 3 offline"}]""");
+        var chats = AppStore.List("chats");
+        Assert.Equal(2, chats.Count);
+        Assert.Equal("Camera 3 offline", chats[1]!["msgs"]![0]!["c"]!.GetValue<string>());
+    }
+}
+
+static class DataDir
+{
+    // AppStore keeps its files in the user's data folder, which the tests take from a temporary one.
+    [System.Runtime.CompilerServices.ModuleInitializer]
+    internal static void Init() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory("sollavo").FullName);
 }
