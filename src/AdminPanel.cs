@@ -135,7 +135,7 @@ namespace SollaVo
         /// The date in India (UTC+5:30), not the machine's local date, so a screen's "today" does
         /// not depend on the PC's time zone.
         /// </summary>
-        static string Today() { var n = DateTime.UtcNow.AddHours(5.5); return n.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
+        static string Today() { return DateTime.UtcNow.AddHours(5.5).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture); }
         static string Nice(string ymd)
         {
             // Anything not in yyyy-MM-dd form is returned unchanged, null included.
@@ -248,7 +248,7 @@ namespace SollaVo
         {
             try
             {
-                currentUser = (JsonObject)await Call("admin/me");
+                currentUser = await Call("admin/me");
                 await LoadLayout();
                 Home();
                 Welcome(false);
@@ -432,9 +432,8 @@ namespace SollaVo
         {
             // full available width on every screen; forms keep a readable max
             // width on their own
-            var s = new StackPanel { Margin = new Thickness(0, 16, 0, 48),
-                                     MaxWidth = 1240, HorizontalAlignment = HorizontalAlignment.Stretch };
-            return s;
+            return new StackPanel { Margin = new Thickness(0, 16, 0, 48),
+                                    MaxWidth = 1240, HorizontalAlignment = HorizontalAlignment.Stretch };
         }
         // Every Admin Panel screen is in the same frame, inside the window: this
         // app's own top bar over a bar of the screen's actions. `action` is a
