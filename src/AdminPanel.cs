@@ -342,9 +342,9 @@ namespace SollaVo
                     _ = Boot();
                 }, st);
             }), 0, 12, 0, 0));
-            var out0 = UiKit.MakeTappable(UiKit.CreateText("Sign out instead", 14, SollaVo.Theme2.MUTED, 700), () => { win.UnlockOverlay(); win.CloseOverlay(); SignOut(); });
-            out0.HorizontalAlignment = HorizontalAlignment.Center;
-            box.Children.Add(UiKit.WithMargin(out0, 0, 16, 0, 0));
+            var signOutLink = UiKit.MakeTappable(UiKit.CreateText("Sign out instead", 14, SollaVo.Theme2.MUTED, 700), () => { win.UnlockOverlay(); win.CloseOverlay(); SignOut(); });
+            signOutLink.HorizontalAlignment = HorizontalAlignment.Center;
+            box.Children.Add(UiKit.WithMargin(signOutLink, 0, 16, 0, 0));
             win.Sheet("Change your password", box);
             if (!cancel) win.LockOverlay();
         }
@@ -385,13 +385,13 @@ namespace SollaVo
             {
                 // WebView2 keeps its user data in a folder of its own under the
                 // user's local application data, where it can always write
-                var tempFolder = Path.Combine(
+                var userDataFolder = Path.Combine(
                     Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                     "SollaVo", "WebView2");
-                var myEnv = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
-                    null, tempFolder);
+                var env = await Microsoft.Web.WebView2.Core.CoreWebView2Environment.CreateAsync(
+                    null, userDataFolder);
                 // This throws when WebView2 is not installed, which the catch below reports.
-                await wv.EnsureCoreWebView2Async(myEnv);
+                await wv.EnsureCoreWebView2Async(env);
                 var web = wv.CoreWebView2;
                 // Dev tools are turned off so the page cannot be inspected from this window.
                 web.Settings.AreDevToolsEnabled = false;
