@@ -55,16 +55,16 @@ internal static partial class AdminPanel
         }
 
         // Only these kinds get a "View all" link in the header; every other kind gets none.
-        string ctitle = null;
-        Action car = null;
+        string linkText = null;
+        Action linkClick = null;
         switch (type)
         {
-            case "recent":  ctitle = "View all"; car = () => Section("orders"); break;
-            case "bills":   ctitle = "View all"; car = () => Section("bills"); break;
+            case "recent":  linkText = "View all"; linkClick = () => Section("orders"); break;
+            case "bills":   linkText = "View all"; linkClick = () => Section("bills"); break;
             case "stock":
-            case "popular": ctitle = "View all"; car = () => Section("items"); break;
-            case "due":     ctitle = "View all"; car = () => Section("accounts"); break;
-            case "tasks":   ctitle = "View all"; car = Tasks; break;
+            case "popular": linkText = "View all"; linkClick = () => Section("items"); break;
+            case "due":     linkText = "View all"; linkClick = () => Section("accounts"); break;
+            case "tasks":   linkText = "View all"; linkClick = Tasks; break;
         }
 
         StackPanel body = UiKit.Col();
@@ -89,11 +89,11 @@ internal static partial class AdminPanel
 
             // Sales over the period as a line chart, with the total above it.
             case "chart":
-                JsonArray times = GetObject(s, "series")?["sales"] as JsonArray;
-                if (times == null) return null;
+                JsonArray sales = GetObject(s, "series")?["sales"] as JsonArray;
+                if (sales == null) return null;
                 // An entry that cannot be read as a number counts as 0, so it still takes its
                 // place in the chart.
-                double[] values = times.Select(x => { try { return x.GetValue<double>(); } catch { return 0; } }).ToArray();
+                double[] values = sales.Select(x => { try { return x.GetValue<double>(); } catch { return 0; } }).ToArray();
                 // The total is summed as a double and then truncated to long; the period word is
                 // "months" only when unit is exactly "month", and "days" otherwise.
                 body.Children.Add(UiKit.CreateText(Money((long)values.Sum())
@@ -204,7 +204,7 @@ internal static partial class AdminPanel
             // Unknown kinds give no card.
             default: return null;
         }
-        return Theme2.Titled(WTitle(w), body, ctitle, car);
+        return Theme2.Titled(WTitle(w), body, linkText, linkClick);
     }
 
     // The icon a kpi card shows for its number.
@@ -322,7 +322,7 @@ internal static partial class AdminPanel
             int idx = i;
             // Only object entries get a row; idx still counts every entry, so Move and Remove act
             // on the array position the row was built from.
-            if (!(ws[i] is JsonObject only)) continue;
+            if (!(ws[i] is JsonObject card)) continue;
 
             DockPanel dp = new DockPanel();
             StackPanel btns = UiKit.Row();
@@ -331,21 +331,21 @@ internal static partial class AdminPanel
             // is rebuilt against the new order.
             btns.Children.Add(Mini("▲", () => { Move(ws, idx, -1); DrawEdit(b); }));
             btns.Children.Add(Mini("▼", () => { Move(ws, idx, 1); DrawEdit(b); }));
-            btns.Children.Add(Mini(GetBool(only, "hide") ? "Show" : "Hide", () => { only["hide"] = !GetBool(only, "hide"); DrawEdit(b); }));
-            btns.Children.Add(Mini("Edit", () => WidgetEdit(only, b)));
+            btns.Children.Add(Mini(GetBool(card, "hide") ? "Show" : "Hide", () => { card["hide"] = !GetBool(card, "hide"); DrawEdit(b); }));
+            btns.Children.Add(Mini("Edit", () => WidgetEdit(card, b)));
             btns.Children.Add(Mini("Remove", () => { ws.RemoveAt(idx); DrawEdit(b); }));
             dp.Children.Add(btns);
 
             StackPanel col = UiKit.Col();
-            Ellipse dot = new Ellipse { Width = 12, Height = 12, Fill = UiKit.ToBrush(Col(only)), Margin = new Thickness(0, 0, 10, 0) };
+            Ellipse dot = new Ellipse { Width = 12, Height = 12, Fill = UiKit.ToBrush(Col(card)), Margin = new Thickness(0, 0, 10, 0) };
             StackPanel r = UiKit.Row();
             r.Children.Add(dot);
-            r.Children.Add(UiKit.CreateText(WTitle(only), 15, GetBool(only, "hide") ? Theme2.FAINT : Theme2.INK, 700));
+            r.Children.Add(UiKit.CreateText(WTitle(card), 15, GetBool(card, "hide") ? Theme2.FAINT : Theme2.INK, 700));
             col.Children.Add(r);
             // The type's label comes from WTYPES by its code; an unknown code leaves the label
             // empty.
-            string info = WTYPES.FirstOrDefault(x => x[0] == GetString(only, "t", ""))?[1] ?? "";
-            col.Children.Add(UiKit.CreateText(info + " · " + (GetString(only, "size", "") == "half" ? "half width" : "full width") + (GetBool(only, "hide") ? " · hidden" : ""), 12.5, Theme2.MUTED, 500, true));
+            string info = WTYPES.FirstOrDefault(x => x[0] == GetString(card, "t", ""))?[1] ?? "";
+            col.Children.Add(UiKit.CreateText(info + " · " + (GetString(card, "size", "") == "half" ? "half width" : "full width") + (GetBool(card, "hide") ? " · hidden" : ""), 12.5, Theme2.MUTED, 500, true));
             dp.Children.Add(col);
 
             b.Children.Add(UiKit.WithMargin(Theme2.Card(dp, 12, 16), 0, 0, 0, 8));
