@@ -361,20 +361,20 @@ internal static partial class AdminPanel
         sp.Children.Add(Card(items));
 
         sp.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Ghost("View / print order slip", "i-file",
-            () => DocSheet("order " + GetString(x, "code"), s2 =>
+            () => DocSheet("order " + GetString(x, "code"), shop =>
             {
                 var rows = GetArray(x, "items");
-                var q = Each(rows).Select(t => new[] { GetString(t, "title"), GetLong(t, "qty").ToString(), FormatRupees(GetLong(t, "price")), FormatRupees(GetLong(t, "price") * GetLong(t, "qty")) }).ToArray();
+                var itemRows = Each(rows).Select(t => new[] { GetString(t, "title"), GetLong(t, "qty").ToString(), FormatRupees(GetLong(t, "price")), FormatRupees(GetLong(t, "price") * GetLong(t, "qty")) }).ToArray();
                 // Creation times below 100,000,000,000 are read as Unix seconds and scaled to
                 // milliseconds, because real millisecond stamps are far above that. A zero or
                 // missing time falls back to today's date.
                 long createdMs = GetLong(x, "created"); if (createdMs > 0 && createdMs < 100000000000L) createdMs *= 1000;
-                string dday = createdMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(createdMs).LocalDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : Today();
-                string praddr = (GetString(x, "address") + " " + GetString(x, "landmark") + " " + GetString(x, "city") + " " + GetString(x, "pincode")).Trim();
-                return BuildDocumentPdf(s2, "ORDER SLIP", GetString(x, "code"), dday,
-                    "Customer", GetString(x, "name"), (GetString(x, "phone") + "  " + praddr).Trim(),
+                string orderDay = createdMs > 0 ? DateTimeOffset.FromUnixTimeMilliseconds(createdMs).LocalDateTime.ToString("yyyy-MM-dd", System.Globalization.CultureInfo.InvariantCulture) : Today();
+                string slipAddress = (GetString(x, "address") + " " + GetString(x, "landmark") + " " + GetString(x, "city") + " " + GetString(x, "pincode")).Trim();
+                return BuildDocumentPdf(shop, "ORDER SLIP", GetString(x, "code"), orderDay,
+                    "Customer", GetString(x, "name"), (GetString(x, "phone") + "  " + slipAddress).Trim(),
                     new[] { new[] { "Delivery", GetString(x, "label") }, new[] { "Status", StatusLabel(GetString(x, "status")) }, new[] { "Bill", GetString(x, "invoice") } },
-                    q, GetLong(x, "total"), GetString(x, "note"));
+                    itemRows, GetLong(x, "total"), GetString(x, "note"));
             }, null)), b: 8));
 
         if (Can("orders", 'e'))
