@@ -16,8 +16,8 @@ namespace SollaVo
         // category→items list the shell consumes. Sub-menus nest arbitrarily deep.
         // Permissions sit beside the tree as rights {pageKey:[tables]}.
         // menus: [{c:"Category",i:[
-        //      {s:"Submenu",i:[ {l:"Item",v:"viewPage",a:"act",k:"Ctrl+/",p:"Legacy/path/tail"}, ...]},
-        //      {l:"Item",v:"viewPage",a:"act",k:"Ctrl+/",p:"Legacy/path/tail"}, "-"
+        //      {s:"Submenu",i:[ {l:"Item",v:"viewPage",a:"act",k:"Ctrl+/",p:"Category/Submenu/Item"}, ...]},
+        //      {l:"Item",v:"viewPage",a:"act",k:"Ctrl+/",p:"Category/Item"}, "-"
         //   ]}, ...]
         private static System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Theme2.Entry>>> Cats()
         {
@@ -222,8 +222,8 @@ namespace SollaVo
             // "menus", so the bar reads Master, Transaction, Report, G.S.T., View, Utility. That
             // is six pairs from the current tree.
             var r = new System.Collections.Generic.List<System.Collections.Generic.KeyValuePair<string,System.Collections.Generic.List<Theme2.Entry>>>();
-            // Each category node is cast to JsonObject. A bare string such as "-" placed directly
-            // in "menus" would fail that cast. Separators belong only inside an "i" array.
+            // Each yields only the object entries, so a bare string such as "-" placed directly
+            // in "menus" is skipped. Separators belong only inside an "i" array.
             foreach (System.Text.Json.Nodes.JsonObject cj in Each(GetArray(menuJson,"menus")))
             {
                 // Each category gets a new list, so entries never leak from one category into the

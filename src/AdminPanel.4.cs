@@ -39,8 +39,8 @@ internal static partial class AdminPanel
                 if (d.ShowDialog() != true) return;
             }
             d.PrintDocument(pdf.Doc().DocumentPaginator, pdf.Title);
-            // Only the default-printer message gets the queue name, because the ternary binds
-            // before the concatenation.
+            // Only the default-printer message gets the queue name, because the concatenation
+            // binds tighter than the ternary.
             win.Toast(choose ? "Sent to the printer" : "Sent to the default printer"
                 + (d.PrintQueue != null ? " (" + d.PrintQueue.Name + ")" : ""));
         }
