@@ -210,9 +210,9 @@ internal static partial class AdminPanel
         a.kind = kind;
         a.stock = a.kind == "stock";
         a.mod = a.stock ? "stock" : "expenses";
-        a.page2 = new ListPage(a.stock ? "Purchases (stock in)" : "Expenses", Can(a.mod, 'a') ? Link(a.stock ? "New purchase" : "New expense", a.EditLedger) : null, true);
-        a.page2.Load = a.Reload;
-        a.page2.Load();
+        a.page = new ListPage(a.stock ? "Purchases (stock in)" : "Expenses", Can(a.mod, 'a') ? Link(a.stock ? "New purchase" : "New expense", a.EditLedger) : null, true);
+        a.page.Load = a.Reload;
+        a.page.Load();
     }
 
     /// <summary>New expense / purchase.</summary>
@@ -269,9 +269,9 @@ internal static partial class AdminPanel
     {
         var a = new CashBookListState();
         a.acct = "cash";
-        a.page3 = new ListPage("Cash & bank book", Can("cash", 'a') ? Link("New entry", a.EditCash) : null, true);
-        a.page3.Load = a.Reload;
-        a.page3.Load();
+        a.page = new ListPage("Cash & bank book", Can("cash", 'a') ? Link("New entry", a.EditCash) : null, true);
+        a.page.Load = a.Reload;
+        a.page.Load();
     }
 
     /// <summary>Money into or out of cash/bank outside of sales and purchases.</summary>

@@ -19,8 +19,8 @@ static partial class AdminPanel
     {
         public ListPage Page;
         public string Kind;
-        public Action<string>? SearchHandler;
-        public Action<JsonObject>? ShowVoucherHandler;
+        public Action<string>? onKindChanged;
+        public Action<JsonObject>? onDeleted;
 
         internal void LoadVouchers()
         {
@@ -33,7 +33,7 @@ static partial class AdminPanel
             Page.Box.Children.Clear();
             // The chip handler is made once and reused on each render, so reloads add no new
             // delegates.
-            Page.Box.Children.Add(Chips(VoucherKinds, VoucherKindLabels, Kind, SearchHandler ??= SetPeriod));
+            Page.Box.Children.Add(Chips(VoucherKinds, VoucherKindLabels, Kind, onKindChanged ??= SetKind));
             JsonArray vouchers = GetArray(j, "vouchers");
             if (vouchers.Count == 0)
             {
@@ -42,18 +42,18 @@ static partial class AdminPanel
             }
             foreach (JsonObject d in Each(vouchers))
             {
-                var row = new VoucherItem { owner = this, data2 = d };
+                var row = new VoucherItem { owner = this, data = d };
                 string note = GetString(d, "note", "");
                 string sub = Nice(GetString(d, "day", "")) + " · " + GetString(d, "mode", "") + (note.Length > 0 ? " · " + note : "");
                 // Receipts are shown in the success colour; every other kind, payments included,
                 // in orange.
-                var colour = GetString(d, "kind", "") == "receipt" ? UiKit.SuccessColor : UiKit.ParseColor("#EA580C");
+                var colour = GetString(d, "kind", "") == "receipt" ? UiKit.SuccessColor : ORANGE;
                 Page.Box.Children.Add(Item(GetString(d, "no", "") + " · " + GetString(d, "party", ""), sub,
                     Money(GetLong(d, "amount")), GetString(d, "label", ""), colour, row.ShowDocument));
             }
         }
 
-        internal void SetPeriod(string value)
+        internal void SetKind(string value)
         {
             // Setting Kind and reloading sends the new filter; the old list is cleared only when
             // the reply renders.
@@ -64,35 +64,35 @@ static partial class AdminPanel
 
     private sealed class VoucherItem
     {
-        public JsonObject data2;
+        public JsonObject data;
         public VoucherListPanel owner;
         public Action? onDelete;
-        public Action? onOpen;
+        public Action? onDeletePressed;
 
         internal void ShowDocument()
         {
-            var doc = new VoucherDocument { item = this, isReceipt = GetString(data2, "kind", "") == "receipt" };
-            string kind = GetString(data2, "kind", "");
-            string title = (kind == "credit" || kind == "debit" ? kind + " note " : doc.isReceipt ? "receipt " : "payment ") + GetString(data2, "no", "");
+            var doc = new VoucherDocument { item = this, isReceipt = GetString(data, "kind", "") == "receipt" };
+            string kind = GetString(data, "kind", "");
+            string title = (kind == "credit" || kind == "debit" ? kind + " note " : doc.isReceipt ? "receipt " : "payment ") + GetString(data, "no", "");
             Func<JsonObject, Pdf> build = doc.BuildPdf;
             // Delete shows only with the "d" right on vouchers; the confirm step is cached on the
             // row so reopening the sheet reuses it.
-            Action? delete = Can("vouchers", 'd') ? (onOpen ??= ConfirmDelete) : null;
+            Action? delete = Can("vouchers", 'd') ? (onDeletePressed ??= ConfirmDelete) : null;
             DocSheet(title, build, delete);
         }
 
         internal void ConfirmDelete()
         {
-            Confirm("Delete " + GetString(data2, "no", "") + "?", "This removes the voucher and its cash/bank entry.", "Delete",
+            Confirm("Delete " + GetString(data, "no", "") + "?", "This removes the voucher and its cash/bank entry.", "Delete",
                 onDelete ??= DeleteVoucher);
         }
 
         internal void DeleteVoucher()
         {
-            JsonObject body = BuildObject(new object[] { "id", GetString(data2, "id", "") });
+            JsonObject body = BuildObject(new object[] { "id", GetString(data, "id", "") });
             // The success handler is cached on the list panel and shared by every row, so it
             // reloads the panel rather than touching one row.
-            Run("admin/voucher-delete", body, owner.ShowVoucherHandler ??= (JsonObject r) =>
+            Run("admin/voucher-delete", body, owner.onDeleted ??= (JsonObject r) =>
             {
                 win.Toast("Deleted");
                 owner.Page.Load();
@@ -107,7 +107,7 @@ static partial class AdminPanel
 
         internal Pdf BuildPdf(JsonObject st)
         {
-            JsonObject d = item.data2;
+            JsonObject d = item.data;
             // Credit and debit notes are sent to the party, so they are headed "To".
             string kind = GetString(d, "kind", "");
             bool isNote = kind == "credit" || kind == "debit";
@@ -132,7 +132,7 @@ static partial class AdminPanel
     private sealed class LedgerListPanel
     {
         public string kind;
-        public ListPage page2;
+        public ListPage page;
         public bool stock;
         public string mod;
         public Action<JsonObject>? onDeleted;
@@ -142,13 +142,13 @@ static partial class AdminPanel
 
         internal void Reload()
         {
-            Wait(page2.Box);
-            Run("admin/ledger?kind=" + kind + "&days=" + page2.Days, null, onLoaded ??= RenderLedger, null);
+            Wait(page.Box);
+            Run("admin/ledger?kind=" + kind + "&days=" + page.Days, null, onLoaded ??= RenderLedger, null);
         }
 
         internal void RenderLedger(JsonObject j)
         {
-            page2.Box.Children.Clear();
+            page.Box.Children.Clear();
             JsonArray entries = GetArray(j, "entries");
             JsonObject totals = GetObject(j, "totals");
             if (totals != null)
@@ -162,19 +162,19 @@ static partial class AdminPanel
                 {
                     AddKeyValue(col, "GST paid", Money(GetLong(totals, "tax")));
                 }
-                page2.Box.Children.Add(Card(col));
+                page.Box.Children.Add(Card(col));
             }
             if (entries.Count == 0)
             {
-                Note(page2.Box, "Nothing in this period.");
+                Note(page.Box, "Nothing in this period.");
                 return;
             }
             foreach (JsonObject e in Each(entries))
             {
-                var row = new LedgerEntryItem { owner = this, data3 = e };
+                var row = new LedgerEntryItem { owner = this, data = e };
                 string billNo = GetString(e, "bill_no", "");
                 string sub = Nice(GetString(e, "day", "")) + " · " + GetString(e, "category", "") + (billNo.Length > 0 ? " · " + billNo : "");
-                page2.Box.Children.Add(Item(GetString(e, "title", ""), sub, Money(GetLong(e, "amount")), null,
+                page.Box.Children.Add(Item(GetString(e, "title", ""), sub, Money(GetLong(e, "amount")), null,
                     SollaVo.Theme2.MUTED, row.ShowDocument));
             }
         }
@@ -182,11 +182,11 @@ static partial class AdminPanel
 
     private sealed class LedgerEntryItem
     {
-        public JsonObject data3;
+        public JsonObject data;
         public LedgerListPanel owner;
         public Func<JsonObject, Pdf>? pdfBuilder;
         public Action? onDelete;
-        public Action? onOpen;
+        public Action? onDeletePressed;
 
         internal void ShowDocument()
         {
@@ -194,13 +194,13 @@ static partial class AdminPanel
             Func<JsonObject, Pdf> build = pdfBuilder ??= BuildPdf;
             // Delete rights are checked against the module this panel was opened for, which
             // differs for purchases and expenses.
-            Action? delete = Can(owner.mod, 'd') ? (onOpen ??= ConfirmDelete) : null;
+            Action? delete = Can(owner.mod, 'd') ? (onDeletePressed ??= ConfirmDelete) : null;
             DocSheet(title, build, delete);
         }
 
         internal Pdf BuildPdf(JsonObject st)
         {
-            JsonObject d = data3;
+            JsonObject d = data;
             // The bill number, party and paid-from fields are each read under two key spellings;
             // the first present one wins, else the second, else empty.
             return BuildDocumentPdf(st, owner.stock ? "PURCHASE ENTRY" : "EXPENSE VOUCHER", GetString(d, "bill_no", GetString(d, "billNo", "")),
@@ -218,19 +218,19 @@ static partial class AdminPanel
 
         internal void ConfirmDelete()
         {
-            Confirm("Delete this entry?", GetString(data3, "title", "") + " · " + Money(GetLong(data3, "amount")), "Delete",
+            Confirm("Delete this entry?", GetString(data, "title", "") + " · " + Money(GetLong(data, "amount")), "Delete",
                 onDelete ??= DeleteEntry);
         }
 
         internal void DeleteEntry()
         {
-            JsonObject body = BuildObject(new object[] { "id", GetString(data3, "id", "") });
+            JsonObject body = BuildObject(new object[] { "id", GetString(data, "id", "") });
             // As with vouchers, the handler lives on the list panel and is shared, reloading the
             // whole page after a delete.
             Run("admin/ledger-delete", body, owner.onDeleted ??= (JsonObject r) =>
             {
                 win.Toast("Deleted");
-                owner.page2.Load();
+                owner.page.Load();
             }, null);
         }
     }
@@ -242,7 +242,7 @@ static partial class AdminPanel
     private sealed class CashBookListState
     {
         public string acct;
-        public ListPage page3;
+        public ListPage page;
         public Action<string>? onAccountChanged;
         public Action<JsonObject>? onDeleted;
         public Action<JsonObject>? onLoaded;
@@ -251,16 +251,16 @@ static partial class AdminPanel
 
         internal void Reload()
         {
-            Wait(page3.Box);
-            Run("admin/cash?acct=" + acct + "&days=" + page3.Days, null, onLoaded ??= RenderCash, null);
+            Wait(page.Box);
+            Run("admin/cash?acct=" + acct + "&days=" + page.Days, null, onLoaded ??= RenderCash, null);
         }
 
         internal void RenderCash(JsonObject j)
         {
-            page3.Box.Children.Clear();
+            page.Box.Children.Clear();
             // The chips switch between the cash and bank books; picking one stores the account and
             // reloads the page.
-            page3.Box.Children.Add(Chips(new[] { "cash", "bank" }, new[] { "Cash book", "Bank book" }, acct, onAccountChanged ??= SetAccount));
+            page.Box.Children.Add(Chips(new[] { "cash", "bank" }, new[] { "Cash book", "Bank book" }, acct, onAccountChanged ??= SetAccount));
             JsonObject totals = GetObject(j, "totals");
             if (totals != null)
             {
@@ -269,24 +269,24 @@ static partial class AdminPanel
                 AddKeyValue(col, "Money in", Money(GetLong(totals, "in")));
                 AddKeyValue(col, "Money out", Money(GetLong(totals, "out")));
                 AddKeyValue(col, "Closing balance", Money(GetLong(totals, "closing")));
-                page3.Box.Children.Add(Card(col));
+                page.Box.Children.Add(Card(col));
             }
             JsonArray entries = GetArray(j, "entries");
             if (entries.Count == 0)
             {
-                Note(page3.Box, "No entries in this period.");
+                Note(page.Box, "No entries in this period.");
                 return;
             }
             foreach (JsonObject f in Each(entries))
             {
-                var row = new CashEntryItem { owner = this, data4 = f };
+                var row = new CashEntryItem { owner = this, data = f };
                 bool incoming = GetString(f, "dir", "") == "in";
                 string title = GetString(f, "title", "");
                 // Entries carrying any "auto" value get no delete action; only hand-made entries
                 // can be removed here, and only with the cash delete right.
                 Action? delete = GetString(f, "auto", "").Length == 0 && Can("cash", 'd') ? new Action(row.ConfirmDelete) : null;
                 // Untitled entries fall back to their category as the heading.
-                page3.Box.Children.Add(Item(title.Length == 0 ? GetString(f, "category", "") : title,
+                page.Box.Children.Add(Item(title.Length == 0 ? GetString(f, "category", "") : title,
                     Nice(GetString(f, "day", "")) + " · " + GetString(f, "category", ""),
                     (incoming ? "+ " : "− ") + Money(GetLong(f, "amount")), null, SollaVo.Theme2.MUTED, delete));
             }
@@ -295,28 +295,28 @@ static partial class AdminPanel
         internal void SetAccount(string value)
         {
             acct = value;
-            page3.Load();
+            page.Load();
         }
     }
 
     private sealed class CashEntryItem
     {
-        public JsonObject data4;
+        public JsonObject data;
         public CashBookListState owner;
         public Action? onDelete;
 
         internal void ConfirmDelete()
         {
-            Confirm("Delete this entry?", Money(GetLong(data4, "amount")), "Delete", onDelete ??= DeleteEntry);
+            Confirm("Delete this entry?", Money(GetLong(data, "amount")), "Delete", onDelete ??= DeleteEntry);
         }
 
         internal void DeleteEntry()
         {
-            JsonObject body = BuildObject(new object[] { "id", GetString(data4, "id", "") });
+            JsonObject body = BuildObject(new object[] { "id", GetString(data, "id", "") });
             Run("admin/cash-delete", body, owner.onDeleted ??= (JsonObject r) =>
             {
                 win.Toast("Deleted");
-                owner.page3.Load();
+                owner.page.Load();
             }, null);
         }
     }
