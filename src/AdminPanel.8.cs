@@ -74,11 +74,10 @@ static partial class AdminPanel
             var doc = new VoucherDocument { item = this, isReceipt = GetString(data, "kind", "") == "receipt" };
             string kind = GetString(data, "kind", "");
             string title = (kind == "credit" || kind == "debit" ? kind + " note " : doc.isReceipt ? "receipt " : "payment ") + GetString(data, "no", "");
-            Func<JsonObject, Pdf> build = doc.BuildPdf;
             // Delete shows only with the "d" right on vouchers; the confirm step is cached on the
             // row so reopening the sheet reuses it.
             Action? delete = Can("vouchers", 'd') ? (onDeletePressed ??= ConfirmDelete) : null;
-            DocSheet(title, build, delete);
+            DocSheet(title, doc.BuildPdf, delete);
         }
 
         internal void ConfirmDelete()
@@ -105,13 +104,13 @@ static partial class AdminPanel
         public bool isReceipt;
         public VoucherItem item;
 
-        internal Pdf BuildPdf(JsonObject st)
+        internal Pdf BuildPdf(JsonObject shop)
         {
             JsonObject d = item.data;
             // Credit and debit notes are sent to the party, so they are headed "To".
             string kind = GetString(d, "kind", "");
             bool isNote = kind == "credit" || kind == "debit";
-            return BuildDocumentPdf(st, isNote ? kind.ToUpperInvariant() + " NOTE" : isReceipt ? "RECEIPT VOUCHER" : "PAYMENT VOUCHER", GetString(d, "no", ""), GetString(d, "day", ""),
+            return BuildDocumentPdf(shop, isNote ? kind.ToUpperInvariant() + " NOTE" : isReceipt ? "RECEIPT VOUCHER" : "PAYMENT VOUCHER", GetString(d, "no", ""), GetString(d, "day", ""),
                 isReceipt ? "Received from" : isNote ? "To" : "Paid to", GetString(d, "party", ""), "",
                 new[]
                 {
@@ -198,12 +197,12 @@ static partial class AdminPanel
             DocSheet(title, build, delete);
         }
 
-        internal Pdf BuildPdf(JsonObject st)
+        internal Pdf BuildPdf(JsonObject shop)
         {
             JsonObject d = data;
             // The bill number, party and paid-from fields are each read under two key spellings;
             // the first present one wins, else the second, else empty.
-            return BuildDocumentPdf(st, owner.stock ? "PURCHASE ENTRY" : "EXPENSE VOUCHER", GetString(d, "bill_no", GetString(d, "billNo", "")),
+            return BuildDocumentPdf(shop, owner.stock ? "PURCHASE ENTRY" : "EXPENSE VOUCHER", GetString(d, "bill_no", GetString(d, "billNo", "")),
                 GetString(d, "day", ""), owner.stock ? "Supplier" : "Paid to", GetString(d, "party", GetString(d, "supplier", "")), "",
                 new[]
                 {
@@ -550,24 +549,24 @@ static partial class AdminPanel
     private sealed class LedgerPicker
     {
         public StackPanel rows;
-        public List<(string, string, string)> list;
+        public List<(string key, string name, string group)> list;
 
         internal void Filter(string q)
         {
             rows.Children.Clear();
             // A null query becomes empty, which matches every ledger; matching is case-blind over
-            // name and second field together.
+            // name and group together.
             q = (q ?? "").ToLowerInvariant();
             // At most 300 matches are drawn, which keeps each keystroke's redraw short on long
             // lists.
-            foreach (var d in list.Where(z => (z.Item2 + " " + z.Item3).ToLowerInvariant().Contains(q)).Take(300))
+            foreach (var d in list.Where(z => (z.name + " " + z.group).ToLowerInvariant().Contains(q)).Take(300))
             {
-                rows.Children.Add(Item(d.Item2, d.Item3, null, null, SollaVo.Theme2.BLUE, () =>
+                rows.Children.Add(Item(d.name, d.group, null, null, SollaVo.Theme2.BLUE, () =>
                 {
                     win.CloseOverlay();
                     // The overlay closes before the ledger opens, so the ledger is not drawn under
                     // the picker.
-                    RLedger(d.Item1, d.Item2);
+                    RLedger(d.key, d.name);
                 }));
             }
         }
