@@ -213,7 +213,7 @@ internal static partial class AdminPanel
 	/// <summary>A screen of selectable rows: a filter bar over a list, filter and list reloaded together.</summary>
 	sealed class ListPage
 	{
-		public StackPanel Body2 = Body();
+		public StackPanel Root = Body();
 		public StackPanel Box = UiKit.Col();
 		public string Days = "30";
 		StackPanel bar = UiKit.Col();
@@ -222,9 +222,9 @@ internal static partial class AdminPanel
 		{
 			// The body is pushed onto the shell at once. Load must be assigned before the first
 			// chip click, because Bar calls it without a null check.
-			Push(title, Body2, action);
-			Body2.Children.Add(bar);
-			Body2.Children.Add(Box);
+			Push(title, Root, action);
+			Root.Children.Add(bar);
+			Root.Children.Add(Box);
 			if (period) Bar();
 		}
 		void Bar()
@@ -267,7 +267,7 @@ internal static partial class AdminPanel
 				switch (o.Kind)
 				{
 					case 'R': case 'T':
-						var t = new TextBlock { Text = o.Text2, FontFamily = DefaultFont, FontSize = o.Size, FontWeight = o.Bold ? FontWeights.Bold : FontWeights.Normal,
+						var t = new TextBlock { Text = o.Text, FontFamily = DefaultFont, FontSize = o.Size, FontWeight = o.Bold ? FontWeights.Bold : FontWeights.Normal,
 							Foreground = new SolidColorBrush(o.Color) };
 						double left = o.Left;
 						// Preview right-alignment measures the real rendered width, while the PDF
@@ -281,13 +281,13 @@ internal static partial class AdminPanel
 						pnl.Children.Add(t);
 						break;
 					case 'L':
-						// Preview lines use X2/Y2 carried in the Width2 and Height fields, with a
+						// Preview lines use X2/Y2 carried in the Width and Height fields, with a
 						// stroke matching the PDF's 0.8 0.84 0.88 grey.
-						var ln = new System.Windows.Shapes.Line { X1 = o.Left, Y1 = o.Top, X2 = o.Width2, Y2 = o.Height, Stroke = new SolidColorBrush(System.Windows.Media.Color.FromRgb(204, 214, 224)), StrokeThickness = .8 };
+						var ln = new System.Windows.Shapes.Line { X1 = o.Left, Y1 = o.Top, X2 = o.Width, Y2 = o.Height, Stroke = new SolidColorBrush(System.Windows.Media.Color.FromRgb(204, 214, 224)), StrokeThickness = .8 };
 						pnl.Children.Add(ln);
 						break;
 					case 'B':
-						var rc = new System.Windows.Shapes.Rectangle { Width = o.Width2, Height = o.Height, Fill = new SolidColorBrush(o.Color) };
+						var rc = new System.Windows.Shapes.Rectangle { Width = o.Width, Height = o.Height, Fill = new SolidColorBrush(o.Color) };
 						Canvas.SetLeft(rc, o.Left); Canvas.SetTop(rc, o.Top);
 						pnl.Children.Add(rc);
 						break;
@@ -421,7 +421,7 @@ internal static partial class AdminPanel
 			return y;
 		}
 		/// <summary>One drawing operation kept for the on-screen and printed page.</summary>
-		public partial record PdfOp(char Kind, float Left, float Top, float Width2, float Height, float Size, bool Bold, string Text2, Color Color);
+		public partial record PdfOp(char Kind, float Left, float Top, float Width, float Height, float Size, bool Bold, string Text, Color Color);
 		public byte[] Bytes()
 		{
 			var enc = Encoding.Latin1;
