@@ -22,7 +22,7 @@ internal static partial class AdminPanel
         // negative means no time was recorded, and an empty string is shown.
         return DateTimeOffset.FromUnixTimeSeconds(at).ToOffset(TimeSpan.FromHours(5.5)).ToString("dd MMM yyyy", System.Globalization.CultureInfo.InvariantCulture);
     }
-    private static string CapW(string s)
+    private static string SentenceCase(string s)
     {
         s = (s ?? "").Replace('_', ' ');
         // Underscores become spaces and only the first character is upper-cased, so "part_paid"
@@ -372,7 +372,7 @@ internal static partial class AdminPanel
                     // The status is only used for the label.
                     var rr = r; bool sold = GetString(r, "billNo", "").Length > 0;
                     p.Box.Children.Add(Item(GetString(r, "serial", ""), GetString(r, "title", "") + (GetString(r, "inDay", "").Length > 0 ? " · in " + Nice(GetString(r, "inDay", "")) : "") + (sold ? " · bill " + GetString(r, "billNo", "") + " " + Nice(GetString(r, "outDay", "")) : ""),
-                        null, CapW(GetString(r, "status", "")), sold ? Theme2.BLUE : UiKit.SuccessColor, sold && GetString(r, "billId", "").Length > 0 ? () => BillView(GetString(rr, "billId", "")) : null));
+                        null, SentenceCase(GetString(r, "status", "")), sold ? Theme2.BLUE : UiKit.SuccessColor, sold && GetString(r, "billId", "").Length > 0 ? () => BillView(GetString(rr, "billId", "")) : null));
                 }
             });
         };
@@ -475,7 +475,7 @@ internal static partial class AdminPanel
                     var qq = qo; string st = GetString(qo, "status", "");
                     p.Box.Children.Add(Item(GetString(qo, "no", "") + " · " + GetString(qo, "name", ""),
                         Nice(GetString(qo, "day", "")) + (GetString(qo, "validTill", "").Length > 0 ? " · valid till " + Nice(GetString(qo, "validTill", "")) : "") + (GetString(qo, "invoiceNo", "").Length > 0 ? " · bill " + GetString(qo, "invoiceNo", "") : "") + (GetBool(qo, "gst") ? " · GST" : ""),
-                        Money(GetLong(qo, "total")), CapW(st), st == "billed" || st == "won" ? UiKit.SuccessColor : st == "lost" || st == "cancelled" ? Theme2.FAINT : Theme2.BLUE,
+                        Money(GetLong(qo, "total")), SentenceCase(st), st == "billed" || st == "won" ? UiKit.SuccessColor : st == "lost" || st == "cancelled" ? Theme2.FAINT : Theme2.BLUE,
                         GetString(qo, "invoiceId", "").Length > 0 ? () => BillView(GetString(qq, "invoiceId", "")) : () => WebDoc("Quotation " + GetString(qq, "no", ""), "quote", GetString(qq, "id", ""))));
                 }
             });
