@@ -27,7 +27,7 @@ internal static partial class AdminPanel
         var label = cancelled ? "Cancelled" : einv ? "e-Invoice" : paid;
         var col = cancelled ? UiKit.RED :
             einv ? Theme2.BLUE :
-            (paid == "Credit" || paid == "Partial") ? UiKit.ParseColor("#EA580C") : UiKit.SuccessColor;
+            (paid == "Credit" || paid == "Partial") ? ORANGE : UiKit.SuccessColor;
         var party = GetString(GetObject(x, "buyer")!, "name", "");
         var id = GetString(x, "id", "");
         return Item(GetString(x, "no", "") + " · " + (party.Length == 0 ? "Cash customer" : party),

@@ -26,7 +26,7 @@ public partial class MainWindow : Window
     Grid root = null!, tabHost = null!, pageHost = null!, layerHost = null!, overlayHost = null!;
     StackPanel nav = null!, toasts = null!;
     Border maxBtn = null!;
-    readonly FrameworkElement?[] tabs = new FrameworkElement?[8];
+    readonly FrameworkElement?[] tabs = new FrameworkElement?[TabKeys.Length];
     readonly List<FrameworkElement> pages = new();
     int tab;
     bool overlayLocked;
