@@ -301,15 +301,15 @@ internal static partial class AdminPanel
         msg.TextAlignment = TextAlignment.Center;
         box.Children.Add(msg);
         var pw = Pass(box, "Password");
-        var msg2 = U.CreateText("", 13.5, U.RED, 600, true);
-        msg2.TextAlignment = TextAlignment.Center;
-        box.Children.Add(U.WithMargin(msg2, 0, 8, 0, 0));
+        var statusText = U.CreateText("", 13.5, U.RED, 600, true);
+        statusText.TextAlignment = TextAlignment.Center;
+        box.Children.Add(U.WithMargin(statusText, 0, 8, 0, 0));
         async void Go()
         {
             // An empty password is rejected locally, so no login call is made.
             if (pw.Password.Length == 0)
             {
-                msg2.Text = "Enter your password.";
+                statusText.Text = "Enter your password.";
                 return;
             }
             try
@@ -323,15 +323,15 @@ internal static partial class AdminPanel
                 // the layer up and shows the server's message.
                 UnlockView();
             }
-            catch (ApiError ex) { msg2.Text = ex.Message; }
+            catch (ApiError ex) { statusText.Text = ex.Message; }
         }
         // The unlock that runs is LockForm's (admin/unlock, then Touch), so the panel does not lock again at once.
-        var form = new LockForm { passwordBox = pw, statusText = msg2 };
+        var form = new LockForm { passwordBox = pw, statusText = statusText };
         pw.KeyDown += form.OnKeyDown;
         box.Children.Add(U.WithMargin(Wb.Primary("Unlock", "i-lock", form.Unlock), 0, 12, 0, 0));
-        var out0 = U.MakeTappable(U.CreateText("Sign out instead", 14, Wb.MUTED, 700), SignOut);
-        out0.HorizontalAlignment = HorizontalAlignment.Center;
-        box.Children.Add(U.WithMargin(out0, 0, 16, 0, 0));
+        var signOutLink = U.MakeTappable(U.CreateText("Sign out instead", 14, Wb.MUTED, 700), SignOut);
+        signOutLink.HorizontalAlignment = HorizontalAlignment.Center;
+        box.Children.Add(U.WithMargin(signOutLink, 0, 16, 0, 0));
         holder.Children.Add(box);
         lockView = holder;
         // lockView is stored before the layer is added so UnlockView can remove this exact layer.
@@ -447,7 +447,7 @@ internal static partial class AdminPanel
     private static void Home()
     {
         homeBody = Body();
-        var user = U.Row();
+        var tools = U.Row();
         var nat = NativeWidgets();
         periodBox = new System.Windows.Controls.ComboBox
         {
@@ -477,7 +477,7 @@ internal static partial class AdminPanel
             SaveLayout(false);
             Dash(homeBody);
         };
-        user.Children.Add(periodBox);
+        tools.Children.Add(periodBox);
         // Bell = my tasks; the dot lights up when something is open.
         var bellBtn = new Grid { Width = 40, Height = 38, Margin = new Thickness(10, 0, 0, 0) };
         bellBtn.Children.Add(new Border
@@ -497,7 +497,7 @@ internal static partial class AdminPanel
         // the header.
         bellDot = dot;
         bellBtn.ToolTip = "My tasks";
-        user.Children.Add(U.MakeTappable(bellBtn, Tasks));
+        tools.Children.Add(U.MakeTappable(bellBtn, Tasks));
         var who = U.Row();
         who.Margin = new Thickness(14, 0, 0, 0);
         who.Children.Add(Wb.Avatar(GetString(currentUser!, "name", ""), 38));
@@ -507,8 +507,8 @@ internal static partial class AdminPanel
         texts.Children.Add(U.CreateText(GetString(currentUser!, "name", ""), 14, Wb.INK, 700));
         texts.Children.Add(U.CreateText(GetString(currentUser!, "roleLabel", ""), 12, Wb.MUTED, 500));
         who.Children.Add(texts);
-        user.Children.Add(who);
-        Push("Admin Panel", homeBody, null, user, true);
+        tools.Children.Add(who);
+        Push("Admin Panel", homeBody, null, tools, true);
         Dash(homeBody);
     }
 

@@ -479,7 +479,7 @@ internal static partial class AdminPanel
             if (d.offset > 652) { d.pdf.NewPage(); d.offset = 46; }
             n++;
             d.pdf.Text(row[0] + 3, d.offset + 8, 9.5f, false, n.ToString(), .12f, .16f, .22f);
-            var w1 = d.pdf.Wrap(row[1] + 3, d.offset + 8, 220, 9.5f, false, GetString(x, "title", ""));
+            var titleBottom = d.pdf.Wrap(row[1] + 3, d.offset + 8, 220, 9.5f, false, GetString(x, "title", ""));
             d.pdf.Text(row[2] + 3, d.offset + 8, 9.5f, false, GetString(x, "hsn", ""), .12f, .16f, .22f);
             d.pdf.Text(row[3] + 3, d.offset + 8, 9.5f, false, Qty(GetDouble(x, "qty")) + " " + GetString(x, "unit", ""), .12f, .16f, .22f);
             d.pdf.Text(row[4] + 3, d.offset + 8, 9.5f, false, FormatRupees(GetLong(x, "rate")), .12f, .16f, .22f);
@@ -488,7 +488,7 @@ internal static partial class AdminPanel
             d.pdf.TextR(555, d.offset + 8, 9.5f, false, FormatRupees(GetLong(x, "amount")));
             // A wrapped title can run past one line, so the next row starts below whichever is
             // lower, the wrapped title or a single 12-point line, plus a 4-point gap.
-            d.offset = Math.Max(w1, d.offset + 12) + 4;
+            d.offset = Math.Max(titleBottom, d.offset + 12) + 4;
             d.pdf.Line(36, d.offset - 2, 559, d.offset - 2);
         }
         d.offset += 8;
