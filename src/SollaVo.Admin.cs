@@ -56,7 +56,7 @@ static partial class AdminPanel
 
 	// --- Tasks ---------------------------------------------------------------
 
-	static Color StCol(string s)
+	static Color TaskStatusColor(string s)
 		=> s switch { "done" => UiKit.SuccessColor, "progress" => Theme2.BLUE, "cancelled" => Theme2.FAINT, _ => UiKit.ParseColor("#D97706") };
 
 	static string DueText(JsonObject t)
@@ -109,7 +109,7 @@ static partial class AdminPanel
 			foreach (var t in Each(ts).Take(6))
 				box.Children.Add(Item(GetString(t, "title"),
 					GetString(t, "no") + " · " + GetString(t, "priorityLabel") + " · " + DueText(t) + " · from " + GetString(t, "byName"),
-					null, GetBool(t, "overdue") ? "Overdue" : GetString(t, "statusLabel"), GetBool(t, "overdue") ? UiKit.RED : StCol(GetString(t, "status")), null));
+					null, GetBool(t, "overdue") ? "Overdue" : GetString(t, "statusLabel"), GetBool(t, "overdue") ? UiKit.RED : TaskStatusColor(GetString(t, "status")), null));
 			if (ts.Count > 6)
 				box.Children.Add(Theme2.Paragraph($"and {ts.Count - 6} more in Tasks.", 14));
 		}
@@ -212,7 +212,7 @@ static partial class AdminPanel
 					col.Children.Add(Item(GetString(t, "title"),
 						GetString(t, "no") + " · To " + GetString(t, "assigneeName") + " · by " + GetString(t, "byName") + "\n" +
 						DueText(t) + (GetString(t, "priority") == "normal" ? "" : " · " + GetString(t, "priorityLabel") + " priority"),
-						null, GetBool(t, "overdue") ? "Overdue" : GetString(t, "statusLabel"), GetBool(t, "overdue") ? UiKit.RED : StCol(GetString(t, "status")),
+						null, GetBool(t, "overdue") ? "Overdue" : GetString(t, "statusLabel"), GetBool(t, "overdue") ? UiKit.RED : TaskStatusColor(GetString(t, "status")),
 						() => TaskView(tt, data, p.Load)));
 				}
 				var more = new List<FrameworkElement>();
@@ -276,17 +276,17 @@ static partial class AdminPanel
 		if (isAssignee || isBy || canEdit)
 		{
 			if (st == "pending")
-				acts.Add(Theme2.Ghost("Start working on it", "i-play", () => TStatus(t, "progress", "", back)));
+				acts.Add(Theme2.Ghost("Start working on it", "i-play", () => SetTaskStatus(t, "progress", "", back)));
 			if (st == "pending" || st == "progress")
 				acts.Add(Theme2.Primary("Mark completed", "i-check", () =>
 				{
 					var sw = UiKit.Col();
 					Screens.Field note = Text(sw, "Short note (optional)");
-					sw.Children.Add(UiKit.WithMargin(Theme2.Primary("Mark completed", "i-check", () => { win.CloseOverlay(); TStatus(t, "done", note.Text, back); }), 0, 12, 0, 0));
+					sw.Children.Add(UiKit.WithMargin(Theme2.Primary("Mark completed", "i-check", () => { win.CloseOverlay(); SetTaskStatus(t, "done", note.Text, back); }), 0, 12, 0, 0));
 					win.Sheet("Complete " + GetString(t, "no"), sw);
 				}));
 			if (st == "done" || st == "cancelled")
-				acts.Add(Theme2.Ghost("Reopen", "i-redo", () => TStatus(t, "pending", "", back)));
+				acts.Add(Theme2.Ghost("Reopen", "i-redo", () => SetTaskStatus(t, "pending", "", back)));
 		}
 		// changing and cancelling is for the person who assigned it or an editor
 		if (isBy || canEdit)
@@ -297,7 +297,7 @@ static partial class AdminPanel
 				// after a load stored it.
 				acts.Add(Theme2.Ghost("Change task", "i-text", () => TaskEdit(t, data!, back)));
 				acts.Add(Theme2.Ghost("Cancel task", "i-stop", () => win.Dialog("i-stop", UiKit.RED, "Cancel this task?",
-					GetString(t, "title"), "Cancel task", () => TStatus(t, "cancelled", "", back), "Keep")));
+					GetString(t, "title"), "Cancel task", () => SetTaskStatus(t, "cancelled", "", back), "Keep")));
 			}
 		}
 		if (isBy || GetBool(data ?? new JsonObject(), "canDelete"))
@@ -326,7 +326,7 @@ static partial class AdminPanel
 		}
 	}
 
-	static void TStatus(JsonObject t, string st, string note, Action back)
+	static void SetTaskStatus(JsonObject t, string st, string note, Action back)
 	{
 		// A null note is sent as an empty string so the field is always present.
 		Run("admin/task-status", BuildObject("id", GetString(t, "id"), "status", st, "note", note ?? ""), r =>
