@@ -83,7 +83,7 @@ static partial class Screens
         // readability against white text; that accent keeps a fixed blue gradient.
         bool theme = Theme.Accent != "ixreto";
         var grad = theme
-            ? (System.Windows.Media.Brush)new LinearGradientBrush(Theme.Readable(UiKit.BRAND, 3.0), Theme.Readable(Theme.Mix(UiKit.BRAND, Colors.White, 0.28), 2.4), 20)
+            ? new LinearGradientBrush(Theme.Readable(UiKit.BRAND, 3.0), Theme.Readable(Theme.Mix(UiKit.BRAND, Colors.White, 0.28), 2.4), 20)
             : new LinearGradientBrush(UiKit.ParseColor("#1f5eff"), UiKit.ParseColor("#22b8ff"), 20);
         var tile = new Border { CornerRadius = new CornerRadius(24), Padding = new Thickness(26, 22, 26, 16), Background = grad, Child = inner };
         return UiKit.MakeTappable(tile, () => w.ShowTab(2));

@@ -249,7 +249,7 @@ internal static partial class Screens {
         p.Children.Add(UiKit.WithMargin(UiKit.Paragraph(AppStore.ToDisplayString(g["lead"]), 16), 0, 18, 0, 0));
         // Every block must be an array. Block adds its elements to p in order.
         foreach (var b in g["blocks"]!.AsArray()) Block(a, p, b!.AsArray());
-        ((FrameworkElement)Add(p, UiKit.WithMargin(UiKit.WaBtn("Ask on WhatsApp", () => a.Wa("Hi SollaVo, I have a question.")), 0, 0, 0, 0), 24)).HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
+        Add(p, UiKit.WithMargin(UiKit.WaBtn("Ask on WhatsApp", () => a.Wa("Hi SollaVo, I have a question.")), 0, 0, 0, 0), 24).HorizontalAlignment = System.Windows.HorizontalAlignment.Left;
         a.Push(AppStore.ToDisplayString(g["title"]), p, true);
     }
 }
