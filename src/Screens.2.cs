@@ -50,7 +50,7 @@ namespace SollaVo
             bar.Children.Add(srch);
             // Assumes the placeholder text is the second child of the row, after the icon; a
             // change to the row's order breaks the collapse.
-            var srt = sc.Children[1] as FrameworkElement;
+            var placeholder = sc.Children[1] as FrameworkElement;
             bar.SizeChanged += (_, e2) => {
                 // Width left for the search box after the gear (44), its right margin (12), a 70
                 // allowance and 330 for the logo and greeting, clamped to 46..340. A 900-wide bar
@@ -59,7 +59,7 @@ namespace SollaVo
                 srch.Width = w;
                 // Below 150 px the placeholder text is hidden so the box shrinks to a bare search
                 // icon instead of clipping the words.
-                if (srt != null) srt.Visibility = w < 150 ? Visibility.Collapsed : Visibility.Visible;
+                if (placeholder != null) placeholder.Visibility = w < 150 ? Visibility.Collapsed : Visibility.Visible;
                 // With the text collapsed only a left inset of 13 is kept, which roughly centres
                 // the 18 px icon in the 46 px minimum width.
                 srch.Padding = w < 150 ? new Thickness(13, 0, 0, 0) : new Thickness(14, 0, 14, 0);
@@ -138,15 +138,15 @@ namespace SollaVo
                 lb.VerticalAlignment = VerticalAlignment.Center; lb.Margin = new Thickness(12, 0, 0, 0); lb.TextWrapping = TextWrapping.Wrap;
                 Grid.SetColumn(lb, 1);
                 cell.Children.Add(lb);
-                int lastW = -1;
+                int lastMode = -1;
                 cell.SizeChanged += (_, e2) => {
                     // 1 means a narrow cell (under 150 px): the badge goes on top and the label
                     // centred beneath; 0 keeps them side by side.
-                    int w = e2.NewSize.Width < 150 ? 1 : 0;
+                    int mode = e2.NewSize.Width < 150 ? 1 : 0;
                     // Relayout only when the mode flips, because changing margins and spans inside
                     // SizeChanged would otherwise re-run on every resize.
-                    if (w == lastW) return; lastW = w;
-                    if (w == 1) {
+                    if (mode == lastMode) return; lastMode = mode;
+                    if (mode == 1) {
                         Grid.SetColumn(lb, 0); Grid.SetRow(lb, 1);
                         Grid.SetColumnSpan(lb, 2); Grid.SetColumnSpan(bd, 2);
                         bd.HorizontalAlignment = HorizontalAlignment.Center;
@@ -166,16 +166,16 @@ namespace SollaVo
             side.Children.Add(ag);
             top.Children.Add(side);
 
-            int tw1 = -1;
+            int topMode = -1;
             top.SizeChanged += (_, e2) => {
-                // Under 820 px the side panel drops below the hero; tw1 starts at -1 so the first
+                // Under 820 px the side panel drops below the hero; topMode starts at -1 so the first
                 // size pass always applies one layout.
-                int w = e2.NewSize.Width < 820 ? 1 : 0;
-                if (w == tw1) return; tw1 = w;
+                int mode = e2.NewSize.Width < 820 ? 1 : 0;
+                if (mode == topMode) return; topMode = mode;
                 // Rows are rebuilt each flip; in the wide layout none are added, so the grid falls
                 // back to a single row.
                 top.RowDefinitions.Clear();
-                if (w == 1) {
+                if (mode == 1) {
                     top.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                     top.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
                     // Collapsing the gap and side columns to zero lets the hero span all three

@@ -81,8 +81,8 @@ static partial class Screens
         inner.Children.Add(starters);
         // Any accent other than "ixreto" derives the gradient from the brand colour, lifted for
         // readability against white text; that accent keeps a fixed blue gradient.
-        bool theme = Theme.Accent != "ixreto";
-        var grad = theme
+        bool fromBrand = Theme.Accent != "ixreto";
+        var grad = fromBrand
             ? new LinearGradientBrush(Theme.Readable(UiKit.BRAND, 3.0), Theme.Readable(Theme.Mix(UiKit.BRAND, Colors.White, 0.28), 2.4), 20)
             : new LinearGradientBrush(UiKit.ParseColor("#1f5eff"), UiKit.ParseColor("#22b8ff"), 20);
         var tile = new Border { CornerRadius = new CornerRadius(24), Padding = new Thickness(26, 22, 26, 16), Background = grad, Child = inner };

@@ -96,9 +96,9 @@ internal static partial class Screens
 
         // The header background is added before the header texts so they draw on top of it. It
         // spans every column, and only its top corners are rounded.
-        var head0 = new Border { Background = UiKit.ToBrush(UiKit.SURF2), CornerRadius = new CornerRadius(15, 15, 0, 0) };
-        Grid.SetColumnSpan(head0, head.Count);
-        grid.Children.Add(head0);
+        var headBg = new Border { Background = UiKit.ToBrush(UiKit.SURF2), CornerRadius = new CornerRadius(15, 15, 0, 0) };
+        Grid.SetColumnSpan(headBg, head.Count);
+        grid.Children.Add(headBg);
         for (int c = 0; c < head.Count; c++)
         {
             var t = UiKit.CreateText(head[c], 12.5, UiKit.MUTED, 800, true);
