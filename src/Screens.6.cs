@@ -204,18 +204,17 @@ internal static partial class Screens
         // files it makes with a Save as window.
         privacy.Children.Add(Graphics.Toggle("i-folder", UiKit.BLUE, "File access for Ixreto AI",
             "Attach files from this PC and save the files Ixreto AI makes with the Save as window. Turn off when you don't need it.",
-            ChatPanel.FileAccess, v =>
+            ChatPanel.FileAccess, on =>
             {
-                AppStore.Set("fileAccess", v);
+                AppStore.Set("fileAccess", on);
                 // This records that a choice has been made, whichever way the switch was set.
                 AppStore.Set("fileAccessAsked", true);
                 // Tells the chat panel to update its attach and save controls.
                 a.ai?.AccessChanged();
-                a.Toast(v ? "File access is on" : "File access is off. Ixreto AI can't open or save files now.");
+                a.Toast(on ? "File access is on" : "File access is off. Ixreto AI can't open or save files now.");
             }));
-        FrameworkElement lockRow = null!;
-        lockRow = Graphics.Toggle("i-lock", UiKit.BRAND, "Lock Ixreto AI with a PIN",
-            "Ask for a PIN to open your chats (again after 1 minute minimised or 2 minutes in the background)", Lock.HasPin, v =>
+        var lockRow = Graphics.Toggle("i-lock", UiKit.BRAND, "Lock Ixreto AI with a PIN",
+            "Ask for a PIN to open your chats (again after 1 minute minimised or 2 minutes in the background)", Lock.HasPin, on =>
             {
                 // On a cancelled or failed PIN step the page is rebuilt, so the toggle is redrawn
                 // from Lock.HasPin and goes back to its earlier state. On success the chat stays
@@ -229,19 +228,19 @@ internal static partial class Screens
                 };
                 // Both Create and Remove report through the same callback, so switching on and
                 // switching off share one rollback path.
-                if (v) Lock.Create(a, result);
+                if (on) Lock.Create(a, result);
                 else Lock.Remove(a, result);
             });
         privacy.Children.Add(lockRow);
         privacy.Children.Add(Graphics.Toggle("i-shield", UiKit.SuccessColor, "Privacy screen",
             "Hide this window from screenshots, screen recorders and screen sharing",
-            AppStore.GetB("privacyScreen"), v =>
+            AppStore.GetB("privacyScreen"), on =>
             {
-                AppStore.Set("privacyScreen", v);
+                AppStore.Set("privacyScreen", on);
                 // Capture protection is applied to the window straight away, as well as being
                 // saved for later starts.
-                Sec.CaptureGuard(a, v);
-                a.Toast(v ? "Privacy screen on" : "Privacy screen off");
+                Sec.CaptureGuard(a, on);
+                a.Toast(on ? "Privacy screen on" : "Privacy screen off");
             }));
         v.Children.Add(UiKit.WithMargin(UiKit.Card(privacy, 14, 22), 0, 14, 0, 0));
 
