@@ -79,7 +79,7 @@ internal static partial class Screens
             callCard.Children.Add(dp);
         }
         // The label shows the "p1t" number, but the action only passes the greeting text to Wa.
-        callCard.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.Translate("whatsapp") + "  " + AppStore.GetShopString("p1t"), new Action(() => a.Wa("Hi SollaVo"))), 0, 14, 0, 0));
+        callCard.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.Translate("whatsapp") + "  " + AppStore.GetShopString("p1t"), () => a.Wa("Hi SollaVo")), 0, 14, 0, 0));
         callCard.Children.Add(UiKit.WithMargin(UiKit.Btn("Instagram  " + AppStore.GetShopString("instaT"), "i-img", UiKit.ParseColor("#d62976"), Colors.White, () => a.Open(AppStore.GetShopString("insta")), false), 0, 10, 0, 0));
         // An empty "email" value falls back to the placeholder address, both in the label and in
         // the mailto link. The subject is already percent-encoded, so no further escaping is
@@ -158,23 +158,23 @@ internal static partial class Screens
         p.Children.Add(ShareAppCard(a));
 
         // Feedback on the left · office & tools on the right.
-        var split2 = new Grid { Margin = new Thickness(0, 0, 0, 0) };
-        split2.ColumnDefinitions.Add(new());
-        split2.ColumnDefinitions.Add(new() { Width = new(18) });
-        split2.ColumnDefinitions.Add(new());
-        UiKit.Stack(split2, 640);
+        var feedbackSplit = new Grid { Margin = new Thickness(0, 0, 0, 0) };
+        feedbackSplit.ColumnDefinitions.Add(new());
+        feedbackSplit.ColumnDefinitions.Add(new() { Width = new(18) });
+        feedbackSplit.ColumnDefinitions.Add(new());
+        UiKit.Stack(feedbackSplit, 640);
         var fb = UiKit.Col();
         var nmF = new Field(AppStore.Translate("name")); var phF = new Field(AppStore.Translate("phone")); var msF = new Field(AppStore.Translate("message"), true);
         fb.Children.Add(nmF); fb.Children.Add(UiKit.WithMargin(phF, 0, 10, 0, 0)); fb.Children.Add(UiKit.WithMargin(msF, 0, 10, 0, 0));
-        fb.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.Translate("send"), new Action(() =>
+        fb.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.Translate("send"), () =>
         {
             var msg = msF.Text.Trim();
             // An empty message, or one that is only whitespace, stops with a toast and nothing is
             // sent. Name and phone may stay empty and are sent as blank lines.
             if (msg.Length == 0) { a.Toast("Please write a message"); return; }
             a.Wa("Feedback for SollaVo\nName: " + nmF.Text.Trim() + "\nPhone: " + phF.Text.Trim() + "\n\n" + msg);
-        })), 0, 12, 0, 0));
-        split2.Children.Add(Stack(UiKit.Section(AppStore.Translate("feedback")), UiKit.Card(fb)));
+        }), 0, 12, 0, 0));
+        feedbackSplit.Children.Add(Stack(UiKit.Section(AppStore.Translate("feedback")), UiKit.Card(fb)));
 
         var office = UiKit.Col();
         office.Children.Add(ListItem("i-send", "Copy shop details to share", () => a.Share("SollaVo — mobile accessories, IT hardware, repairs and CCTV in Lakeside, Rivertown. " + AppStore.GetShopString("addr") + " · " + AppStore.GetShopString("p1t"))));
@@ -185,8 +185,8 @@ internal static partial class Screens
         office.Children.Add(ListItem("i-redo", "Update & settings", () => a.ShowTab(6)));
         var tools = Stack(UiKit.Section("More"), UiKit.Card(office, pad: 6));
         Grid.SetColumn(tools, 2);
-        split2.Children.Add(tools);
-        p.Children.Add(split2);
+        feedbackSplit.Children.Add(tools);
+        p.Children.Add(feedbackSplit);
     }
 
     // ─── Share the app — QR card (scan to download) ──────────────────
