@@ -188,10 +188,10 @@ namespace SollaVo
 
             // The order must match the three segment labels, because the selected index is used to
             // index this array.
-            string[] lk = { "en", "gu", "hi" };
+            string[] langs = { "en", "gu", "hi" };
             var langCard = UiKit.Card(Stack(IconRow("i-list", AppStore.Translate("lang"), AppStore.Translate("langSub"), UiKit.BLUE),
-                UiKit.WithMargin(Segment(new[] { "English", "ગુજરાતી", "हिन्दी" }, Array.IndexOf(lk, AppStore.Lang),
-                    i => { AppStore.Lang = lk[i]; AppStore.Set("lang", lk[i]); Delay(220, () => { a.Rebuild(() => a.ShowTab(6)); }); }), 0, 14, 0, 0)), 18, 22);
+                UiKit.WithMargin(Segment(new[] { "English", "ગુજરાતી", "हिन्दी" }, Array.IndexOf(langs, AppStore.Lang),
+                    i => { AppStore.Lang = langs[i]; AppStore.Set("lang", langs[i]); Delay(220, () => { a.Rebuild(() => a.ShowTab(6)); }); }), 0, 14, 0, 0)), 18, 22);
             col.Children.Add(UiKit.WithMargin(langCard, 0, 14, 0, 0));
 
             int ts;
@@ -266,10 +266,10 @@ namespace SollaVo
                 // animation; finally turns it off again even if Themes throws.
                 a.Instant = true;
                 try { Themes(a); } finally { a.Instant = false; }
-                var s2 = a.TopScroll();
+                var newScroll = a.TopScroll();
                 // UpdateLayout measures the new page first; without it the scroll extent may still
                 // be zero and the restored offset would be clipped to the top.
-                if (s2 != null) { s2.UpdateLayout(); s2.ScrollToVerticalOffset(keep); }
+                if (newScroll != null) { newScroll.UpdateLayout(); newScroll.ScrollToVerticalOffset(keep); }
             }));
         }
 
@@ -281,10 +281,10 @@ namespace SollaVo
             col.Children.Add(ThemePreview());
 
             // auto / light / dark / black
-            string[] ms = { "auto", "light", "dark", "black" };
+            string[] modes = { "auto", "light", "dark", "black" };
             var modeCard = UiKit.Card(Stack(IconRow("i-spark", "Look", "Auto follows Windows. Black is pure black, great on OLED screens and at night.", UiKit.BRAND),
-                UiKit.WithMargin(Segment(new[] { AppStore.Translate("auto"), AppStore.Translate("light"), AppStore.Translate("dark"), "Black" }, Math.Max(0, Array.IndexOf(ms, Theme.Mode)),
-                    i => { Theme.Mode = ms[i]; Theme.Save(); Theme.Apply(a); ReTheme(a); }), 0, 14, 0, 0)), 18, 22);
+                UiKit.WithMargin(Segment(new[] { AppStore.Translate("auto"), AppStore.Translate("light"), AppStore.Translate("dark"), "Black" }, Math.Max(0, Array.IndexOf(modes, Theme.Mode)),
+                    i => { Theme.Mode = modes[i]; Theme.Save(); Theme.Apply(a); ReTheme(a); }), 0, 14, 0, 0)), 18, 22);
             col.Children.Add(UiKit.WithMargin(modeCard, 0, 14, 0, 0));
 
             // the ready-made palettes
@@ -319,7 +319,6 @@ namespace SollaVo
                 }
                 // Gives screen readers the colour name, since the swatch has no text.
                 System.Windows.Automation.AutomationProperties.SetName(sw, Theme.AccName[i]);
-                string nm = Theme.AccName[i];
                 swatches.Children.Add(UiKit.MakeTappable(sw, () => { Theme.Accent = id; Theme.Save(); Theme.Apply(a); ReTheme(a); }));
             }
             // An index below 0 means the accent is not one of the listed ids, so it is described
