@@ -25,13 +25,12 @@ internal static partial class Screens
         string summary = Theme.Summary();
         // Any summary starting with "Custom" is shortened to that word to keep the pill short.
         var pill = UiKit.Pill(summary.StartsWith("Custom") ? "Custom" : summary, UiKit.BRAND); DockPanel.SetDock(pill, Dock.Right); row.Children.Add(pill);
-        var t1 = UiKit.WithMargin(UiKit.CreateText("SollaVo", 15, UiKit.TEXT, 800), 10, 0, 0, 0); t1.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(t1);
+        var appName = UiKit.WithMargin(UiKit.CreateText("SollaVo", 15, UiKit.TEXT, 800), 10, 0, 0, 0); appName.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(appName);
         var actions = new Grid { Margin = new Thickness(0, 12, 0, 0) };
         actions.ColumnDefinitions.Add(new ColumnDefinition());
         actions.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
         actions.ColumnDefinitions.Add(new ColumnDefinition());
-        var pr = UiKit.Primary("Primary", null, () => { });
-        actions.Children.Add(pr);
+        actions.Children.Add(UiKit.Primary("Primary", null, () => { }));
         var gh = UiKit.Ghost("Second", null, () => { }); Grid.SetColumn(gh, 2); actions.Children.Add(gh);
         var card = UiKit.Card(Stack(UiKit.CreateText("Preview", 12, UiKit.FAINT, 700, true),
                                 UiKit.CreateText("Fast chargers, CCTV and repairs", 15, UiKit.TEXT, 700, true),
@@ -190,7 +189,7 @@ internal static partial class Screens
             var c = UiKit.Chip(items[k], k == sel);
             // Restyles every chip on each tap so only one looks selected. The cast assumes the
             // chip from UiKit.Chip is a Border whose Child is a TextBlock.
-            UiKit.MakeTappable(c, () => { for (int j = 0; j < chips.Count; j++) { bool on = j == index; chips[j].Background = UiKit.ToBrush(on ? UiKit.BRAND : UiKit.SURF2); chips[j].BorderBrush = UiKit.ToBrush(on ? UiKit.BRAND : UiKit.LINE); ((TextBlock)((Border)chips[j]).Child).Foreground = UiKit.ToBrush(on ? Colors.White : UiKit.TEXT); } pick(index); }, false);
+            UiKit.MakeTappable(c, () => { for (int j = 0; j < chips.Count; j++) { bool on = j == index; chips[j].Background = UiKit.ToBrush(on ? UiKit.BRAND : UiKit.SURF2); chips[j].BorderBrush = UiKit.ToBrush(on ? UiKit.BRAND : UiKit.LINE); ((TextBlock)chips[j].Child).Foreground = UiKit.ToBrush(on ? Colors.White : UiKit.TEXT); } pick(index); }, false);
             chips.Add(c); wrap.Children.Add(c);
         }
         return wrap;
@@ -237,11 +236,11 @@ internal static partial class Screens
             if (AppStore.ToDisplayString(f[0]) == "seg")
             {
                 var opts = AppStore.ToStringList(f[3]).ToArray();
-                int di0 = Array.IndexOf(opts, AppStore.ToDisplayString(f[4]));
+                int defIndex = Array.IndexOf(opts, AppStore.ToDisplayString(f[4]));
                 // A default missing from the options stores an empty value and leaves every chip
                 // unselected.
-                vals[key] = di0 >= 0 ? opts[di0] : "";
-                form.Children.Add(Choice(opts, di0, (i0) => { vals[key] = opts[i0]; recalc(); }));
+                vals[key] = defIndex >= 0 ? opts[defIndex] : "";
+                form.Children.Add(Choice(opts, defIndex, (i) => { vals[key] = opts[i]; recalc(); }));
             }
             else
             {
@@ -264,7 +263,7 @@ internal static partial class Screens
         if (AppStore.ToDisplayString(w["note"]).Length > 0) side.Children.Add(UiKit.WithMargin(UiKit.CreateText(AppStore.ToDisplayString(w["note"]), 13, UiKit.MUTED, 500, true), 4, 10, 4, 0));
         // The message text is read from the answer panel when the button is tapped, so it reflects
         // the latest recalc.
-        side.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.ToDisplayString(w["cta"]), () => Conactions.ChatText(a, AppStore.ToDisplayString(w["title"]) + "\n\n" + AppStore.ToDisplayString(w["outTitle"]) + ": " + HtmlText(outp))), 0, 16, 0, 0));
+        side.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.ToDisplayString(w["cta"]), () => Conactions.ChatText(a, AppStore.ToDisplayString(w["title"]) + "\n\n" + AppStore.ToDisplayString(w["outTitle"]) + ": " + PanelText(outp))), 0, 16, 0, 0));
         side.Children.Add(WhereNote(a));
 
         // The first computation runs after every field has put its starting value into vals, so
@@ -275,7 +274,7 @@ internal static partial class Screens
     }
 
     /// <summary>The text of the answer panel's lines, one per line.</summary>
-    static string HtmlText(StackPanel p) => string.Join("\n", p.Children.OfType<TextBlock>().Select(t => t.Text));
+    static string PanelText(StackPanel p) => string.Join("\n", p.Children.OfType<TextBlock>().Select(t => t.Text));
 
     // ---- My requests ----
     static void MyReq(MainWindow a)
@@ -331,8 +330,7 @@ internal static partial class Screens
                 EffectFactory.EntranceChildren(res, 60, 70);
             };
             res.Children.Add(box);
-            FrameworkElement first = EffectFactory.Row(AppStore.ToDisplayString(info["first"]), "i-zap", UiKit.BRAND);
-            var blocks = Stack(first,
+            var blocks = Stack(EffectFactory.Row(AppStore.ToDisplayString(info["first"]), "i-zap", UiKit.BRAND),
                                EffectFactory.Row(AppStore.ToDisplayString(info["second"]), "i-cable", UiKit.BRAND),
                                EffectFactory.Row(AppStore.ToDisplayString(info["charger"]), "i-plug", UiKit.BRAND),
                                EffectFactory.Row(AppStore.ToDisplayString(info["cable"]), "i-point", UiKit.BRAND),
