@@ -118,10 +118,9 @@ namespace SollaVo
                 // Days = disk TB × 1000 / (cameras × rate per camera per day), so the rate is
                 // taken in units where 1 TB is 1000. For example, 4 cameras at a rate of 20 on a 1
                 // TB disk give 1000 / 80 = 12.5 days.
-                double dd = perDay > 0 ? tbs[ti] * 1000.0 / perDay : 0;
+                double days = perDay > 0 ? tbs[ti] * 1000.0 / perDay : 0;
                 // Whole results show without decimals ("25"), others with one decimal ("12.5").
-                string s = dd == System.Math.Floor(dd) ? ((long)dd).ToString() : dd.ToString("0.0");
-                big.Text = s;
+                big.Text = days == System.Math.Floor(days) ? ((long)days).ToString() : days.ToString("0.0");
             };
             // Left = controls · Right = result
             var left = Stack(
@@ -130,16 +129,16 @@ namespace SollaVo
                 Label("Resolution", 18), Segment(new string[] { "2MP", "4MP", "5MP", "8MP" }, 0, delegate(int i) { ri = i; recalc(); }),
                 Label("Hard disk", 18), Segment(new string[] { "1 TB", "2 TB", "4 TB", "8 TB" }, 0, delegate(int i) { ti = i; recalc(); })
             );
-            var out_ = UiKit.Col();
-            out_.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
-            out_.Children.Add(big);
+            var result = UiKit.Col();
+            result.HorizontalAlignment = System.Windows.HorizontalAlignment.Center;
+            result.Children.Add(big);
             var foot = UiKit.CreateText("days of continuous recording (H.265, approx.)", 14, UiKit.TEXT, 700, true); foot.TextAlignment = System.Windows.TextAlignment.Center;
-            out_.Children.Add(foot);
+            result.Children.Add(foot);
             var sub = UiKit.CreateText("Motion-only recording can last 2–3× longer. Estimate only.", 12.5, UiKit.MUTED, 500, true); sub.TextAlignment = System.Windows.TextAlignment.Center; sub.Margin = new System.Windows.Thickness(0, 6, 0, 0);
-            out_.Children.Add(sub);
+            result.Children.Add(sub);
             var right = new System.Windows.Controls.Border
             {
-                Background = UiKit.ToBrush(UiKit.BRAND_SOFT), CornerRadius = new System.Windows.CornerRadius(20), Padding = new System.Windows.Thickness(22, 26, 22, 26), Child = out_
+                Background = UiKit.ToBrush(UiKit.BRAND_SOFT), CornerRadius = new System.Windows.CornerRadius(20), Padding = new System.Windows.Thickness(22, 26, 22, 26), Child = result
             };
             // Runs once so the starting choices (4 cameras, first resolution, first disk) show a
             // number before any input.
@@ -231,7 +230,7 @@ namespace SollaVo
             public readonly PlanView PlanPreview = new PlanView { Height = 200 };
             public readonly TextBlock sum = UiKit.CreateText("", 14, UiKit.TEXT, 800, false);
             // Rebuilds the camera stepper so it shows the current count.
-            public Action clc = null!;
+            public Action RebuildStepper = null!;
         }
 
         public static void Planner(MainWindow a)
@@ -258,19 +257,19 @@ namespace SollaVo
             form.Children.Add(stHost);
             // The stepper reads ncam only when built, so a quick-pick chip rebuilds it to show the
             // new count.
-            st.clc = delegate {
+            st.RebuildStepper = delegate {
                 stepper = Stepper(
                     delegate { return st.ncam; }, delegate(int x) { st.ncam = x; },
                     1, 64, st.RenderPlan);
                 stHost.Content = stepper;
             };
-            st.clc();
+            st.RebuildStepper();
             int[] quick = { 2, 4, 6, 8, 12, 16, 24, 32 };
             var wrap = new System.Windows.Controls.WrapPanel { Margin = new System.Windows.Thickness(0, 10, 0, 0) };
-            foreach (int CameraCountValue in quick) {
-                var qb = UiKit.Chip(CameraCountValue + " cams", false);
+            foreach (int count in quick) {
+                var qb = UiKit.Chip(count + " cams", false);
                 qb.Margin = new System.Windows.Thickness(0, 0, 8, 8);
-                UiKit.MakeTappable(qb, new CamCountChip { CameraCountValue = CameraCountValue, Plan = st }.Apply, false);
+                UiKit.MakeTappable(qb, new CamCountChip { Count = count, Plan = st }.Apply, false);
                 wrap.Children.Add(qb);
             }
             form.Children.Add(wrap);
@@ -301,33 +300,33 @@ namespace SollaVo
             st.RenderPlan();
 
             // right column: preview, summary, actions and result
-            var left = UiKit.Col();
-            left.Children.Add(st.PlanPreview);
+            var side = UiKit.Col();
+            side.Children.Add(st.PlanPreview);
             var box = new DockPanel { Margin = new System.Windows.Thickness(0, 16, 0, 0) };
             var ic = UiKit.Ico("i-cam", 16, UiKit.BRAND); DockPanel.SetDock(ic, Dock.Left);
             box.Children.Add(ic);
             st.sum.Margin = new System.Windows.Thickness(8, 0, 0, 0);
             box.Children.Add(st.sum);
-            left.Children.Add(box);
+            side.Children.Add(box);
 
             // Call on the left, WhatsApp on the right.
             var row = new System.Windows.Controls.Grid { Margin = new System.Windows.Thickness(0, 10, 0, 0) };
             row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = System.Windows.GridLength.Auto });
             row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(10) });
             row.ColumnDefinitions.Add(new System.Windows.Controls.ColumnDefinition { Width = new System.Windows.GridLength(1, System.Windows.GridUnitType.Star) });
-            var both = UiKit.Ghost("Call", "i-phone", delegate { a.Call(); });
-            row.Children.Add(both);
-            var overlapPlanner = UiKit.WaBtn("Send quotation", delegate { a.Bill(st.plan); });
+            var call = UiKit.Ghost("Call", "i-phone", delegate { a.Call(); });
+            row.Children.Add(call);
+            var send = UiKit.WaBtn("Send quotation", delegate { a.Bill(st.plan); });
             // Column 1 is a fixed 10-unit gap; the WhatsApp button fills the remaining width.
-            System.Windows.Controls.Grid.SetColumn(overlapPlanner, 2);
-            row.Children.Add(overlapPlanner);
-            left.Children.Add(row);
+            System.Windows.Controls.Grid.SetColumn(send, 2);
+            row.Children.Add(send);
+            side.Children.Add(row);
             var resCard = new System.Windows.Controls.Border
             {
                 Background = UiKit.ToBrush(UiKit.BRAND_SOFT), CornerRadius = new System.Windows.CornerRadius(20), Padding = new System.Windows.Thickness(22), Child = st.res
             };
-            left.Children.Add(UiKit.WithMargin(resCard, 0, 16, 0, 0));
-            left.Children.Add(UiKit.WithMargin(UiKit.Ghost("Copy quotation text", "i-copy", delegate {
+            side.Children.Add(UiKit.WithMargin(resCard, 0, 16, 0, 0));
+            side.Children.Add(UiKit.WithMargin(UiKit.Ghost("Copy quotation text", "i-copy", delegate {
                 string body =
                     "Hi SollaVo, please quote:\n" +
                     "• Place: " + AppStore.Translate(st.places[st.place]).ToLower() + "\n" +
@@ -343,9 +342,9 @@ namespace SollaVo
                 catch { System.Windows.MessageBox.Show("Could not copy the quotation text.", "SollaVo", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Warning); return; }
                 System.Windows.MessageBox.Show("Quotation text copied.", "SollaVo", System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
             }), 0, 10, 0, 0));
-            left.Children.Add(WhereNote(a));
+            side.Children.Add(WhereNote(a));
 
-            main.Children.Add(UiKit.WithMargin(ToolLayout(form, left), 0, 18, 0, 0));
+            main.Children.Add(UiKit.WithMargin(ToolLayout(form, side), 0, 18, 0, 0));
             a.Push(AppStore.Translate("planner"), main, true);
         }
 
@@ -379,7 +378,7 @@ namespace SollaVo
         }
 
         // ------------------------------------------------------------------ Search
-        public static void Search(MainWindow Main)
+        public static void Search(MainWindow a)
         {
             var main = Body();
             main.MaxWidth = 860;
@@ -389,11 +388,11 @@ namespace SollaVo
             res.Margin = new System.Windows.Thickness(0, 14, 0, 0);
             main.Children.Add(res);
 
-            var sr = new SearchResults { SearchBox = SearchBox, res = res, Main = Main };
+            var sr = new SearchResults { SearchBox = SearchBox, res = res, Main = a };
 
             SearchBox.Changed += sr.OnQueryChanged;
-            sr.Search2();
-            Main.Push("Search", main, true);
+            sr.ShowResults();
+            a.Push("Search", main, true);
             // Focus waits for Loaded, because the field cannot take focus before it is in the
             // visual tree.
             SearchBox.Loaded += sr.FocusBox;
@@ -405,8 +404,8 @@ namespace SollaVo
         static System.Windows.FrameworkElement Hit(string icon, string t, string s, Action click)
         {
             var row = new DockPanel();
-            var bg = UiKit.Badge(icon, UiKit.BRAND, 38); DockPanel.SetDock(bg, Dock.Left);
-            row.Children.Add(bg);
+            var badge = UiKit.Badge(icon, UiKit.BRAND, 38); DockPanel.SetDock(badge, Dock.Left);
+            row.Children.Add(badge);
             var chev = Chevron(); DockPanel.SetDock(chev, Dock.Right);
             row.Children.Add(chev);
             var txt = UiKit.Col();

@@ -102,14 +102,14 @@ internal static partial class Screens
 
     private sealed class CamCountChip
     {
-        public int CameraCountValue;
+        public int Count;
         public CameraPlanState Plan;
 
         internal void Apply()
         {
-            Plan.ncam = CameraCountValue;
-            // clc must run before RenderPlan so the plan is drawn from the new camera count.
-            Plan.clc();
+            Plan.ncam = Count;
+            // RebuildStepper must run before RenderPlan so the plan is drawn from the new camera count.
+            Plan.RebuildStepper();
             Plan.RenderPlan();
         }
     }
@@ -151,12 +151,12 @@ internal static partial class Screens
         public StackPanel res;
         public MainWindow Main;
 
-        internal void OnQueryChanged(string text) => Search2();
+        internal void OnQueryChanged(string text) => ShowResults();
 
         // focus the keyboard when mounted
         internal void FocusBox(object s, RoutedEventArgs e) => SearchBox.Box.Focus();
 
-        internal void Search2()
+        internal void ShowResults()
         {
             res.Children.Clear();
             string q = SearchBox.Text.Trim().ToLowerInvariant();
