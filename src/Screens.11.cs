@@ -111,7 +111,7 @@ internal static partial class Screens
         var row = new DockPanel();
         var badge = UiKit.SolidBadge("i-shield", UiKit.ParseColor("#14b8a6"), 46);
         DockPanel.SetDock(badge, Dock.Left); row.Children.Add(badge);
-        var arr = Chevron(); DockPanel.SetDock(arr, Dock.Right); arr.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(arr);
+        var chev = Chevron(); DockPanel.SetDock(chev, Dock.Right); chev.VerticalAlignment = VerticalAlignment.Center; row.Children.Add(chev);
         var col = UiKit.Col(0); col.Margin = new Thickness(14, 0, 8, 0); col.VerticalAlignment = VerticalAlignment.Center;
         var title = UiKit.Row();
         title.Children.Add(UiKit.CreateText("Warranty Wallet", 16, UiKit.TEXT, 800));

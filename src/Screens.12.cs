@@ -39,7 +39,7 @@ internal static partial class Screens
             // becomes 3 × 8 TB, so cap is 24.
             if (size == null) { int n = (int)Math.Ceiling(gb / 8); size = $"{n} × 8 TB"; cap = n * 8; }
 
-            string k = places[place];
+            string placeKey = places[place];
             PlanPreview.Set(place, cams);
             sum.Text = $"{cams} cameras · {size} · {d} days";
 
@@ -76,14 +76,14 @@ internal static partial class Screens
             string nv = (ExtraEnabled[1] ? "colour night vision" : "IR night vision");
             var rows = new (string icon, string t, string desc)[]
             {
-                ("i-cam", cams + " × " + QualityLabels[QualityIndex] + " cameras", (k == "home_" ? "Indoor + outdoor, " : "Weather-proof, ") + nv + (ExtraEnabled[0] ? ", with audio" : "") + (ExtraEnabled[2] ? ", Wi-Fi" : "")),
-                ("i-pc", nvr + "-channel " + ((k == "factory" || ExtraEnabled[2] || QualityIndex >= 2) ? "NVR" : "DVR/NVR"), (nvr - cams > 0 ? "Room to add " + (nvr - cams) + " more cameras later" : "All channels used. Ask us for the next size up to add more later")),
+                ("i-cam", cams + " × " + QualityLabels[QualityIndex] + " cameras", (placeKey == "home_" ? "Indoor + outdoor, " : "Weather-proof, ") + nv + (ExtraEnabled[0] ? ", with audio" : "") + (ExtraEnabled[2] ? ", Wi-Fi" : "")),
+                ("i-pc", nvr + "-channel " + ((placeKey == "factory" || ExtraEnabled[2] || QualityIndex >= 2) ? "NVR" : "DVR/NVR"), (nvr - cams > 0 ? "Room to add " + (nvr - cams) + " more cameras later" : "All channels used. Ask us for the next size up to add more later")),
                 ("i-clock", size + " surveillance hard disk", "About " + d + " days of recording (needs ~" + gb.ToString("F1", System.Globalization.CultureInfo.InvariantCulture) + " TB)"),
                 ("i-mob", "Power supply, cabling and live view", "Mobile app setup by our team" + (ExtraEnabled[3] ? ", plus alarm / siren" : "") + (ExtraEnabled[4] ? ", plus monitor" : "")),
             };
             var sb = new System.Text.StringBuilder();
             // The text summary swaps the mobile row's title for an installation line. The
-            // on-screen rows keep the original title.
+            // on-screen rows keep their own title.
             foreach (var r in rows) sb.Append("\n• ").Append(r.icon == "i-mob" ? "Installation, power supply and cabling" : r.t);
             plan = sb.ToString();
             // Produces a comma list of only the enabled extras. It is empty when none are on.
@@ -235,8 +235,8 @@ internal static partial class Screens
             }
 
             // always offer the AI as a bonus
-            string qq = SearchBox.Text.Trim();
-            res.Children.Add(Hit("i-spark", "Ask Nova AI: “" + qq + "”", "Get an instant answer", () => { Main.CloseAllPages(); Main.ShowTab(2); Main.ai.Ask(qq); }));
+            string typed = SearchBox.Text.Trim();
+            res.Children.Add(Hit("i-spark", "Ask Nova AI: “" + typed + "”", "Get an instant answer", () => { Main.CloseAllPages(); Main.ShowTab(2); Main.ai.Ask(typed); }));
             // The AI entry is not counted in hits, so this message still shows alongside it.
             if (hits == 0) res.Children.Add(UiKit.WithMargin(UiKit.CreateText("No direct match. Ask Nova AI or message us.", 14, UiKit.MUTED, 500, true), 0, 10, 0, 0));
         }

@@ -78,19 +78,19 @@ internal static partial class Screens
             busy = true; msg.Foreground = UiKit.ToBrush(UiKit.MUTED);
             Task.Run(() =>
             {
-                void P(string s) => a.Dispatcher.InvokeAsync(() => msg.Text = s);
+                void Progress(string s) => a.Dispatcher.InvokeAsync(() => msg.Text = s);
                 CamAuto.Result? r = null;
                 // A known brand is tried as it stands first; anything else goes to the full search.
                 if (d.brand != "auto" && d.brand != "onvif" && d.Ready())
                 {
-                    P("Opening the video…");
+                    Progress("Opening the video…");
                     int c = RtspProbe.Probe(d.Live(1, false), 6000);
                     if (c == 200 || d.host.Trim().Length == 0)
                         r = new CamAuto.Result { dev = d, code = c == 200 ? 0 : c == 401 ? 1 : 3, msg = c == 200 ? "Video works" : c == 401 ? "The username or password is wrong." : "No video at this address. Check it, and that RTSP is on in the recorder." };
                     // Video that opened still has its login checked and its cameras counted, as on the automatic path.
-                    if (c == 200) CamAuto.Finish(d, r, null, P);
+                    if (c == 200) CamAuto.Finish(d, r, null, Progress);
                 }
-                r ??= CamAuto.Run(d.host, d.user, d.pass, P);
+                r ??= CamAuto.Run(d.host, d.user, d.pass, Progress);
                 a.Dispatcher.InvokeAsync(() =>
                 {
                     busy = false;
