@@ -217,9 +217,9 @@ internal static class Theme2
             // 8,700,000 paise is ₹87,000, raw step 21,750, mag 10,000, n 2.175, step 25,000, top
             // ₹1L.
             double step = NiceStep(paise.Max() / 100.0), top = step * 4;
-            const double LeftMargin = 54, R = 10, TopMargin = 10, B = 28;   // left gutter holds the rupee axis labels
-            double ContentWidth = w - LeftMargin - R, ContentHeight = height - TopMargin - B;
-            var line = UiKit.ParseColor("#2563EB");
+            const double LeftMargin = 54, RightMargin = 10, TopMargin = 10, BottomMargin = 28;   // left gutter holds the rupee axis labels
+            double ContentWidth = w - LeftMargin - RightMargin, ContentHeight = height - TopMargin - BottomMargin;
+            var curve = UiKit.ParseColor("#2563EB");
             for (int t = 0; t <= 4; t++)
             {
                 double y = TopMargin + ContentHeight - ContentHeight * t / 4;
@@ -241,8 +241,8 @@ internal static class Theme2
             // The fill polygon is the curve closed down to the baseline under the last and first
             // points.
             var area = new PointCollection(pts) { new Point(pts[Count - 1].X, TopMargin + ContentHeight), new Point(pts[0].X, TopMargin + ContentHeight) };
-            canvas.Children.Add(new Polygon { Points = area, Fill = new LinearGradientBrush(UiKit.WithAlpha(line, 0.30), UiKit.WithAlpha(line, 0.02), 90) });
-            canvas.Children.Add(new Polyline { Points = pts, Stroke = UiKit.ToBrush(line), StrokeThickness = 2.4,
+            canvas.Children.Add(new Polygon { Points = area, Fill = new LinearGradientBrush(UiKit.WithAlpha(curve, 0.30), UiKit.WithAlpha(curve, 0.02), 90) });
+            canvas.Children.Add(new Polyline { Points = pts, Stroke = UiKit.ToBrush(curve), StrokeThickness = 2.4,
                 StrokeLineJoin = PenLineJoin.Round });
             // Tick labels are thinned to about seven across the axis. Example: 30 points give
             // every = 5, labelling indexes 0, 5, 10, 15, 20, 25.
@@ -250,7 +250,7 @@ internal static class Theme2
             for (int i = 0; i < Count; i++)
             {
                 var p = pts[i]; string tk = FormatLabel(i, Count);
-                var dot = new Ellipse { Width = 9, Height = 9, Fill = UiKit.ToBrush(CARD), Stroke = UiKit.ToBrush(line), StrokeThickness = 2,
+                var dot = new Ellipse { Width = 9, Height = 9, Fill = UiKit.ToBrush(CARD), Stroke = UiKit.ToBrush(curve), StrokeThickness = 2,
                     Cursor = Cursors.Hand, ToolTip = (tk.Length > 0 ? tk + "  " : "") + "₹" + (paise[i] / 100.0).ToString("#,##,##0", culture) };
                 ToolTipService.SetInitialShowDelay(dot, 0);
                 if (Count > 40) { dot.Width = dot.Height = 6; dot.StrokeThickness = 1.5; }   // yearly/quarterly points stay readable
@@ -264,7 +264,7 @@ internal static class Theme2
                     // Labels are 70 wide and centred on the point, clamped so they never run off
                     // either edge of the canvas.
                     double lx = Math.Max(LeftMargin - 30, Math.Min(w - 70, p.X - 35));
-                    Canvas.SetLeft(lab, lx); Canvas.SetTop(lab, height - B + 8);
+                    Canvas.SetLeft(lab, lx); Canvas.SetTop(lab, height - BottomMargin + 8);
                     canvas.Children.Add(lab);
                 }
             }
@@ -337,8 +337,7 @@ internal static class Theme2
     {
         // The rupee sign is drawn as text; every other icon name goes through UiKit.Ico.
         UIElement glyph = icon == "₹" ? UiKit.Center(UiKit.CreateText("₹", box * 0.45, c, 800, false)) : UiKit.Center(UiKit.Ico(icon, box * 0.48, c));
-        var b = new Border { Width = box, Height = box, CornerRadius = new CornerRadius(12), Background = UiKit.ToBrush(UiKit.WithAlpha(c, Dark ? 0.22 : 0.12)), Child = glyph, VerticalAlignment = VerticalAlignment.Top };
-        return b;
+        return new Border { Width = box, Height = box, CornerRadius = new CornerRadius(12), Background = UiKit.ToBrush(UiKit.WithAlpha(c, Dark ? 0.22 : 0.12)), Child = glyph, VerticalAlignment = VerticalAlignment.Top };
     }
 
     // ---------------- avatar (initials on a blue→purple gradient) ----------------
@@ -382,10 +381,9 @@ internal static class Theme2
     // active = blue pill with white text, inactive = card pill with ink text
     public static Border Chip(string s, bool on)
     {
-        var b = new Border { Background = UiKit.ToBrush(on ? BLUE : CARD), BorderBrush = UiKit.ToBrush(on ? BLUE : LINE), BorderThickness = new Thickness(1),
+        return new Border { Background = UiKit.ToBrush(on ? BLUE : CARD), BorderBrush = UiKit.ToBrush(on ? BLUE : LINE), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(99), Padding = new Thickness(14, 7, 14, 7), Margin = new Thickness(0, 0, 8, 8),
             Child = UiKit.CreateText(s, 13, on ? Colors.White : INK, 700, false), Cursor = Cursors.Hand };
-        return b;
     }
 
     // a section heading in the display font
@@ -410,17 +408,17 @@ internal static class Theme2
     // bar button: transparent by default, gold wash + navy ink on hover
     static Border BarText(string caption, string icon, Action click, bool round = true)
     {
-        var row2 = UiKit.Row();
-        if (icon != null) row2.Children.Add(UiKit.Ico(icon, 17, Colors.White));
+        var row = UiKit.Row();
+        if (icon != null) row.Children.Add(UiKit.Ico(icon, 17, Colors.White));
         TextBlock text = null;
         if (caption != null)
         {
             text = UiKit.CreateText(caption, 13, Colors.White, 700, false);
             if (icon != null) text.Margin = new Thickness(7, 0, 0, 0);
-            row2.Children.Add(text);
+            row.Children.Add(text);
         }
         var border = new Border { Padding = new Thickness(caption == null ? 9 : 12, 7, caption == null ? 9 : 12, 7),
-            CornerRadius = new CornerRadius(round ? 8 : 0), Background = Brushes.Transparent, Child = row2,
+            CornerRadius = new CornerRadius(round ? 8 : 0), Background = Brushes.Transparent, Child = row,
             Cursor = Cursors.Hand, VerticalAlignment = VerticalAlignment.Center, Margin = new Thickness(0, 0, 2, 0) };
         void SetHighlight(bool on)
         {
@@ -428,7 +426,7 @@ internal static class Theme2
             if (text != null) text.Foreground = UiKit.ToBrush(on ? HoverText : Colors.White);
             // The icon is rebuilt in the new colour rather than recoloured, replacing the first
             // child only when it is the icon's Viewbox.
-            if (icon != null && row2.Children[0] is Viewbox) { row2.Children.RemoveAt(0); row2.Children.Insert(0, UiKit.Ico(icon, 17, on ? HoverText : Colors.White)); }
+            if (icon != null && row.Children[0] is Viewbox) { row.Children.RemoveAt(0); row.Children.Insert(0, UiKit.Ico(icon, 17, on ? HoverText : Colors.White)); }
         }
         border.MouseEnter += (_, _) => SetHighlight(true);
         border.MouseLeave += (_, _) => SetHighlight(false);
@@ -597,7 +595,7 @@ internal static class Theme2
             // A TextBlock action must carry its click Action in Tag; it is replaced by a blue pill
             // with the same text.
             // The pill keeps following the link's Visibility, which its screen may still change.
-            if (action is TextBlock ft) { var txt = ft.Text; var go = (Action)ft.Tag; action = SmallBlue(txt, go); action.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding("Visibility") { Source = ft }); }
+            if (action is TextBlock ft) { action = SmallBlue(ft.Text, (Action)ft.Tag); action.SetBinding(UIElement.VisibilityProperty, new System.Windows.Data.Binding("Visibility") { Source = ft }); }
             toolBox.Children.Add(UiKit.WithMargin(action, 0, 0, tools != null ? 14 : 0, 0));
         }
         if (tools != null) toolBox.Children.Add(tools);
