@@ -12,7 +12,7 @@ internal static class UiKit
 {
     public static bool Dark;
 
-    // ===== palette (from app/js/shell.js) =====
+    // ===== palette =====
     public static System.Windows.Media.Color BackgroundColor, SURF, SURF2, LINE, TEXT, MUTED, FAINT, BRAND, BRAND_SOFT, BLUE, SuccessColor, WhatsAppColor, RED;
 
     public static System.Windows.Media.Color ParseColor(string hex)
@@ -137,26 +137,25 @@ internal static class UiKit
             BRAND = ParseColor("#1f5eff"); BRAND_SOFT = ParseColor("#e8f0ff"); BLUE = ParseColor("#1d5fd1");
             SuccessColor = ParseColor("#0f7a3e"); WhatsAppColor = ParseColor("#1fa855"); RED = ParseColor("#c81e1e");
         }
-        // swap the brushes on the Application ResourceDictionary so any control
-        // bound to a DynamicResource picks up the new palette.
+        // Theme.Apply lays the user's accent, tint and black-mode choices over
+        // this base palette.
         Theme.Apply(dark);
     }
 
     // Text-size option: the scale factors offered for the app's text.
     public static double TextScale = 1, Zoom = 1;
-    public static readonly double[] TS_OPT = { 0.90, 1.00, 1.15 };
+    public static readonly double[] TextSizeFactors = { 0.90, 1.00, 1.15 };
     /// <summary>
     /// The index is clamped to 0..2, so out-of-range values pick the smallest or largest factor. It
     /// sets Zoom; CreateText scales by TextScale.
     /// </summary>
-    public static void TextSize(int i) { Zoom = TS_OPT[Math.Max(0, Math.Min(2, i))]; }
+    public static void TextSize(int i) { Zoom = TextSizeFactors[Math.Max(0, Math.Min(2, i))]; }
     public static TextBlock CreateText(string s, double size, System.Windows.Media.Color c, int w = 400, bool wrap = true)
     {
         // Weights snap to four faces: 800+ ExtraBold, 700+ Bold, 500+ Medium, anything lower
         // Normal.
-        var t = new TextBlock { Text = s, FontSize = size * TextScale, Foreground = ToBrush(c), FontFamily = Font, FontWeight = w >= 800 ? FontWeights.ExtraBold : w >= 700 ? FontWeights.Bold : w >= 500 ? FontWeights.Medium : FontWeights.Normal,
+        return new TextBlock { Text = s, FontSize = size * TextScale, Foreground = ToBrush(c), FontFamily = Font, FontWeight = w >= 800 ? FontWeights.ExtraBold : w >= 700 ? FontWeights.Bold : w >= 500 ? FontWeights.Medium : FontWeights.Normal,
             TextWrapping = wrap ? TextWrapping.Wrap : TextWrapping.NoWrap, TextTrimming = wrap ? TextTrimming.None : TextTrimming.CharacterEllipsis, LineHeight = size * 1.42, LineStackingStrategy = LineStackingStrategy.BlockLineHeight };
-        return t;
     }
     public static TextBlock Heading(string s, double size = 22) => CreateText(s, size, TEXT, 800);
     public static TextBlock Paragraph(string s, double size = 14.5) => CreateText(s, size, MUTED, 500);
@@ -294,7 +293,7 @@ internal static class UiKit
 
     public static FrameworkElement Ico(string name, double size, System.Windows.Media.Color color, System.Windows.Media.Color? fillColor = null)
     {
-        // app/js/shell.js names icons without a prefix ('wa') while icons.json
+        // Callers may name icons without the prefix ('wa') while icons.json
         // keys them with one ('i-wa'). Accept both spellings.
         if (!name.StartsWith("i-")) name = "i-" + name;
         var def = AppStore.Icons[name] as System.Text.Json.Nodes.JsonObject;
@@ -362,10 +361,9 @@ internal static class UiKit
     {
         // gradient fill mirroring linear-gradient(... lighter -> base)
         var hi = System.Windows.Media.Color.FromRgb((byte)Math.Min(255, c.R + 38), (byte)Math.Min(255, c.G + 38), (byte)Math.Min(255, c.B + 38));
-        var b = new Border { Width = box, Height = box, CornerRadius = new CornerRadius(box * 0.32), Background = new LinearGradientBrush(hi, c, 45),
+        return new Border { Width = box, Height = box, CornerRadius = new CornerRadius(box * 0.32), Background = new LinearGradientBrush(hi, c, 45),
             Effect = new System.Windows.Media.Effects.DropShadowEffect { Color = c, BlurRadius = 14, ShadowDepth = 3, Direction = 270, Opacity = 0.35 },
             Child = Center(Ico(icon, box * 0.52, System.Windows.Media.Colors.White)) };
-        return b;
     }
     public static FrameworkElement Center(FrameworkElement e) { e.HorizontalAlignment = HorizontalAlignment.Center; e.VerticalAlignment = VerticalAlignment.Center; return e; }
 
@@ -609,9 +607,9 @@ internal static class UiKit
         var s = new System.Windows.Media.ScaleTransform(.7, .7);
         // Any earlier render transform is replaced, including one set by MakeTappable.
         e.RenderTransform = s; e.RenderTransformOrigin = new System.Windows.Point(.5, .5);
-        var from = new System.Windows.Media.Animation.DoubleAnimation(.7, 1, TimeSpan.FromMilliseconds(380)) { EasingFunction = new System.Windows.Media.Animation.BackEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut, Amplitude = .5 } };
-        s.BeginAnimation(ScaleTransform.ScaleXProperty, from);
-        s.BeginAnimation(ScaleTransform.ScaleYProperty, from);
+        var grow = new System.Windows.Media.Animation.DoubleAnimation(.7, 1, TimeSpan.FromMilliseconds(380)) { EasingFunction = new System.Windows.Media.Animation.BackEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut, Amplitude = .5 } };
+        s.BeginAnimation(ScaleTransform.ScaleXProperty, grow);
+        s.BeginAnimation(ScaleTransform.ScaleYProperty, grow);
         e.BeginAnimation(UIElement.OpacityProperty, new System.Windows.Media.Animation.DoubleAnimation(0, 1, TimeSpan.FromMilliseconds(250)));
     }
 
