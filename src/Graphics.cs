@@ -27,14 +27,13 @@ namespace SollaVo
         /// </summary>
         static DoubleAnimation Loop(double from, double to, double sec, bool reverse = true, double beginSec = 0)
         {
-            var a = new DoubleAnimation(from, to, TimeSpan.FromSeconds(sec))
+            return new DoubleAnimation(from, to, TimeSpan.FromSeconds(sec))
             {
                 AutoReverse = reverse,
                 RepeatBehavior = RepeatBehavior.Forever,
                 BeginTime = TimeSpan.FromSeconds(beginSec),
                 EasingFunction = new SineEase { EasingMode = EasingMode.EaseInOut }
             };
-            return a;
         }
 
         public static FrameworkElement Aurora(double height)
@@ -172,11 +171,11 @@ namespace SollaVo
             clipper.Loaded += (_, __) => { clipper.Clip = sh.RenderedGeometry.Clone(); };
             root.Children.Add(clipper);
             var icon = new Viewbox { Width = size * 0.68, Height = size * 0.80, Stretch = Stretch.Uniform };
-            var btmicon = new Canvas();
+            var checkMark = new Canvas();
             // The 68×82 canvas has the same proportions as the shield box (0.68×0.80 of size), so
             // the Viewbox scales the check mark with the shield.
-            btmicon.Width = 68; btmicon.Height = 82;
-            btmicon.Children.Add(new Path
+            checkMark.Width = 68; checkMark.Height = 82;
+            checkMark.Children.Add(new Path
             {
                 Data = Geometry.Parse("M23,41 L31,49 L46,33"),
                 Stroke = Brushes.White,
@@ -185,7 +184,7 @@ namespace SollaVo
                 StrokeEndLineCap = PenLineCap.Round,
                 StrokeLineJoin = PenLineJoin.Round
             });
-            icon.Child = btmicon;
+            icon.Child = checkMark;
             root.Children.Add(icon);
             UiKit.Live(root,
                 () =>
