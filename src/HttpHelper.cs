@@ -73,13 +73,13 @@ public static class HttpHelper
         var first = Line(inp) ?? throw new IOException("no answer");
         var p = first.Split(' ');
         r.code = p.Length > 1 ? NumberParser.Num(p[1], 0) : 0;
-        string bs;
-        while ((bs = Line(inp)) != null && bs.Length > 0)
+        string line;
+        while ((line = Line(inp)) != null && line.Length > 0)
         {
-            int i = bs.IndexOf(':');
+            int i = line.IndexOf(':');
             if (i <= 0) continue;
-            string k = bs.Substring(0, i).Trim().ToLowerInvariant();
-            string v = bs.Substring(i + 1).Trim();
+            string k = line.Substring(0, i).Trim().ToLowerInvariant();
+            string v = line.Substring(i + 1).Trim();
             if (!r.Headers.ContainsKey(k) || k != "www-authenticate") r.Headers[k] = v;
         }
         var bo = new MemoryStream();

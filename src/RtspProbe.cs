@@ -40,16 +40,16 @@ public static class RtspProbe
             int port = g.Groups[4].Success && g.Groups[4].Value.Length > 0 ? int.Parse(g.Groups[4].Value) : 554;
             string path = g.Groups[5].Value;
             if (path.Length == 0) path = "/";
-            string basic = "rtsp://" + (host.Contains(':') ? "[" + host + "]" : host) + ":" + port + path;
+            string bareUrl = "rtsp://" + (host.Contains(':') ? "[" + host + "]" : host) + ":" + port + path;
             using var tcp = new TcpClient();
             if (!tcp.ConnectAsync(host, port).Wait(ms) || !tcp.Connected) return -1;
             tcp.ReceiveTimeout = tcp.SendTimeout = ms;
             var s = tcp.GetStream();
             string? auth = null;
             int cseq = 1;
-            for (int pass2 = 0; pass2 < 2; pass2++)
+            for (int attempt = 0; attempt < 2; attempt++)
             {
-                var q = new StringBuilder("DESCRIBE ").Append(basic).Append(" RTSP/1.0\r\nCSeq: ").Append(cseq++)
+                var q = new StringBuilder("DESCRIBE ").Append(bareUrl).Append(" RTSP/1.0\r\nCSeq: ").Append(cseq++)
                     .Append("\r\nAccept: application/sdp\r\nUser-Agent: SollaVo-CCTV/1.0\r\n");
                 if (auth != null) q.Append("Authorization: ").Append(auth).Append("\r\n");
                 byte[] qb = Encoding.UTF8.GetBytes(q.Append("\r\n").ToString());
@@ -70,9 +70,9 @@ public static class RtspProbe
                 // Drain a small SDP so the next attempt starts on a clean line boundary.
                 byte[] drain = new byte[4096];
                 while (cl > 0) { int n = s.Read(drain, 0, Math.Min(drain.Length, cl)); if (n <= 0) break; cl -= n; }
-                if (code == 401 && pass2 == 0 && user.Length > 0)
+                if (code == 401 && attempt == 0 && user.Length > 0)
                     auth = wa.ToLowerInvariant().StartsWith("digest")
-                        ? HttpHelper.Digest(wa, "DESCRIBE", basic, user, pass)
+                        ? HttpHelper.Digest(wa, "DESCRIBE", bareUrl, user, pass)
                         : "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes(user + ":" + pass));
                 else return code;
             }
