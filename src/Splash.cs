@@ -114,13 +114,13 @@ static class Splash
         root.Children.Add(Overlay);
 
         // ---- animation ----
-        title.BeginAnimation(UIElement.OpacityProperty, MakeFadeAnimation(0, 1, 900, 500));
-        title.RenderTransform.BeginAnimation(TranslateTransform.YProperty, MakeFadeAnimation(18, 0, 900, 500));
-        sub.BeginAnimation(UIElement.OpacityProperty, MakeFadeAnimation(0, 1, 900, 700));
-        sub.RenderTransform.BeginAnimation(TranslateTransform.YProperty, MakeFadeAnimation(18, 0, 900, 700));
-        barTrack.BeginAnimation(UIElement.OpacityProperty, MakeFadeAnimation(0, 1, 500, 800));
+        title.BeginAnimation(UIElement.OpacityProperty, MakeAnimation(0, 1, 900, 500));
+        title.RenderTransform.BeginAnimation(TranslateTransform.YProperty, MakeAnimation(18, 0, 900, 500));
+        sub.BeginAnimation(UIElement.OpacityProperty, MakeAnimation(0, 1, 900, 700));
+        sub.RenderTransform.BeginAnimation(TranslateTransform.YProperty, MakeAnimation(18, 0, 900, 700));
+        barTrack.BeginAnimation(UIElement.OpacityProperty, MakeAnimation(0, 1, 500, 800));
         // The bar is full at 2.8 s, before the 3.1 s timer fires.
-        barFill.BeginAnimation(FrameworkElement.WidthProperty, MakeFadeAnimation(0, 220, 2200, 600, new CubicEase { EasingMode = EasingMode.EaseOut }));
+        barFill.BeginAnimation(FrameworkElement.WidthProperty, MakeAnimation(0, 220, 2200, 600, new CubicEase { EasingMode = EasingMode.EaseOut }));
 
         var StartTime = DateTime.UtcNow;
         DateTime? ZoomStart = null; double zoom = 0;
@@ -171,7 +171,7 @@ static class Splash
             // run only once.
             if (gone) return; gone = true;
             ZoomStart = DateTime.UtcNow;
-            DoubleAnimation Fade = MakeFadeAnimation(1, 0, 520, 250, new CubicEase { EasingMode = EasingMode.EaseIn });
+            DoubleAnimation Fade = MakeAnimation(1, 0, 520, 250, new CubicEase { EasingMode = EasingMode.EaseIn });
             // Unhooking the per-frame handler stops the logo updating after the overlay is
             // removed. An exception thrown by done is logged, not raised.
             Fade.Completed += (_, _) => { CompositionTarget.Rendering -= OnRendering; try { root.Children.Remove(Overlay); } catch { } try { done?.Invoke(); } catch (Exception ex) { Program.Log("splash", ex); } };
@@ -193,6 +193,6 @@ static class Splash
     /// <summary>
     /// Times are in milliseconds. Without an easing argument the animation uses quintic ease-out.
     /// </summary>
-    internal static DoubleAnimation MakeFadeAnimation(double from, double to, double ms, double delay, IEasingFunction e = null)
+    internal static DoubleAnimation MakeAnimation(double from, double to, double ms, double delay, IEasingFunction e = null)
         => new DoubleAnimation(from, to, MakeDuration(ms)) { BeginTime = TimeSpan.FromMilliseconds(delay), EasingFunction = e ?? new QuinticEase { EasingMode = EasingMode.EaseOut } };
 }
