@@ -85,12 +85,12 @@ public class Stage3D : Grid
         });
 
         // Background: the same (blurred) photo filling the frame - proper parallax
-        var bgimg = UiKit.LoadBitmap(Lt(Photo.TryGetValue(scene ?? "", out var bf) ? bf : "v8-hero-cctv"));
-        if (bgimg != null)
+        var bgBmp = UiKit.LoadBitmap(Lt(Photo.TryGetValue(scene ?? "", out var bf) ? bf : "v8-hero-cctv"));
+        if (bgBmp != null)
         {
             bgImg = new Image
             {
-                Source = bgimg, Stretch = Stretch.UniformToFill, IsHitTestVisible = false,
+                Source = bgBmp, Stretch = Stretch.UniformToFill, IsHitTestVisible = false,
                 Opacity = UiKit.Dark ? 0.62 : 0.42,
                 Effect = new BlurEffect { Radius = 42, KernelType = KernelType.Gaussian, RenderingBias = RenderingBias.Performance },
                 RenderTransformOrigin = new Point(.5, .5)
@@ -108,14 +108,13 @@ public class Stage3D : Grid
             {
                 IsHitTestVisible = false,
                 Background = new RadialGradientBrush(
-                    Color.FromArgb((byte)(UiKit.Dark ? 16 : 16), vk.R, vk.G, vk.B),
+                    Color.FromArgb(16, vk.R, vk.G, vk.B),
                     Color.FromArgb(184, vk.R, vk.G, vk.B))
                 { RadiusX = .75, RadiusY = .75 }
             });
             SizeChanged += (s0, e0) =>
             {   // clip (so parallax does not show the edges of the background)
-                var geo = new RectangleGeometry(new Rect(0, 0, ActualWidth, ActualHeight), 22, 22);
-                Clip = geo;
+                Clip = new RectangleGeometry(new Rect(0, 0, ActualWidth, ActualHeight), 22, 22);
             };
         }
 
@@ -256,12 +255,12 @@ public class Stage3D : Grid
         if (label != null)
         {
             var tag = new StackPanel { Orientation = Orientation.Horizontal, VerticalAlignment = VerticalAlignment.Center };
-            var d2 = new Ellipse { Width = 8, Height = 8, Fill = UiKit.ToBrush(Color.FromRgb(255, 59, 59)), VerticalAlignment = VerticalAlignment.Center };
+            var tagDot = new Ellipse { Width = 8, Height = 8, Fill = UiKit.ToBrush(Color.FromRgb(255, 59, 59)), VerticalAlignment = VerticalAlignment.Center };
             if (!still)
             {
-                d2.BeginAnimation(OpacityProperty, new DoubleAnimation(1, .25, TimeSpan.FromSeconds(.8)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever });
+                tagDot.BeginAnimation(OpacityProperty, new DoubleAnimation(1, .25, TimeSpan.FromSeconds(.8)) { AutoReverse = true, RepeatBehavior = RepeatBehavior.Forever });
             }
-            tag.Children.Add(d2);
+            tag.Children.Add(tagDot);
             tag.Children.Add(new TextBlock { Text = label, FontWeight = FontWeights.SemiBold, FontSize = 14, Margin = new Thickness(9, 0, 0, 0), Foreground = Brushes.White });
             Children.Add(new Border { Child = tag, CornerRadius = new CornerRadius(8), Padding = new Thickness(12, 7, 14, 7),
                 Margin = new Thickness(26, 24, 0, 0), HorizontalAlignment = HorizontalAlignment.Left, VerticalAlignment = VerticalAlignment.Top, IsHitTestVisible = false,

@@ -237,7 +237,6 @@ public sealed class VTile : Border
 
             s.Player = new MediaPlayer(s.media) { EnableHardwareDecoding = true };
 
-            var me = this;
             int maxW = MaxWidth2;
             // Each tile limits how often it hands a frame to the screen, so many live tiles cannot
             // outrun its repaint; smaller tiles are limited harder. Decoding itself is unchanged.
