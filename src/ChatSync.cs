@@ -234,9 +234,8 @@ internal static class ChatSync
                 ["text"] = txt.Length > 100000 ? txt[..100000] : txt, ["ts"] = m["ts"] != null ? L(m["ts"]) : ts });
         }
         // A missing `cr` falls back to the chat's `ts`.
-        var wire = new JsonObject { ["id"] = AppStore.ToDisplayString(c["id"]), ["title"] = AppStore.ToDisplayString(c["title"]), ["created"] = c["cr"] != null ? L(c["cr"]) : ts,
+        return new JsonObject { ["id"] = AppStore.ToDisplayString(c["id"]), ["title"] = AppStore.ToDisplayString(c["title"]), ["created"] = c["cr"] != null ? L(c["cr"]) : ts,
             ["updated"] = ts, ["pinned"] = AppStore.GetBool(c["pin"]), ["agent"] = AppStore.ToDisplayString(c["agent"]), ["msgs"] = ms };
-        return wire;
     }
     static JsonObject FromWire(JsonObject w)
     {
@@ -321,7 +320,7 @@ internal static class ChatSync
         if (changed)
         {
             var keep = outW.Values.OrderByDescending(w => L(w["updated"])).ToList();
-            JsonObject Inner() => new JsonObject { ["v"] = 1, ["t"] = now, ["chats"] = new JsonArray(keep.Select(w => (JsonNode)JsonNode.Parse(w.ToJsonString())!).ToArray()), ["deleted"] = JsonNode.Parse(del.ToJsonString())! };
+            JsonObject Inner() => new JsonObject { ["v"] = 1, ["t"] = now, ["chats"] = new JsonArray(keep.Select(w => JsonNode.Parse(w.ToJsonString())!).ToArray()), ["deleted"] = JsonNode.Parse(del.ToJsonString())! };
             while (Inner().ToJsonString().Length > 2_400_000 && keep.Count > 1) keep.RemoveAt(keep.Count - 1);
             var blob = Box(c, Inner());
             // The `rev` read by `get` is sent back so the server can refuse the write if another
