@@ -63,10 +63,10 @@ internal static class ChatSync
         var p = Sec.ProtectRaw(Encoding.UTF8.GetBytes(j.ToJsonString()));
         if (p == null) return false;
         // The settings store is written on the UI thread.
-        Application(() => AppStore.Set("chatSync", Convert.ToBase64String(p)));
+        OnUiThread(() => AppStore.Set("chatSync", Convert.ToBase64String(p)));
         return true;
     }
-    static void Application(Action a)
+    static void OnUiThread(Action a)
     {
         var d = System.Windows.Application.Current?.Dispatcher;
         // Runs inline when there is no WPF dispatcher or when already on the UI thread; otherwise
@@ -219,11 +219,11 @@ internal static class ChatSync
     }
 
     // last-writer-wins merge + push, retried once on a revision conflict.
-    static long L(JsonNode n) { try { return n.GetValue<long>(); } catch { try { return (long)n.GetValue<double>(); } catch { return 0; } } }
+    static long AsLong(JsonNode n) { try { return n.GetValue<long>(); } catch { try { return (long)n.GetValue<double>(); } catch { return 0; } } }
 
     static JsonObject ToWire(JsonObject c)
     {
-        var ts = L(c["ts"]);
+        var ts = AsLong(c["ts"]);
         var ms = new JsonArray();
         if (c["msgs"] is JsonArray arr) foreach (var m in arr)
         {
@@ -231,16 +231,16 @@ internal static class ChatSync
             // Only text is sent, capped at 100,000 characters per message.
             if (txt.Length == 0) continue; // pending image messages stay device-local
             ms.Add(new JsonObject { ["role"] = AppStore.ToDisplayString(m!["r"]) == "u" ? "user" : "assistant",
-                ["text"] = txt.Length > 100000 ? txt[..100000] : txt, ["ts"] = m["ts"] != null ? L(m["ts"]) : ts });
+                ["text"] = txt.Length > 100000 ? txt[..100000] : txt, ["ts"] = m["ts"] != null ? AsLong(m["ts"]) : ts });
         }
         // A missing `cr` falls back to the chat's `ts`.
-        return new JsonObject { ["id"] = AppStore.ToDisplayString(c["id"]), ["title"] = AppStore.ToDisplayString(c["title"]), ["created"] = c["cr"] != null ? L(c["cr"]) : ts,
+        return new JsonObject { ["id"] = AppStore.ToDisplayString(c["id"]), ["title"] = AppStore.ToDisplayString(c["title"]), ["created"] = c["cr"] != null ? AsLong(c["cr"]) : ts,
             ["updated"] = ts, ["pinned"] = AppStore.GetBool(c["pin"]), ["agent"] = AppStore.ToDisplayString(c["agent"]), ["msgs"] = ms };
     }
     static JsonObject FromWire(JsonObject w)
     {
         var id = AppStore.ToDisplayString(w["id"]);
-        var c = new JsonObject { ["id"] = id, ["ts"] = L(w["updated"]), ["cr"] = L(w["created"]) };
+        var c = new JsonObject { ["id"] = id, ["ts"] = AsLong(w["updated"]), ["cr"] = AsLong(w["created"]) };
         var t = AppStore.ToDisplayString(w["title"]); if (t.Length > 0) c["title"] = t;
         if (AppStore.GetBool(w["pinned"])) c["pin"] = true;
         if (AppStore.ToDisplayString(w["agent"]).Length > 0) c["agent"] = AppStore.ToDisplayString(w["agent"]);
@@ -260,39 +260,39 @@ internal static class ChatSync
         var rev = AppStore.GetInt(r["rev"]);
         var doc = st == 200 && r["blob"] != null ? Open(c, AppStore.ToDisplayString(r["blob"])) : new JsonObject();
         var del = doc["deleted"] as JsonObject ?? new JsonObject(); // id -> ms
-        var outW = new Dictionary<string, JsonObject>();
+        var remote = new Dictionary<string, JsonObject>();
         // Remote chats are deep-copied by id. Entries without an id are dropped.
-        if (doc["chats"] is JsonArray arr) foreach (var w in arr.OfType<JsonObject>()) { var id = AppStore.ToDisplayString(w["id"]); if (id.Length > 0) outW[id] = (JsonObject)JsonNode.Parse(w.ToJsonString())!; }
+        if (doc["chats"] is JsonArray arr) foreach (var w in arr.OfType<JsonObject>()) { var id = AppStore.ToDisplayString(w["id"]); if (id.Length > 0) remote[id] = (JsonObject)JsonNode.Parse(w.ToJsonString())!; }
 
         var changed = false; var remotechg = false;
         JsonArray local = null;
         var now = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         // The chat list is read on the UI thread and deep-copied, so the merge below works on a
         // private snapshot.
-        Application(() => local = JsonNode.Parse(AppStore.List("chats").ToJsonString()).AsArray());
+        OnUiThread(() => local = JsonNode.Parse(AppStore.List("chats").ToJsonString()).AsArray());
         var localById = new Dictionary<string, JsonObject>();
         foreach (var x in local.OfType<JsonObject>()) localById[AppStore.ToDisplayString(x["id"])] = x;
 
         // Locally known but absent now => deleted on this device.
         foreach (var id in c.Known)
-            if (!localById.ContainsKey(id) && outW.ContainsKey(id) && del[id] == null) { del[id] = now; changed = true; }
+            if (!localById.ContainsKey(id) && remote.ContainsKey(id) && del[id] == null) { del[id] = now; changed = true; }
 
         var merged = new JsonArray();
         foreach (var (id, lc) in localById)
         {
-            var ts = L(lc["ts"]);
+            var ts = AsLong(lc["ts"]);
             // Ties go to the tombstone: a chat whose deletion time equals or exceeds its local
             // `ts` is dropped from the merged list and not re-uploaded.
-            if (del[id] != null && L(del[id]) >= ts) { remotechg = true; continue; } // delete wins
-            outW.TryGetValue(id, out var rw); var rts = rw == null ? -1 : L(rw["updated"]);
+            if (del[id] != null && AsLong(del[id]) >= ts) { remotechg = true; continue; } // delete wins
+            remote.TryGetValue(id, out var rw); var rts = rw == null ? -1 : AsLong(rw["updated"]);
             // Equal timestamps keep the local copy without setting `changed`, so an unchanged chat
             // does not trigger an upload.
-            if (rw == null || ts > rts) { outW[id] = ToWire(lc); changed = true; merged.Add(JsonNode.Parse(lc.ToJsonString())); }
+            if (rw == null || ts > rts) { remote[id] = ToWire(lc); changed = true; merged.Add(JsonNode.Parse(lc.ToJsonString())); }
             else if (rts > ts) { merged.Add(FromWire(rw!)); remotechg = true; } // keep as local = original as synced
             else merged.Add(JsonNode.Parse(lc.ToJsonString()));
         }
-        foreach (var (id, rw) in outW)
-            if (del[id] == null || L(del[id]) < L(rw["updated"]))
+        foreach (var (id, rw) in remote)
+            if (del[id] == null || AsLong(del[id]) < AsLong(rw["updated"]))
                 if (!localById.ContainsKey(id) && !c.Known.Contains(id))
                 { merged.Add(FromWire(rw)); remotechg = true; }
 
@@ -302,13 +302,13 @@ internal static class ChatSync
         {
             // 120 days is 120 × 86,400,000 = 10,368,000,000 ms. After that the tombstone is
             // dropped, so a device offline longer could upload the chat again.
-            if (now - L(del[id]) > 120L * 86400000) { del.Remove(id); changed = true; continue; }
+            if (now - AsLong(del[id]) > 120L * 86400000) { del.Remove(id); changed = true; continue; }
             // Tombstoned chats are removed from the upload so a delete from this or any device
             // clears the chat from the server copy.
-            if (outW.TryGetValue(id, out var rw) && L(del[id]) >= L(rw["updated"])) { outW.Remove(id); changed = true; }
+            if (remote.TryGetValue(id, out var rw) && AsLong(del[id]) >= AsLong(rw["updated"])) { remote.Remove(id); changed = true; }
         }
 
-        if (remotechg) Application(() =>
+        if (remotechg) OnUiThread(() =>
         {
             // `applying` is true only while the merged list is written, so other code can tell a
             // sync write from a user edit.
@@ -319,7 +319,7 @@ internal static class ChatSync
 
         if (changed)
         {
-            var keep = outW.Values.OrderByDescending(w => L(w["updated"])).ToList();
+            var keep = remote.Values.OrderByDescending(w => AsLong(w["updated"])).ToList();
             JsonObject Inner() => new JsonObject { ["v"] = 1, ["t"] = now, ["chats"] = new JsonArray(keep.Select(w => JsonNode.Parse(w.ToJsonString())!).ToArray()), ["deleted"] = JsonNode.Parse(del.ToJsonString())! };
             while (Inner().ToJsonString().Length > 2_400_000 && keep.Count > 1) keep.RemoveAt(keep.Count - 1);
             var blob = Box(c, Inner());
@@ -335,9 +335,9 @@ internal static class ChatSync
         }
         // Known becomes exactly the ids in the remote map, which is what the next run compares
         // local absence against.
-        c.Known = new HashSet<string>(outW.Keys);
+        c.Known = new HashSet<string>(remote.Keys);
         LastSync = now;
         // Sync turned off (or on again with a new code) while this run was waiting is not undone.
-        Application(() => { if (mem == c) Save(c); });
+        OnUiThread(() => { if (mem == c) Save(c); });
     }
 }
