@@ -157,7 +157,7 @@ static class AppStore
     public static string Fill(string tpl, Dictionary<string, string> v)
     {
         // Optional [ ] block - dropped entirely when any placeholder inside it is empty - the bit {x|y} can't express
-        string act(string k) => v.TryGetValue(k, out var x) ? (x ?? "").Trim() : "";
+        string valueOf(string k) => v.TryGetValue(k, out var x) ? (x ?? "").Trim() : "";
         var sb = new StringBuilder();
         for (int i = 0; i < tpl.Length;)
         {
@@ -171,7 +171,7 @@ static class AppStore
                 // The block is kept only when every {name inside it resolves to a non-blank value;
                 // a block with no placeholders is always kept. Kept text is filled recursively, so
                 // nested braces and brackets still work.
-                if (Regex.Matches(inner, @"\{(\w+)").All(m => act(m.Groups[1].Value).Length > 0)) sb.Append(Fill(inner, v));
+                if (Regex.Matches(inner, @"\{(\w+)").All(m => valueOf(m.Groups[1].Value).Length > 0)) sb.Append(Fill(inner, v));
                 i = close + 1; continue;
             }
             if (c == '{')
@@ -197,15 +197,15 @@ static class AppStore
                     if (split < 0) split = last;
                     var yes = split >= 0 ? opts[..split] : opts;
                     var no = split >= 0 ? opts[(split + 1)..] : "";
-                    sb.Append(Fill(act(key).Length > 0 ? yes : no, v));
+                    sb.Append(Fill(valueOf(key).Length > 0 ? yes : no, v));
                 }
                 else if (pipe > 0)
                 {
                     // {name|fallback} prints the trimmed value, or the fallback text as written,
                     // which is not filled further.
-                    var x = act(body[..pipe]); sb.Append(x.Length > 0 ? x : body[(pipe + 1)..]);
+                    var x = valueOf(body[..pipe]); sb.Append(x.Length > 0 ? x : body[(pipe + 1)..]);
                 }
-                else sb.Append(act(body));
+                else sb.Append(valueOf(body));
                 i = j; continue;
             }
             sb.Append(c); i++;

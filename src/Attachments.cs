@@ -277,7 +277,7 @@ namespace SollaVo {
         // Image, font and fax/JBIG2 streams hold no page text, so they are skipped before being
         // copied or inflated.
         if (Regex.IsMatch(dict, @"/Subtype\s*/Image|/DCTDecode|/JPXDecode|/FontFile|/Length1|/Length2|/Length3|/CCITTFax|/JBIG2")) continue;
-        var raw2 = new byte[end - dataStart]; Array.Copy(raw, dataStart, raw2, 0, raw2.Length);
+        var data = new byte[end - dataStart]; Array.Copy(raw, dataStart, data, 0, data.Length);
         var fm = Regex.Match(dict, @"/Filter\s*(\[[^\]]*\]|/\w+)");
         var filters = !fm.Success ? new List<string>()
           : Regex.Matches(fm.Groups[1].Value, @"/(\w+)").Cast<Match>().Select(x => x.Groups[1].Value).ToList();
@@ -287,20 +287,20 @@ namespace SollaVo {
             // Filters are applied in the order listed, so a chain like [/ASCII85Decode
             // /FlateDecode] is undone first to last.
             if (f == "FlateDecode" || f == "Fl") {
-              using (var z = new ZLibStream(new MemoryStream(raw2), CompressionMode.Decompress))
+              using (var z = new ZLibStream(new MemoryStream(data), CompressionMode.Decompress))
               using (var o = new MemoryStream()) {
                 try { z.CopyTo(o); } catch { if (o.Length == 0) throw; }   // keep partial output if the end is cut off
-                raw2 = o.ToArray();
+                data = o.ToArray();
               }
-            } else if (f == "ASCII85Decode" || f == "A85") raw2 = A85(raw2);
+            } else if (f == "ASCII85Decode" || f == "A85") data = A85(data);
             else if (f == "ASCIIHexDecode" || f == "AHx") {
-              string hx = Regex.Replace(lat.GetString(raw2), "[^0-9A-Fa-f]", ""); if (hx.Length % 2 == 1) hx += "0";
-              raw2 = Enumerable.Range(0, hx.Length / 2).Select(i => Convert.ToByte(hx.Substring(i * 2, 2), 16)).ToArray();
+              string hx = Regex.Replace(lat.GetString(data), "[^0-9A-Fa-f]", ""); if (hx.Length % 2 == 1) hx += "0";
+              data = Enumerable.Range(0, hx.Length / 2).Select(i => Convert.ToByte(hx.Substring(i * 2, 2), 16)).ToArray();
             } else { ok = false; break; }      // image/font/unknown filter
           } catch { ok = false; break; }
         }
         if (!ok) continue;
-        streams.Add(lat.GetString(raw2));
+        streams.Add(lat.GetString(data));
         // Stops after a few thousand decoded streams to bound time and memory on huge PDFs.
         if (streams.Count > 4000) break;
       }
