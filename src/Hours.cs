@@ -142,8 +142,8 @@ internal static class Hours
 
             var col = UiKit.Col(0);
             Grid.SetColumn(col, 1);
-            col.Children.Add(UiKit.CreateText(closed ? (S(c, "title") is { Length: > 0 } t ? t : Label(c)) : "We are open again · " + (S(c, "reopen") is { Length: > 0 } x2 ? x2 : "Today"), 20, bg, 800, true));
-            col.Children.Add(UiKit.WithMargin(UiKit.CreateText(closed ? S(c, "msg") : (S(c, "openMsg") is { Length: > 0 } o2 ? o2 : "We are open again from today."), 14, UiKit.WithAlpha(Colors.White, 0.92), 500, true), 0, 6, 0, 0));
+            col.Children.Add(UiKit.CreateText(closed ? (S(c, "title") is { Length: > 0 } t ? t : Label(c)) : "We are open again · " + (S(c, "reopen") is { Length: > 0 } day ? day : "Today"), 20, bg, 800, true));
+            col.Children.Add(UiKit.WithMargin(UiKit.CreateText(closed ? S(c, "msg") : (S(c, "openMsg") is { Length: > 0 } openMsg ? openMsg : "We are open again from today."), 14, UiKit.WithAlpha(Colors.White, 0.92), 500, true), 0, 6, 0, 0));
 
             var pills = new WrapPanel { Margin = new Thickness(0, 12, 0, 0) };
             // The "back in business" pill (closed till X) OR a usual "Open today 8–10".
@@ -155,7 +155,7 @@ internal static class Hours
             });
             if (closed)
             {
-                var reopen = S(c, "reopen") is { Length: > 0 } r3 ? r3 : "the holiday ends";
+                var reopen = S(c, "reopen") is { Length: > 0 } text ? text : "the holiday ends";
                 var wa = UiKit.WaBtn("WhatsApp", () => w.Wa("Hello SollaVo, I have a question (I know the shop is closed till " + reopen + ")."));
                 wa.Margin = new Thickness(0, 0, 0, 6);
                 pills.Children.Add(wa);

@@ -118,7 +118,7 @@ namespace SollaVo
 
         private static Border Card(FrameworkElement body)
         {
-            var c = new Border
+            return new Border
             {
                 Background = UiKit.ToBrush(UiKit.SURF),
                 CornerRadius = new CornerRadius(24),
@@ -127,7 +127,6 @@ namespace SollaVo
                 Child = body,
                 Effect = new DropShadowEffect { BlurRadius = 40, ShadowDepth = 8, Opacity = 0.28 }
             };
-            return c;
         }
 
         public static void Prompt(MainWindow a, Action onOk, Action onCancel)
@@ -147,7 +146,7 @@ namespace SollaVo
             row.ColumnDefinitions.Add(new ColumnDefinition());
             row.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(10) });
             row.ColumnDefinitions.Add(new ColumnDefinition());
-            // Set only after the handlers are built; they run after line 187, so card! is not null
+            // Set only after the handlers are built; they run after card is assigned below, so card! is not null
             // there.
             Border? card = null;
 
