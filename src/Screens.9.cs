@@ -263,7 +263,7 @@ internal static partial class Screens
         if (AppStore.ToDisplayString(w["note"]).Length > 0) side.Children.Add(UiKit.WithMargin(UiKit.CreateText(AppStore.ToDisplayString(w["note"]), 13, UiKit.MUTED, 500, true), 4, 10, 4, 0));
         // The message text is read from the answer panel when the button is tapped, so it reflects
         // the latest recalc.
-        side.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.ToDisplayString(w["cta"]), () => Conactions.ChatText(a, AppStore.ToDisplayString(w["title"]) + "\n\n" + AppStore.ToDisplayString(w["outTitle"]) + ": " + PanelText(outp))), 0, 16, 0, 0));
+        side.Children.Add(UiKit.WithMargin(UiKit.WaBtn(AppStore.ToDisplayString(w["cta"]), () => ContactActions.ChatText(a, AppStore.ToDisplayString(w["title"]) + "\n\n" + AppStore.ToDisplayString(w["outTitle"]) + ": " + PanelText(outp))), 0, 16, 0, 0));
         side.Children.Add(WhereNote(a));
 
         // The first computation runs after every field has put its starting value into vals, so
@@ -335,7 +335,7 @@ internal static partial class Screens
                                EffectFactory.Row(AppStore.ToDisplayString(info["charger"]), "i-plug", UiKit.BRAND),
                                EffectFactory.Row(AppStore.ToDisplayString(info["cable"]), "i-point", UiKit.BRAND),
                                EffectFactory.Note(AppStore.ToDisplayString(info["note"])),
-                               UiKit.WithMargin(UiKit.Primary("Chat us on WhatsApp", "i-wa", () => Conactions.ChatText(a, "")), 0, 16, 0, 0));
+                               UiKit.WithMargin(UiKit.Primary("Chat us on WhatsApp", "i-wa", () => ContactActions.ChatText(a, "")), 0, 16, 0, 0));
             res.Children.Add(Stack(blocks));
         }
         var pickers = Stack(Label("Your phone", 16), Choice(names.ToArray(), 0, show));

@@ -224,7 +224,7 @@ internal static partial class Screens
     {
         var t = new VTile { Height = h };
         t.SetLabel("Camera " + ch);
-        if (open != null) { t.MaxWidth2 = 640; t.Cursor = Cursors.Hand; t.MouseLeftButtonDown += (s, e) => open(); }
+        if (open != null) { t.MaxFrameWidth = 640; t.Cursor = Cursors.Hand; t.MouseLeftButtonDown += (s, e) => open(); }
         bool sound = false, withAudio = false; string? rec = null; var said = DateTime.MinValue;
         void Start()
         {

@@ -98,7 +98,7 @@ public sealed class VTile : Border
     readonly Border recDot;
     readonly Border labelBox;
     WriteableBitmap? wb;
-    public int MaxWidth2 = 1920;
+    public int MaxFrameWidth = 1920;
     Session? cur;
     DispatcherTimer? watch;
     public Action? OnFirstFrame;
@@ -237,7 +237,7 @@ public sealed class VTile : Border
 
             s.Player = new MediaPlayer(s.media) { EnableHardwareDecoding = true };
 
-            int maxW = MaxWidth2;
+            int maxW = MaxFrameWidth;
             // Each tile limits how often it hands a frame to the screen, so many live tiles cannot
             // outrun its repaint; smaller tiles are limited harder. Decoding itself is unchanged.
             long lastPost = 0;

@@ -1,7 +1,7 @@
 namespace SollaVo;
 
 /// <summary>Contact actions the tools share.</summary>
-internal static class Conactions
+internal static class ContactActions
 {
     /// <summary>Keeps a copy in My requests, its type the text's first line less a closing " request"
     /// (the "Repair request" wizard saves type "Repair", as the visit booking saves "Visit"), then
