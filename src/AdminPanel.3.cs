@@ -21,7 +21,7 @@ internal static partial class AdminPanel
     private static FrameworkElement Widget(JsonObject w, JsonObject s)
     {
         string type = GetString(w, "t", "");
-        Color color = Col(w);
+        Color color = WidgetColor(w);
 
         // One number: the title and the number beside the icon, a note
         // under them and a thin line in the card's colour.
@@ -337,7 +337,7 @@ internal static partial class AdminPanel
             dp.Children.Add(btns);
 
             StackPanel col = UiKit.Col();
-            Ellipse dot = new Ellipse { Width = 12, Height = 12, Fill = UiKit.ToBrush(Col(card)), Margin = new Thickness(0, 0, 10, 0) };
+            Ellipse dot = new Ellipse { Width = 12, Height = 12, Fill = UiKit.ToBrush(WidgetColor(card)), Margin = new Thickness(0, 0, 10, 0) };
             StackPanel r = UiKit.Row();
             r.Children.Add(dot);
             r.Children.Add(UiKit.CreateText(WTitle(card), 15, GetBool(card, "hide") ? Theme2.FAINT : Theme2.INK, 700));

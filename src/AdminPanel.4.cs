@@ -297,10 +297,10 @@ internal static partial class AdminPanel
 
     static string StatusLabel(string s)
     {
-        // Unknown statuses are shown as their raw code. OSTL holds the labels in the same order as
+        // Unknown statuses are shown as their raw code. OrderStatusLabels holds the labels in the same order as
         // OrderStatuses.
         int i = Array.IndexOf(OrderStatuses, s);
-        return i < 0 ? s : OSTL[i];
+        return i < 0 ? s : OrderStatusLabels[i];
     }
 
     static void Orders()
@@ -319,7 +319,7 @@ internal static partial class AdminPanel
                 // The leading empty value is the "All" chip. Counts are added to a label only when
                 // they are above zero.
                 p.Box.Children.Add(Chips(new[] { "" }.Concat(OrderStatuses).ToArray(),
-                    new[] { "All" }.Concat(OrderStatuses.Select((x, i) => OSTL[i] + (GetLong(cn, x) > 0 ? " (" + GetLong(cn, x) + ")" : ""))).ToArray(),
+                    new[] { "All" }.Concat(OrderStatuses.Select((x, i) => OrderStatusLabels[i] + (GetLong(cn, x) > 0 ? " (" + GetLong(cn, x) + ")" : ""))).ToArray(),
                     st, v => { st = v; p.Load(); }));
                 var ord = GetArray(j, "orders");
                 if (ord.Count == 0) { Note(p.Box, "No orders here."); return; }
@@ -379,7 +379,7 @@ internal static partial class AdminPanel
 
         if (Can("orders", 'e'))
         {
-            var sel = Choice(sp, "Order status", OrderStatuses, OSTL, GetString(x, "status"));
+            var sel = Choice(sp, "Order status", OrderStatuses, OrderStatusLabels, GetString(x, "status"));
             sp.Children.Add(UiKit.WithMargin(SollaVo.Theme2.Primary("Change status", "i-check", () =>
                 Run("admin/order", BuildObject("id", GetString(x, "id"), "status", sel.Val), r =>
                 {

@@ -133,11 +133,11 @@ internal static partial class AdminPanel
 		"Eleven", "Twelve", "Thirteen", "Fourteen", "Fifteen", "Sixteen", "Seventeen", "Eighteen", "Nineteen" };
 	static readonly string[] TENS = { "", "", "Twenty", "Thirty", "Forty", "Fifty", "Sixty", "Seventy", "Eighty", "Ninety" };
 	/// <summary>
-	/// OrderStatuses and OSTL are parallel; the same holds for TdsCodes and TdsLabels, VoucherKinds
+	/// OrderStatuses and OrderStatusLabels are parallel; the same holds for TdsCodes and TdsLabels, VoucherKinds
 	/// and VoucherKindLabels, and ACTS and ACTL.
 	/// </summary>
 	static readonly string[] OrderStatuses = { "new", "confirmed", "ready", "dispatched", "completed", "cancelled" };
-	static readonly string[] OSTL = { "New", "Confirmed", "Ready", "Dispatched", "Completed", "Cancelled" };
+	static readonly string[] OrderStatusLabels = { "New", "Confirmed", "Ready", "Dispatched", "Completed", "Cancelled" };
 	static readonly string[] TdsCodes = { "", "P", "C", "H", "F", "A", "B", "T", "L", "J", "G" };
 	static readonly string[] TdsLabels = { "Not set", "P · Individual", "C · Company", "H · HUF", "F · Firm / LLP",
 		"A · Association of persons", "B · Body of individuals", "T · Trust", "L · Local authority",

@@ -7,7 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using U = SollaVo.UiKit;
-using Wb = SollaVo.Theme2;
 
 namespace SollaVo;
 
@@ -33,7 +32,7 @@ internal static partial class AdminPanel
     /// <summary>Plain tappable text link.</summary>
     private static FrameworkElement Link(string s, Action a)
     {
-        var t = U.CreateText(s, 14, Wb.BLUE, 700);
+        var t = U.CreateText(s, 14, Theme2.BLUE, 700);
         // Tag also holds the action, so code that walks the tree can find the link's handler
         // without the tap wrapper.
         t.Tag = a;
@@ -43,11 +42,11 @@ internal static partial class AdminPanel
     private static void Wait(Panel box)
     {
         box.Children.Clear();
-        box.Children.Add(U.WithMargin(U.CreateText("Loading…", 14, Wb.MUTED, 600, true), 4, 24, 0, 24));
+        box.Children.Add(U.WithMargin(U.CreateText("Loading…", 14, Theme2.MUTED, 600, true), 4, 24, 0, 24));
     }
 
     private static void Note(Panel box, string s) =>
-        box.Children.Add(U.WithMargin(Wb.Paragraph(s, 14), 4, 20, 0, 20));
+        box.Children.Add(U.WithMargin(Theme2.Paragraph(s, 14), 4, 20, 0, 20));
 
     /// <summary>
     /// The status line starts empty and red, so an error message can simply be written into it.
@@ -60,7 +59,7 @@ internal static partial class AdminPanel
         return t;
     }
 
-    private static void Busy(TextBlock t) { t.Foreground = U.ToBrush(Wb.MUTED); t.Text = "Saving…"; }
+    private static void Busy(TextBlock t) { t.Foreground = U.ToBrush(Theme2.MUTED); t.Text = "Saving…"; }
 
     /// <summary>List card: title and subtitle on the left, value and pill on the right; tappable when a click is given.</summary>
     private static Border Item(string title, string? sub, string? right, string? pill,
@@ -73,7 +72,7 @@ internal static partial class AdminPanel
         // empty but is still docked with its 12px gap.
         if (right != null)
         {
-            var rt = U.CreateText(right, 15, Wb.INK, 800);
+            var rt = U.CreateText(right, 15, Theme2.INK, 800);
             rt.HorizontalAlignment = HorizontalAlignment.Right;
             meta.Children.Add(rt);
         }
@@ -84,15 +83,15 @@ internal static partial class AdminPanel
         DockPanel.SetDock(meta, Dock.Right);
         dp.Children.Add(U.WithMargin(meta, 12, 0, 0, 0));
         var texts = U.Col();
-        texts.Children.Add(U.CreateText(title, 15, Wb.INK, 700));
+        texts.Children.Add(U.CreateText(title, 15, Theme2.INK, 700));
         if (!string.IsNullOrEmpty(sub))
         {
-            texts.Children.Add(U.CreateText(sub, 13, Wb.MUTED, 500, true));
+            texts.Children.Add(U.CreateText(sub, 13, Theme2.MUTED, 500, true));
         }
         // The texts column is added last so LastChildFill gives it the width the right-docked meta
         // column leaves over.
         dp.Children.Add(texts);
-        var card = Wb.Card(dp, 14, 16);
+        var card = Theme2.Card(dp, 14, 16);
         card.Margin = new Thickness(0, 0, 0, 10);
         if (click != null)
         {
@@ -105,20 +104,20 @@ internal static partial class AdminPanel
     private static void AddKeyValue(Panel box, string k, string v)
     {
         var row = new DockPanel { Margin = new Thickness(0, 4, 0, 4) };
-        var val = U.CreateText(v, 14, Wb.INK, 700, true);
+        var val = U.CreateText(v, 14, Theme2.INK, 700, true);
         val.TextAlignment = TextAlignment.Right;
         // The value is capped at 520px so a long value wraps instead of pushing the grey label out
         // of the row.
         val.MaxWidth = 520;
         DockPanel.SetDock(val, Dock.Right);
         row.Children.Add(val);
-        row.Children.Add(U.CreateText(k, 14, Wb.MUTED, 500, true));
+        row.Children.Add(U.CreateText(k, 14, Theme2.MUTED, 500, true));
         box.Children.Add(row);
     }
 
     private static Border Card(Panel inner)
     {
-        var c = Wb.Card(inner, 16, 18);
+        var c = Theme2.Card(inner, 16, 18);
         c.Margin = new Thickness(0, 0, 0, 12);
         return c;
     }
@@ -134,7 +133,7 @@ internal static partial class AdminPanel
         {
             // v is copied per iteration so each chip's closure picks its own value.
             var v = vals[i];
-            wrap.Children.Add(U.MakeTappable(Wb.Chip(labels[i], v == cur), () => pick(v)));
+            wrap.Children.Add(U.MakeTappable(Theme2.Chip(labels[i], v == cur), () => pick(v)));
         }
         return wrap;
     }
@@ -150,7 +149,7 @@ internal static partial class AdminPanel
 
     private static TextBlock Label(Panel p, string s)
     {
-        var t = U.CreateText(s, 13, Wb.MUTED, 700, true);
+        var t = U.CreateText(s, 13, Theme2.MUTED, 700, true);
         p.Children.Add(U.WithMargin(t, 2, 12, 0, 6));
         return t;
     }
@@ -170,18 +169,18 @@ internal static partial class AdminPanel
         var pw = new PasswordBox
         {
             Background = System.Windows.Media.Brushes.Transparent, BorderThickness = new Thickness(0),
-            Foreground = U.ToBrush(Wb.INK), CaretBrush = U.ToBrush(Wb.BLUE), FontFamily = U.Font,
+            Foreground = U.ToBrush(Theme2.INK), CaretBrush = U.ToBrush(Theme2.BLUE), FontFamily = U.Font,
             FontSize = 15 * U.TextScale, Padding = new Thickness(12, 10, 12, 10), FocusVisualStyle = null
         };
         var bd = new Border
         {
-            Background = U.ToBrush(Wb.FIELD), BorderBrush = U.ToBrush(Wb.LINE), BorderThickness = new Thickness(1),
+            Background = U.ToBrush(Theme2.FIELD), BorderBrush = U.ToBrush(Theme2.LINE), BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10), Child = U.PasswordField(pw)
         };
         // The outer border carries the focus colour, because the PasswordBox itself has no border
         // or focus visual.
-        pw.GotKeyboardFocus += (_, _) => bd.BorderBrush = U.ToBrush(Wb.BLUE);
-        pw.LostKeyboardFocus += (_, _) => bd.BorderBrush = U.ToBrush(Wb.LINE);
+        pw.GotKeyboardFocus += (_, _) => bd.BorderBrush = U.ToBrush(Theme2.BLUE);
+        pw.LostKeyboardFocus += (_, _) => bd.BorderBrush = U.ToBrush(Theme2.LINE);
         p.Children.Add(bd);
         return pw;
     }
@@ -203,7 +202,7 @@ internal static partial class AdminPanel
             FontFamily = U.Font, FontSize = 14.5 * U.TextScale, SelectedDateFormat = DatePickerFormat.Long,
             Padding = new Thickness(8), MinHeight = 40
         };
-        Wb.Style(dp);
+        Theme2.Style(dp);
         // Input must be exactly yyyy-MM-dd in invariant culture. Any other text leaves the picker
         // empty rather than failing.
         if (DateTime.TryParseExact(ymd, "yyyy-MM-dd", CultureInfo.InvariantCulture, DateTimeStyles.None, out var d))
@@ -224,11 +223,11 @@ internal static partial class AdminPanel
     {
         var c = new CheckBox
         {
-            Content = U.CreateText(label, 14, Wb.INK, 500, true), IsChecked = on,
+            Content = U.CreateText(label, 14, Theme2.INK, 500, true), IsChecked = on,
             Margin = new Thickness(0, 10, 0, 0), VerticalContentAlignment = VerticalAlignment.Center,
             Cursor = System.Windows.Input.Cursors.Hand
         };
-        Wb.Style(c);
+        Theme2.Style(c);
         p.Children.Add(c);
         return c;
     }
@@ -288,16 +287,16 @@ internal static partial class AdminPanel
         Locked = true;
         // Overlays are closed first so no dialog stays usable above or behind the lock layer.
         win.CloseOverlay();
-        var holder = new Grid { Background = U.ToBrush(Wb.BG) };
+        var holder = new Grid { Background = U.ToBrush(Theme2.BG) };
         var box = new StackPanel { Width = 420, HorizontalAlignment = HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center };
-        var lockBadge = U.Badge("i-lock", Wb.BLUE, 64);
+        var lockBadge = U.Badge("i-lock", Theme2.BLUE, 64);
         lockBadge.HorizontalAlignment = HorizontalAlignment.Center;
         box.Children.Add(lockBadge);
-        var title = Wb.Heading("Admin Panel locked", 22);
+        var title = Theme2.Heading("Admin Panel locked", 22);
         title.TextAlignment = TextAlignment.Center;
         box.Children.Add(U.WithMargin(title, 0, 14, 0, 4));
         // The message always says 10 minutes, whatever LockAfter is set to.
-        var msg = Wb.Paragraph("No activity for 10 minutes. " + GetString(currentUser, "name", "") + " (" + GetString(currentUser, "username", "") + ") is still signed in. Enter your password to continue.", 14);
+        var msg = Theme2.Paragraph("No activity for 10 minutes. " + GetString(currentUser, "name", "") + " (" + GetString(currentUser, "username", "") + ") is still signed in. Enter your password to continue.", 14);
         msg.TextAlignment = TextAlignment.Center;
         box.Children.Add(msg);
         var pw = Pass(box, "Password");
@@ -328,8 +327,8 @@ internal static partial class AdminPanel
         // The unlock that runs is LockForm's (admin/unlock, then Touch), so the panel does not lock again at once.
         var form = new LockForm { passwordBox = pw, statusText = statusText };
         pw.KeyDown += form.OnKeyDown;
-        box.Children.Add(U.WithMargin(Wb.Primary("Unlock", "i-lock", form.Unlock), 0, 12, 0, 0));
-        var signOutLink = U.MakeTappable(U.CreateText("Sign out instead", 14, Wb.MUTED, 700), SignOut);
+        box.Children.Add(U.WithMargin(Theme2.Primary("Unlock", "i-lock", form.Unlock), 0, 12, 0, 0));
+        var signOutLink = U.MakeTappable(U.CreateText("Sign out instead", 14, Theme2.MUTED, 700), SignOut);
         signOutLink.HorizontalAlignment = HorizontalAlignment.Center;
         box.Children.Add(U.WithMargin(signOutLink, 0, 16, 0, 0));
         holder.Children.Add(box);
@@ -435,12 +434,12 @@ internal static partial class AdminPanel
         return t;
     }
 
-    private static System.Windows.Media.Color Col(JsonObject w)
+    private static System.Windows.Media.Color WidgetColor(JsonObject w)
     {
         // An empty or unparsable colour falls back: an empty one to #D6202A, and a parse failure
         // to the theme blue.
         try { return U.ParseColor(GetString(w, "c", "#D6202A").Length > 0 ? GetString(w, "c", "#D6202A") : "#D6202A"); }
-        catch { return Wb.BLUE; }
+        catch { return Theme2.BLUE; }
     }
 
     /// <summary>Signed-in landing page: period picker, task bell, signed-in user and dashboard.</summary>
@@ -456,7 +455,7 @@ internal static partial class AdminPanel
             VerticalContentAlignment = VerticalAlignment.Center,
             FocusVisualStyle = null
         };
-        Wb.Style(periodBox);
+        Theme2.Style(periodBox);
         foreach (var p in DayFilterLabels)
         {
             periodBox.Items.Add("🕒  " + p);
@@ -482,13 +481,13 @@ internal static partial class AdminPanel
         var bellBtn = new Grid { Width = 40, Height = 38, Margin = new Thickness(10, 0, 0, 0) };
         bellBtn.Children.Add(new Border
         {
-            CornerRadius = new CornerRadius(10), BorderBrush = U.ToBrush(Wb.LINE), BorderThickness = new Thickness(1),
-            Background = U.ToBrush(Wb.CARD)
+            CornerRadius = new CornerRadius(10), BorderBrush = U.ToBrush(Theme2.LINE), BorderThickness = new Thickness(1),
+            Background = U.ToBrush(Theme2.CARD)
         });
-        bellBtn.Children.Add(U.Center(U.Ico("i-bell", 18, Wb.INK)));
+        bellBtn.Children.Add(U.Center(U.Ico("i-bell", 18, Theme2.INK)));
         var dot = new System.Windows.Shapes.Ellipse
         {
-            Width = 9, Height = 9, Fill = U.ToBrush(Wb.RED),
+            Width = 9, Height = 9, Fill = U.ToBrush(Theme2.RED),
             HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
             Margin = new Thickness(0, 7, 9, 0), Visibility = Visibility.Collapsed
         };
@@ -500,12 +499,12 @@ internal static partial class AdminPanel
         tools.Children.Add(U.MakeTappable(bellBtn, Tasks));
         var who = U.Row();
         who.Margin = new Thickness(14, 0, 0, 0);
-        who.Children.Add(Wb.Avatar(GetString(currentUser!, "name", ""), 38));
+        who.Children.Add(Theme2.Avatar(GetString(currentUser!, "name", ""), 38));
         var texts = U.Col();
         texts.Margin = new Thickness(9, 0, 0, 0);
         texts.VerticalAlignment = VerticalAlignment.Center;
-        texts.Children.Add(U.CreateText(GetString(currentUser!, "name", ""), 14, Wb.INK, 700));
-        texts.Children.Add(U.CreateText(GetString(currentUser!, "roleLabel", ""), 12, Wb.MUTED, 500));
+        texts.Children.Add(U.CreateText(GetString(currentUser!, "name", ""), 14, Theme2.INK, 700));
+        texts.Children.Add(U.CreateText(GetString(currentUser!, "roleLabel", ""), 12, Theme2.MUTED, 500));
         who.Children.Add(texts);
         tools.Children.Add(who);
         Push("Admin Panel", homeBody, null, tools, true);
@@ -519,14 +518,14 @@ internal static partial class AdminPanel
         var top = U.Row();
         top.HorizontalAlignment = HorizontalAlignment.Right;
         top.Margin = new Thickness(0, 0, 0, 14);
-        top.Children.Add(Wb.Small("Lock now", Lock));
-        top.Children.Add(U.WithMargin(Wb.Small("Customize dashboard", EditDash), 8, 0, 0, 0));
+        top.Children.Add(Theme2.Small("Lock now", Lock));
+        top.Children.Add(U.WithMargin(Theme2.Small("Customize dashboard", EditDash), 8, 0, 0, 0));
         b.Children.Add(top);
         var host = new Grid();
         b.Children.Add(host);
         var footer = U.CreateText("Signed in as " + GetString(currentUser!, "name", "") + " · @" + GetString(currentUser!, "username", "")
             + ". Use the menu bar above for every section. GST returns, reports and backups open on the website.",
-            12.5, Wb.MUTED, 500, true);
+            12.5, Theme2.MUTED, 500, true);
         footer.TextAlignment = TextAlignment.Center;
         b.Children.Add(U.WithMargin(footer, 0, 14, 0, 0));
         // Keep the bell dot fresh.
@@ -556,12 +555,12 @@ internal static partial class AdminPanel
     private static FrameworkElement Menu(string ic, string t, Action a)
     {
         var row = new DockPanel();
-        var badge = U.Badge(ic, Wb.BLUE, 38);
+        var badge = U.Badge(ic, Theme2.BLUE, 38);
         DockPanel.SetDock(badge, Dock.Left);
         row.Children.Add(badge);
-        row.Children.Add(U.WithMargin(U.CreateText(t, 15, Wb.INK, 700, true), 12, 0, 0, 0));
+        row.Children.Add(U.WithMargin(U.CreateText(t, 15, Theme2.INK, 700, true), 12, 0, 0, 0));
         ((FrameworkElement)row.Children[1]).VerticalAlignment = VerticalAlignment.Center;
-        var c = Wb.Card(row, 14, 16);
+        var c = Theme2.Card(row, 14, 16);
         U.MakeTappable(c, a);
         return c;
     }
