@@ -212,7 +212,7 @@ namespace SollaVo
         }
 
 
-        /// <summary>The Planner's choices and output; Screens.12.cs holds its render and chips.</summary>
+        /// <summary>The Planner's choices and output; Screens.PlannerAndSearch.cs holds its render and chips.</summary>
         private sealed partial class CameraPlanState
         {
             public string[] places = null!;
