@@ -15,7 +15,7 @@ static partial class AdminPanel
     // VOUCHERS - Receipt (money in) and Payment (money out), each with its own number
     // ====================================================================
 
-    private sealed partial class VoucherListPanel
+    private sealed class VoucherListPanel
     {
         public ListPage Page;
         public string Kind;

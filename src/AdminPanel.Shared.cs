@@ -4,7 +4,6 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
-using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Windows;
@@ -165,7 +164,7 @@ internal static partial class AdminPanel
 	/// The offset moves down by the font size plus 3 points, so a default row at 9.5 advances 12.5.
 	/// Labels start at x 389 and amounts are right-aligned to x 555.
 	/// </summary>
-	static void AddAmountRow(string k, long v, [Optional, DefaultParameterValue(false)] bool bold, [Optional, DefaultParameterValue(9.5f)] float size, ref PdfCursor a)
+	static void AddAmountRow(string k, long v, bool bold, float size, ref PdfCursor a)
 	{
 		a.pdf.Text(389f, a.offset, size, bold, k); a.pdf.TextR(555f, a.offset, size, bold, FormatRupees(v)); a.offset += size + 3f;
 	}
@@ -245,7 +244,7 @@ internal static partial class AdminPanel
 	}
 
 	/// <summary>A PDF in plain text commands — no library to ship or break.</summary>
-	sealed partial class Pdf
+	sealed class Pdf
 	{
 		const float PageHeight = 842;
 		List<StringBuilder> pages = new() { new StringBuilder() };
@@ -421,7 +420,7 @@ internal static partial class AdminPanel
 			return y;
 		}
 		/// <summary>One drawing operation kept for the on-screen and printed page.</summary>
-		public partial record PdfOp(char Kind, float Left, float Top, float Width, float Height, float Size, bool Bold, string Text, Color Color);
+		public record PdfOp(char Kind, float Left, float Top, float Width, float Height, float Size, bool Bold, string Text, Color Color);
 		public byte[] Bytes()
 		{
 			var enc = Encoding.Latin1;
